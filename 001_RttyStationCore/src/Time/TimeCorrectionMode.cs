@@ -1,0 +1,10 @@
+namespace RttyStation.Core.Time;
+
+public enum TimeCorrectionMode
+{
+    /// <summary>
+    /// Internal is zero, the value of an unset field.
+    /// </summary>
+    Internal,
+    SystemClock,
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RttyStation.App;
+
+public partial class MainWindow : Window
+{
+}
