@@ -2,9 +2,6 @@ using System.Globalization;
 
 namespace RttyStation.Core.Rig;
 
-/// <summary>Which Hamlib level drives the numeric S-meter.</summary>
-public enum HamlibSMeterSource { Raw, Strength, None }
-
 /// <summary>Hamlib S-meter selection. For Icom radios the raw CI-V S-meter (RAWSTR)
 /// is preferred when both RAWSTR and STRENGTH exist.</summary>
 public static class HamlibSMeter

@@ -3,8 +3,6 @@ using RttyStation.Core.Localization;
 
 namespace RttyStation.Core.Sitor;
 
-public enum ServiceGroup { Navtex, SitorMsi, DwdWeather }
-
 /// <summary>Frequenza di servizio per modo: nominale, passo (baud) e shift.</summary>
 public sealed record ServiceFrequency(ServiceGroup Group, string Station, double KHz, double Baud, double Shift)
 {
