@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RttyStation.Core.Cat;
 using RttyStation.Core.Dominoex;
 using RttyStation.Core.Ftx;
 using RttyStation.Core.Hell;
@@ -555,7 +554,7 @@ public sealed class AppConfig
     };
 
     /// <summary>
-    /// The boolean Atc maps to AtcMode On or Off. No other AtcMode value is produced here.
+    /// The boolean Atc maps to AtcMode Optimal or Off. No other AtcMode value is produced here.
     /// </summary>
     public RttySettings ToRttySettings() => new()
     {
@@ -563,7 +562,7 @@ public sealed class AppConfig
         Shift = Shift,
         BaudRate = BaudRate,
         Reverse = Reverse,
-        Atc = Atc ? AtcMode.On : AtcMode.Off,
+        Atc = Atc ? AtcMode.Optimal : AtcMode.Off,
         Afc = Afc,
         UnshiftOnSpace = UnshiftOnSpace,
         SquelchDb = SquelchDb

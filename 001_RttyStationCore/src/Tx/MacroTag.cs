@@ -6,7 +6,7 @@ namespace RttyStation.Core.Tx;
 /// <summary>
 /// Descrizione di un token dei macro, per l'elenco raggruppato del selettore contestuale.
 /// </summary>
-public sealed record MacroTag(string Name, MacroTagGroup Group, string[] Descriptions)
+public sealed record MacroTag(string Name, MacroTagGroup Group, params string[] Descriptions)
 {
     /// <summary>
     /// Uses the same angle-bracket form that the macro expander matches.

@@ -205,7 +205,7 @@ public static partial class Macros
     /// unified and collect the modes they appear in; new macros of a mode are inserted next to the
     /// ones already shared, keeping the relative order. A macro present in all text modes gets
     /// no mode list (Null = available everywhere).</summary>
-    public static List<MacroDefinition> Merge(IEnumerable<(DigitalMode Mode, List<MacroDefinition>? Macros)> lists)
+    public static List<MacroDefinition> Merge(params IEnumerable<(DigitalMode Mode, List<MacroDefinition>? Macros)> lists)
     {
         var unified = new List<MacroDefinition>();
         foreach (var (mode, macros) in lists)
