@@ -293,7 +293,7 @@ public sealed class LogWindow : Window
         // Header defaults from the window's current filter / selection; callsign from settings.
         var currentContest = save.Where(r => r.ContestId.Length > 0)
             .GroupBy(r => r.ContestId).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault() ?? "";
-        var dlg = new CabrilloWindow(_config, currentContest, save.Count, appending: false) { Owner = this };
+        var dlg = new CabrilloWindow(_config, currentContest, save.Count, dataOnly: false) { Owner = this };
         if (dlg.ShowDialog() != true) return;
         var h = _config.Cabrillo;
         var save2 = new SaveFileDialog

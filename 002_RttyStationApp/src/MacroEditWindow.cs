@@ -152,8 +152,8 @@ public sealed class MacroEditWindow : Window
             if (c < 2)
                 tagGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
         }
-        AddTagList(tagGrid, 0, Strings.T("MacroTagsMine"), MacroTagGroup.Station);
-        AddTagList(tagGrid, 2, Strings.T("MacroTagsHis"), MacroTagGroup.DxStation);
+        AddTagList(tagGrid, 0, Strings.T("MacroTagsMine"), MacroTagGroup.Mine);
+        AddTagList(tagGrid, 2, Strings.T("MacroTagsHis"), MacroTagGroup.His);
         AddTagList(tagGrid, 4, Strings.T("MacroTagsSpecial"), MacroTagGroup.Special);
         _tagInfo.Text = Strings.T("MacroTagsHint");
         var tagPanel = new DockPanel { MinHeight = 190 };

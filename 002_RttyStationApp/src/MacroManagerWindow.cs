@@ -59,7 +59,7 @@ public sealed class MacroManagerWindow : Window
             return null;
         // The label's index is used in either default list, so both lists must hold the same label
         // at each index.
-        MacroDefinition factory = (mode == DigitalMode.CW ? Macros.CwDefaults() : Macros.Defaults())[index];
+        MacroDefinition factory = (mode == DigitalMode.Cw ? Macros.CwDefaults() : Macros.Defaults())[index];
         // The clone keeps the macro's own modes and enabled state. Only the label and text come
         // from the factory copy.
         MacroDefinition result = macro.Clone();
@@ -188,7 +188,7 @@ public sealed class MacroManagerWindow : Window
     /// </summary>
     private int SelectedIndex => _list.SelectedItem is ListBoxItem { Tag: int i } ? i : -1;
 
-    private static string Short(DigitalMode x) => x == DigitalMode.Oli ? "Olivia" : Macros.ModeName(x);
+    private static string Short(DigitalMode x) => x == DigitalMode.Olivia ? "Olivia" : Macros.ModeName(x);
 
     private static string ModesText(MacroDefinition m)
     {
@@ -304,7 +304,7 @@ public sealed class MacroManagerWindow : Window
         MacroDefinition macro = _all[i];
         // Factory text depends on the mode. In Show All, RTTY is used when the macro applies to
         // it, and CW otherwise.
-        MacroDefinition? factory = DefaultFor(ShownMode ?? (macro.AppliesTo(DigitalMode.RTTY) ? DigitalMode.RTTY : DigitalMode.CW), macro);
+        MacroDefinition? factory = DefaultFor(ShownMode ?? (macro.AppliesTo(DigitalMode.Rtty) ? DigitalMode.Rtty : DigitalMode.Cw), macro);
         var dialog = new MacroEditWindow(Strings.T("MacroTitle", Macros.LocalizedLabel(macro.Label)), macro, factory) { Owner = this };
         if (dialog.ShowDialog() != true)
             return;

@@ -99,10 +99,10 @@ public partial class MainWindow : Window
     private void MenuSettings_Click(object sender, RoutedEventArgs e)
     {
         // The menu Tag carries the tab number as a string; a missing or non-numeric Tag opens the
-        // Pc tab.
+        // Receive tab (the first).
         var tab = sender is MenuItem mi && mi.Tag is string t && int.TryParse(t, out var tabIndex)
             ? (SettingsTab)tabIndex
-            : SettingsTab.Pc;
+            : SettingsTab.Receive;
         OpenSettings(tab);
     }
 
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
             return;
 
         // drop split when the user disables it
-        if (oldSplitMode == SplitMode.IcomSel && _config.SplitMode != SplitMode.IcomSel)
+        if (oldSplitMode == SplitMode.FakeIt && _config.SplitMode != SplitMode.FakeIt)
             _txSplit.Clear(Rig);
         _tx.ConfigureRig(_config);
 

@@ -28,7 +28,7 @@ public partial class MainWindow
     private static readonly Brush RoleTxIdle = Frozen(122, 31, 26);
     private static readonly Brush RoleTxActive = Frozen(224, 53, 42);
 
-    private void AddModeItem(DigitalMode mode, string name, string? tooltipKey = null) =>
+    private void AddMode(DigitalMode mode, string name, string? tooltipKey = null) =>
         ModeCombo.Items.Add(new ComboBoxItem { Content = name, Tag = mode, Padding = new Thickness(18, 3, 8, 3),
             ToolTip = tooltipKey != null ? Core.Localization.Strings.T(tooltipKey) : null });
     private void AddLegendChip(string brush, string text, bool light = true)
@@ -56,7 +56,7 @@ public partial class MainWindow
     }
 
     // ── NAVTEX / SSTV / WEATHER ──────────────────────────────────────────
-    private void AddNavtexColumn(string header, string path, double width, bool star = false)
+    private void Col(string header, string path, double width, bool star = false)
         => NavtexGrid.Columns.Add(new DataGridTextColumn { Header = header, Binding = new Binding(path),
             Width = star ? new DataGridLength(1, DataGridLengthUnitType.Star) : new DataGridLength(width),
             MinWidth = star ? width : 30 });
@@ -64,7 +64,7 @@ public partial class MainWindow
     private readonly record struct ImageEvent(ImageEventKind Kind, int Line = 0, byte[]? Row = null,
         Core.Sstv.SstvMode? Mode = null, bool Flag = false);
 
-    private void OnDxGridApply(object a, RoutedEventArgs b)
+    private void DxGridBox_LostFocus(object a, RoutedEventArgs b)
     {
         string t = DxGridBox.Text.Trim().ToUpperInvariant();
         // Only the first four characters are tested as a locator. A longer entry with a valid
@@ -80,7 +80,7 @@ public partial class MainWindow
     private VfoStatus ReadRigVfo() => Rig.ReadVfo();
 
     // ══════════ ROTATOR ══════════
-    private async void OnTrackClickAsync(object sender, RoutedEventArgs e)
+    private async void RotorTurn_Click(object sender, RoutedEventArgs e)
     {
         UpdateRotorButtons();
         // UpdateRotorButtons runs first, so the buttons refresh even when no bearing is known and

@@ -7,18 +7,10 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using RttyStation.Core.Awd;
 using RttyStation.Core.Cw;
-using RttyStation.Core.Tones;
-using RttyStation.App.Narrow;
 using RttyStation.Core.Localization;
-using RttyStation.Core.Power;
-using RttyStation.Core.Backup;
-using RttyStation.Core.Logging;
-using RttyStation.Core.Roster;
-using RttyStation.Core.Rig.Commander;
+using RttyStation.Core.Log;
 using RttyStation.Core.Sitor;
-using RttyStation.Core.Updates;
 using RttyStation.Core.Dsp;
 using RttyStation.Core.Rig;
 using RttyStation.Core.Fax;
@@ -122,7 +114,7 @@ public partial class MainWindow : Window
             // within 15 Hz.
             var check = rx.LastAcquireFound.GetValueOrDefault()
                 ? CwZeroBeat.Verify(pitch, heard, rx.Frequency, 15)
-                : ZeroBeatCheck.Unverified;
+                : ZeroBeatCheck.Unknown;
             var inv = CultureInfo.InvariantCulture;
             if (check == ZeroBeatCheck.WrongSide)
             {
@@ -134,7 +126,7 @@ public partial class MainWindow : Window
                 rx.Reacquire(pitch, 40);
                 CwNotice(err ?? Strings.T("ZeroBeatSideFixed", (-correction).ToString("+0;-0", inv)));
             }
-            else if (check == ZeroBeatCheck.Ok)
+            else if (check == ZeroBeatCheck.Confirmed)
             {
                 _config.CwSideVerified = true;
                 CwNotice(Strings.T("ZeroBeatDone", correction.ToString("+0;-0", inv)));
@@ -161,6 +153,17 @@ public partial class MainWindow : Window
             ZeroBeatButton.IsEnabled = true;
         }
     }
+
+    /// <summary>Moves the dial by the correction (Hz); null on success, else the rig's error.</summary>
+    private string? ZeroBeatRetune(double dialMHz, double correctionHz)
+        => Rig.SetFrequency(dialMHz + correctionHz / 1_000_000.0, false);
+
+    /// <summary>
+    /// After a retune that landed on the wrong side: puts the dial on the other side of the
+    /// original one, as if the correction had been applied with the opposite sign.
+    /// </summary>
+    private string? ZeroBeatFlipSide(double dialMHz, double correctionHz)
+        => Rig.SetFrequency(dialMHz - correctionHz / 1_000_000.0, false);
 }
 
 // One received NAVTEX message, as a list row.
@@ -174,7 +177,7 @@ public sealed class NavtexRow
         Id = m.Id;
         // Area 0 or below skips the lookup and shows the bare station letter.
         var station = area > 0 ? NavtexInfo.Find(area, m.Station) : null;
-        Station = station != null ? $"{m.Station} {station.Name}" : m.Station.ToString();
+        Station = station != null ? $"{m.Station} {station.Site}" : m.Station.ToString();
         Type = NavtexInfo.Subject(m.Subject);
         // ErrorRate is a fraction; 0.034 shows as 3 %, and a rate rounding to 0 adds no suffix.
         var pct = (int)Math.Round(m.ErrorRate * 100);

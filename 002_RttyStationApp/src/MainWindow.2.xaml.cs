@@ -18,30 +18,23 @@ using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using RttyStation.Core.Audio;
 using RttyStation.Core.Config;
-using RttyStation.Core.Digital;
 using RttyStation.Core.Dsp;
 using RttyStation.Core.Ftx;
-using RttyStation.Core.Io;
 using RttyStation.Core.Jt65;
 using RttyStation.Core.Log;
 using RttyStation.Core.Localization;
 using RttyStation.Core.Psk;
-using RttyStation.Core.Psk8;
-using RttyStation.Core.CW;
+using RttyStation.Core.Cw;
 using RttyStation.Core.Hell;
-using RttyStation.Core.Domino;
+using RttyStation.Core.Dominoex;
 using RttyStation.Core.Mfsk;
 using RttyStation.Core.Olivia;
-using RttyStation.Core.Psk31;
 using RttyStation.Core.Rig;
 using RttyStation.Core.Thor;
 using RttyStation.Core.Sstv;
 using RttyStation.Core.Dxcc;
 using RttyStation.Core.Time;
-using RttyStation.Core.Rtty;
 using RttyStation.Core.Text;
-using RttyStation.Core.Version;
-using RttyStation.Core.Update;
 using RttyStation.Core.Q65;
 using RttyStation.Core.Msk144;
 using RttyStation.Core.Wspr;
@@ -409,7 +402,7 @@ public partial class MainWindow : Window
             case DigitalMode.Hell: ModeHell.IsChecked = true; break;
             case DigitalMode.Olivia: ModeOlivia.IsChecked = true; break;
             case DigitalMode.Mfsk: ModeMfsk.IsChecked = true; break;
-            case DigitalMode.Domino: ModeDomino.IsChecked = true; break;
+            case DigitalMode.Dominoex: ModeDomino.IsChecked = true; break;
             case DigitalMode.Thor: ModeThor.IsChecked = true; break;
             case DigitalMode.Sstv: ModeSstv.IsChecked = true; break;
             case DigitalMode.Fax: ModeFax.IsChecked = true; break;
@@ -441,7 +434,7 @@ public partial class MainWindow : Window
                  : sender == ModeHell ? DigitalMode.Hell
                  : sender == ModeOlivia ? DigitalMode.Olivia
                  : sender == ModeMfsk ? DigitalMode.Mfsk
-                 : sender == ModeDomino ? DigitalMode.Domino
+                 : sender == ModeDomino ? DigitalMode.Dominoex
                  : sender == ModeThor ? DigitalMode.Thor
                  : sender == ModeSstv ? DigitalMode.Sstv
                  : sender == ModeFax ? DigitalMode.Fax
@@ -479,7 +472,7 @@ public partial class MainWindow : Window
             AddMode(DigitalMode.Hell, Strings.T("ModeNameHell"));
             AddMode(DigitalMode.Olivia, Strings.T("ModeNameOlivia"), "OliviaModeTooltip");
             AddMode(DigitalMode.Mfsk, "MFSK", "MfskModeTooltip");
-            AddMode(DigitalMode.Domino, "DominoEX", "DominoModeTooltip");
+            AddMode(DigitalMode.Dominoex, "DominoEX", "DominoModeTooltip");
             AddMode(DigitalMode.Thor, "THOR", "ThorModeTooltip");
 
             Group("ModeGroupWsjt");
@@ -556,7 +549,7 @@ public partial class MainWindow : Window
             ModeHell.IsChecked = _config.Mode == DigitalMode.Hell;
             ModeOlivia.IsChecked = _config.Mode == DigitalMode.Olivia;
             ModeMfsk.IsChecked = _config.Mode == DigitalMode.Mfsk;
-            ModeDomino.IsChecked = _config.Mode == DigitalMode.Domino;
+            ModeDomino.IsChecked = _config.Mode == DigitalMode.Dominoex;
             ModeThor.IsChecked = _config.Mode == DigitalMode.Thor;
             ModeFt8.IsChecked = _config.Mode == DigitalMode.Ft8;
             ModeFt4.IsChecked = _config.Mode == DigitalMode.Ft4;

@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         string source = status.Source switch
         {
             TimeSource.Ntp => Strings.T("ClockSourceNtp"),
-            TimeSource.Signals => Strings.T("ClockSourceSignals"),
+            TimeSource.DecodedSignals => Strings.T("ClockSourceSignals"),
             TimeSource.Manual => Strings.T("ClockSourceManual"),
             _ => Strings.T("ClockSourceNone"),
         };
@@ -218,8 +218,6 @@ public partial class MainWindow : Window
         };
         post.Visibility = Visibility.Visible;
     }
-
-    private enum DragBand { None, Rx, Tx }
 
     /// <summary>Which band (if any) of the two the cursor is over, across both bars.</summary>
     private DragBand BandAtWaterfall(Point p)

@@ -10,7 +10,6 @@ using RttyStation.Core.Ftx;
 using RttyStation.Core.Log;
 using RttyStation.Core.Rig;
 using RttyStation.Core.Rotator;
-using RttyStation.Core.Rtty;
 using RttyStation.Core.Localization;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
@@ -105,7 +104,7 @@ public partial class MainWindow : Window
         var mode = _config.Mode;
         var options = new TuneOptions(_config.TxMode, _config.Reverse, _config.MarkFrequency, _config.Shift, _config.AutoRigMode);
         string? memoryKey = mode is DigitalMode.Ft4 or DigitalMode.Ft8
-            or DigitalMode.Msk144 or DigitalMode.Q65 or DigitalMode.Fst4 ? null : BandModeKey();
+            or DigitalMode.Msk144 or DigitalMode.Q65 or DigitalMode.Jt65 ? null : BandModeKey();
         var memory = new Dictionary<string, double>(_config.BandMemory);
         Task.Run(() =>
         {

@@ -50,8 +50,8 @@ public partial class MainWindow : Window {
         // The finally clears it even on an exception, otherwise every handler would stay muted.
         _updatingTextControls = true;
         try {
-            ReverseCheck.Visibility = _config.Mode == DigitalMode.RTTY ? Visibility.Visible : Visibility.Collapsed;
-            RttyParamsPanel.Visibility = _config.Mode == DigitalMode.RTTY ? Visibility.Visible : Visibility.Collapsed;
+            ReverseCheck.Visibility = _config.Mode == DigitalMode.Rtty ? Visibility.Visible : Visibility.Collapsed;
+            RttyParamsPanel.Visibility = _config.Mode == DigitalMode.Rtty ? Visibility.Visible : Visibility.Collapsed;
             PskSpeedCombo.Visibility = IsPsk ? Visibility.Visible : Visibility.Collapsed;
             CwWpmPanel.Visibility = IsCw ? Visibility.Visible : Visibility.Collapsed;
             HellPanel.Visibility = IsHell ? Visibility.Visible : Visibility.Collapsed;
@@ -84,12 +84,12 @@ public partial class MainWindow : Window {
             // The slider range depends on the mode: 0–100 for the quality-scaled modes, 0–20 for
             // CW, and 0–12 dB for everything else.
             var (maximum, tick, value) = _config.Mode switch {
-                DigitalMode.PSK => (100.0, 5.0, _config.PskSquelch),
+                DigitalMode.Psk => (100.0, 5.0, _config.PskSquelch),
                 DigitalMode.Olivia => (100.0, 2.0, _config.OliviaSquelch),
-                DigitalMode.MFSK => (100.0, 2.0, _config.MfskSquelch),
+                DigitalMode.Mfsk => (100.0, 2.0, _config.MfskSquelch),
                 DigitalMode.Dominoex => (100.0, 2.0, _config.DominoexSquelch),
                 DigitalMode.Thor => (100.0, 2.0, _config.ThorSquelch),
-                DigitalMode.CW => (20.0, 1.0, _config.CwSquelch),
+                DigitalMode.Cw => (20.0, 1.0, _config.CwSquelch),
                 _ => (12.0, 1.0, _config.SquelchDb),
             };
             SquelchSlider.Maximum = maximum;
@@ -367,10 +367,12 @@ public partial class MainWindow : Window {
 
     private async void ZeroBeat_Click(object sender, RoutedEventArgs e) => await ZeroBeatAsync();
 
+    // Another version's copy of MainWindow.13's ZeroBeatAsync, kept out of the build (README).
+#if ZEROBEAT_V6
     private async Task ZeroBeatAsync() {
         // This requires a CW receiver and either receive running or a transmission active.
         if (_cwRx == null || (!_running && !_pskTransmitting)) { CwNotice(Strings.T("CwNeedRunning")); return; }
-        if (_config.Mode != DigitalMode.CW) { CwNotice(Strings.T("CwNeedCw")); return; }
+        if (_config.Mode != DigitalMode.Cw) { CwNotice(Strings.T("CwNeedCw")); return; }
         var cw = _cwRx;
         var passband = WideCwEstimator.Passband(_config.CwAudioLow, _config.CwAudioHigh);
         double fixedAfc = cw.AfcEnabled ? cw.AfcOffsetHz : 0.0;
@@ -408,6 +410,7 @@ public partial class MainWindow : Window {
         cw.FixedAfcOffsetHz = target;
         // The zero-beat offset is kept for later CW transmissions.
         _config.CwTxOffsetHz = target;
-        CwNotice(Strings.Format("CwAligned", Math.Abs(target - 0.5)));
+        CwNotice(Strings.T("CwAligned", Math.Abs(target - 0.5)));
     }
+#endif
 }

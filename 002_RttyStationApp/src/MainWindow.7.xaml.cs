@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         : IsHell ? "L_StateTxHell" : IsOlivia ? "L_StateTxOlivia"
         : IsMfsk ? "L_StateTxMfsk" : IsDomino ? "L_StateTxDomino"
         : IsThor ? "L_StateTxThor"
-        : _config.TxMode == TxMode.FSK ? "L_StateTxFsk" : "L_StateTxAfsk";
+        : _config.TxMode == TxMode.Fsk ? "L_StateTxFsk" : "L_StateTxAfsk";
 
     private string TextParamsText()
     {
@@ -185,7 +185,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Fax and the receive-only RTTY broadcast types reuse the RTTY chain without transmitting.
     /// </summary>
-    private bool IsReceiveOnly => IsFax || (_config.Mode == DigitalMode.Rtty && _config.RttyType is >= RttyType.Synop and <= RttyType.Navtex);
+    private bool IsReceiveOnly => IsFax || (_config.Mode == DigitalMode.Rtty && _config.RttyType is >= RttyType.Dwd50 and <= RttyType.Navtex);
     // NAVTEX has its own panel rather than the weather panel.
     private bool ShowsSynopPanel => _config.ShowSynopPanel && _config.Mode == DigitalMode.Rtty && IsReceiveOnly
         && _config.RttyType != RttyType.Navtex;

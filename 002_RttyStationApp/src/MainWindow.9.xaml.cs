@@ -14,7 +14,6 @@ using RttyStation.Core.Dxcc;
 using RttyStation.Core.Engine;
 using RttyStation.Core.Log;
 using RttyStation.Core.Localization;
-using RttyStation.Core.Macros;
 using RttyStation.Core.Msk144;
 using RttyStation.Core.Olivia;
 using RttyStation.Core.Dominoex;
@@ -24,7 +23,7 @@ using RttyStation.Core.Thor;
 using RttyStation.Core.Wspr;
 using RttyStation.Core.Psk;
 using RttyStation.Core.Rig;
-using RttyStation.Core.Rtty;
+using RttyStation.Core.Config;
 using RttyStation.Core.Tx;
 using RttyStation.Core.Audio;
 
@@ -102,8 +101,6 @@ public partial class MainWindow
         _config.MarkFrequency = Math.Round(Math.Max(100, hz - _config.Shift / 2), 1);
         ApplySettings();
     }
-
-    private double _hoverHz = -1;
 
     private void WaterfallImage_MouseMove(object _, MouseEventArgs e)
     {
@@ -344,7 +341,7 @@ public partial class MainWindow
             _waterfallBitmap.WritePixels(new Int32Rect(0, 0, 600, WaterfallHeight), _waterfall.Pixels, 600 * 4, 0);
         }
 
-        if (_running && !_tx.IsTransmitting && _config.Mode == RttyStation.Core.RttyMode.Rtty)
+        if (_running && !_tx.IsTransmitting && _config.Mode == DigitalMode.Rtty)
         {
             _scope.TxColors = false;
             var n = engine.CopyScope(_scopePoints);
@@ -352,7 +349,7 @@ public partial class MainWindow
             _scopeBitmap.WritePixels(new Int32Rect(0, 0, 200, 200), _scope.Pixels, 200 * 4, 0);
         }
 
-        var receiveText = !_tx.IsTransmitting && _config.Mode == RttyStation.Core.RttyMode.Rtty && _sitorRx is null;
+        var receiveText = !_tx.IsTransmitting && _config.Mode == DigitalMode.Rtty && _sitorRx is null;
         var receivedChanged = false;
         // Characters are always dequeued, even when not shown. Text received during TX or in other
         // modes is dropped instead of appearing later.
@@ -475,7 +472,7 @@ public partial class MainWindow
         {
             return;
         }
-        if (_config.Mode != RttyStation.Core.RttyMode.Rtty)
+        if (_config.Mode != DigitalMode.Rtty)
         {
             if (!StartTextTx())
             {

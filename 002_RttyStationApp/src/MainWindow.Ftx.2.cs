@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using RttyStation.App.Radio;
 using RttyStation.Core;
-using RttyStation.Core.Cat;
 using RttyStation.Core.Config;
 using RttyStation.Core.Dsp;
 using RttyStation.Core.Ftx;
@@ -544,7 +543,7 @@ public partial class MainWindow
     {
         // With split, the RX dial is logged (from the rig, else the split helper). Without split,
         // the TX dial is logged. The last used frequency is the final fallback.
-        double? dial = _config.SplitMode != SplitMode.Off
+        double? dial = _config.SplitMode != SplitMode.None
             ? (Rig.LastVfo?.RxMHz ?? _txSplit.RxDialMHz)
             : Rig.LastVfo?.TxMHz;
         double? frequency = dial ?? _config.LastFrequencyMHz;

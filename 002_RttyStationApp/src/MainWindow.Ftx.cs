@@ -177,11 +177,11 @@ public partial class MainWindow
     private static string? WorkedBrush(WorkedStatus status) => status switch
     {
         WorkedStatus.NewDxcc => "FtxNewDxccBrush",
-        WorkedStatus.NewDxccBand => "FtxNewDxccBandBrush",
+        WorkedStatus.NewDxccOnBand => "FtxNewDxccBandBrush",
         WorkedStatus.NewGrid => "FtxNewGridBrush",
-        WorkedStatus.NewGridBand => "FtxNewGridBandBrush",
+        WorkedStatus.NewGridOnBand => "FtxNewGridBandBrush",
         WorkedStatus.NewCall => "FtxNewCallBrush",
-        WorkedStatus.NewCallBand => "FtxNewCallBandBrush",
+        WorkedStatus.NewCallOnBand => "FtxNewCallBandBrush",
         _ => null,
     };
 
@@ -500,7 +500,7 @@ public partial class MainWindow
             if (_config.FtxTxFrequency < 1000)
                 SetTxFrequency(Random.Shared.Next(110, 250) * 10);  // a Hound picks its own spot
             // In split mode a Tx frequency above 2000 Hz gets a hint.
-            if (_config.SplitMode == Core.Config.SplitMode.Split && _config.FtxTxFrequency > 2000)
+            if (_config.SplitMode == Core.Config.SplitMode.Rig && _config.FtxTxFrequency > 2000)
                 StatusText.Text = Strings.T("HoundSplitHint");
         }
         // Without a running QSO there are no messages to regenerate.

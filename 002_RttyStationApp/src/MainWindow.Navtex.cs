@@ -17,7 +17,7 @@ public partial class MainWindow
     /// Shown only when enabled and the mode is RTTY with the NAVTEX type.
     /// </summary>
     private bool ShowsNavtexPanel => _config.ShowNavtexPanel
-        && _config.Mode == DigitalMode.RTTY && _config.RttyType == Core.Config.RttyType.NAVTEX;
+        && _config.Mode == DigitalMode.Rtty && _config.RttyType == Core.Config.RttyType.Navtex;
 
     // ----- NAVTEX -----
 
@@ -55,7 +55,7 @@ public partial class MainWindow
         Col(Strings.T("WxStation"), nameof(NavtexRow.Station), 150);
         Col(Strings.T("NxType"), nameof(NavtexRow.Type), 190);
         Col(Strings.T("NxState"), nameof(NavtexRow.State), 140);
-        Col(Strings.T("NxText"), nameof(NavtexRow.FirstLine), 160, fill: true);
+        Col(Strings.T("NxText"), nameof(NavtexRow.FirstLine), 160, star: true);
 
         // Varovania zvýraznené tučne.
         var style = new System.Windows.Style(typeof(DataGridRow));
@@ -64,8 +64,6 @@ public partial class MainWindow
         style.Triggers.Add(trigger);
         NavtexGrid.RowStyle = style;
     }
-
-    private bool _syncingNavArea;
 
     private void BuildNavAreaCombo()
     {
@@ -159,11 +157,11 @@ public partial class MainWindow
 
         // Známa stanica vysielača → bod na mape, ak je zapnuté počasie na mape.
         var known = _config.NavtexArea > 0 ? NavtexInfo.Find(_config.NavtexArea, m.Station) : null;
-        StatusText.Text = $"NAVTEX {m.Id}: {(known != null ? known.Name + " · " : "")}"
+        StatusText.Text = $"NAVTEX {m.Id}: {(known != null ? known.Site + " · " : "")}"
             + $"{NavtexInfo.Subject(m.Subject)}";
         if (known != null && _config.WeatherOnMap)
             _heard.Add(new HeardStation("NAVTEX " + m.Station, known.Lat, known.Lon, true,
-                null, known.Name + " (" + known.Country + ")", null, "NAVTEX", null, false, DateTime.UtcNow));
+                null, known.Site + " (" + known.Country + ")", null, "NAVTEX", null, false, DateTime.UtcNow));
 
         // Každá ukončená správa sa pripíše do navtex.txt.
         try
@@ -185,7 +183,7 @@ public partial class MainWindow
         if (SelectedNavtex() is { } m)
         {
             var info = _config.NavtexArea > 0 ? NavtexInfo.Find(_config.NavtexArea, m.Station) : null;
-            var head = $"ZCZC {m.Id}  ·  {(info != null ? info.Name + " (" + info.Country + ")" : m.Station.ToString())}"
+            var head = $"ZCZC {m.Id}  ·  {(info != null ? info.Site + " (" + info.Country + ")" : m.Station.ToString())}"
                 + $"  ·  {NavtexInfo.Subject(m.Subject)}";
             NavtexText.Text = head + Environment.NewLine + Environment.NewLine + m.Text;
         }

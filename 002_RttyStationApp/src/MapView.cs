@@ -124,10 +124,10 @@ public sealed class MapView : FrameworkElement
             {
                 // Latitude is negated because screen Y grows downward. Each ring needs at least
                 // one point.
-                ctx.BeginFigure(new Point(ring[0].X, -ring[0].Y), isFilled: true, isClosed: true);
+                ctx.BeginFigure(new Point(ring[0].lon, -ring[0].lat), isFilled: true, isClosed: true);
                 var pts = new Point[ring.Length - 1];
                 for (int i = 1; i < ring.Length; i++)
-                    pts[i - 1] = new Point(ring[i].X, -ring[i].Y);
+                    pts[i - 1] = new Point(ring[i].lon, -ring[i].lat);
                 ctx.PolyLineTo(pts, isStroked: true, isSmoothJoin: false);
             }
         }

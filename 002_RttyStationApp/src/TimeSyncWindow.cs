@@ -384,7 +384,7 @@ public sealed partial class TimeSyncWindow : Window
         _maxOffset.Text = s.MaxOffsetSeconds.ToString("0", CultureInfo.InvariantCulture);
         // If Mode is neither value, both radios stay unchecked.
         _modeInternal.IsChecked = s.Mode == TimeCorrectionMode.Internal;
-        _modeSystem.IsChecked = s.Mode == TimeCorrectionMode.System;
+        _modeSystem.IsChecked = s.Mode == TimeCorrectionMode.SystemClock;
         _useSignals.IsChecked = s.UseDecodedSignals;
     }
 
@@ -424,7 +424,7 @@ public sealed partial class TimeSyncWindow : Window
             ServersPerSync = perSync,
             TimeoutMs = timeout,
             MaxOffsetSeconds = maxOffset,
-            Mode = _modeSystem.IsChecked == true ? TimeCorrectionMode.System : TimeCorrectionMode.Internal,
+            Mode = _modeSystem.IsChecked == true ? TimeCorrectionMode.SystemClock : TimeCorrectionMode.Internal,
             UseDecodedSignals = _useSignals.IsChecked == true
         };
         return s;
@@ -557,7 +557,7 @@ public sealed partial class TimeSyncWindow : Window
     private static string SourceName(TimeSource source) => source switch
     {
         TimeSource.Ntp => Strings.T("ClockSourceNtp"),
-        TimeSource.Signals => Strings.T("ClockSourceSignals"),
+        TimeSource.DecodedSignals => Strings.T("ClockSourceSignals"),
         TimeSource.Manual => Strings.T("ClockSourceManual"),
         _ => Strings.T("ClockSourceNone")
     };

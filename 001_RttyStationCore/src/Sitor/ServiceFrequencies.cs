@@ -52,7 +52,7 @@ public static class ServiceFrequencies
         // other type gets an empty sequence.
         return type switch
         {
-            RttyType.SitorB => All.Where(f => f.Group == ServiceGroup.DwdWeather),
+            RttyType.Dwd50 => All.Where(f => f.Group == ServiceGroup.DwdWeather),
             RttyType.Navtex => All.Where(f => f.Group is ServiceGroup.Navtex or ServiceGroup.SitorMsi),
             _ => Enumerable.Empty<ServiceFrequency>(),
         };

@@ -204,9 +204,9 @@ public sealed class HamlibRadio : IRadio
 
         // rigctld is told to drive RTS or DTR only when the PTT port is the CAT port it already
         // holds. That port cannot be opened a second time here.
-        _pttLine = config.PttMethod is PttMethod.RtsSerial or PttMethod.DtrSerial
+        _pttLine = config.PttMethod is PttMethod.Rts or PttMethod.Dtr
                 && OwnsPort(config.PttPort)
-            ? config.PttMethod == PttMethod.DtrSerial ? "DTR" : "RTS"
+            ? config.PttMethod == PttMethod.Dtr ? "DTR" : "RTS"
             : null;
 
         // Any earlier rigctld is stopped before a new one takes its place.
@@ -287,7 +287,7 @@ public sealed class HamlibRadio : IRadio
     /// two can never disagree about which scale a reading is in.
     /// </summary>
     public static bool SMeterIsRaw(IEnumerable<string> lines)
-        => HamlibSMeter.Choose(lines) == HamlibSMeterSource.Corrected;
+        => HamlibSMeter.Choose(lines) == HamlibSMeterSource.Raw;
 
     /// <summary>Which features a rig reports a "Y" for in its capability dump</summary>
     public static RadioCapabilities ParseCapabilities(IEnumerable<string> lines)
@@ -753,7 +753,7 @@ public sealed class HamlibRadio : IRadio
     }
 
     /// <inheritdoc />
-    public (byte? Mode, int? PitchHz, string? Error) ReadCwState()
+    public (byte? Mode, int? Pitch, string? Error) ReadCwState()
     {
         if (_isTransmitting())
             return (null, null, Strings.T("StopTxFirstSettings"));

@@ -124,7 +124,7 @@ public sealed class IcomCivRadio : IRadio
                         frequency = CivProtocol.DecodeFrequency(selected.Payload);
                         _dualVfoSupported = true;
                     }
-                    else if (selected.Status == CivStatus.Refused) _dualVfoSupported = false;
+                    else if (selected.Status == CivStatus.NotSupported) _dualVfoSupported = false;
                 }
                 // Fallback for rigs that refused, or did not answer, the selected-VFO read.
                 if (frequency is null)
@@ -470,9 +470,9 @@ public sealed class IcomCivRadio : IRadio
             int read = port.Read(buffer, 0, count);
             response.AddRange(buffer.Take(read));
             var status = CivProtocol.TryGetAck(response, address);
-            if (status != CivStatus.Pending) return status;
+            if (status != CivStatus.Incomplete) return status;
         }
-        return CivStatus.Pending;
+        return CivStatus.Incomplete;
     }
 
     private static (CivStatus Status, byte[] Payload) Query(SerialPort port, byte address, byte[] body, int timeoutMs)
@@ -491,9 +491,9 @@ public sealed class IcomCivRadio : IRadio
             response.AddRange(buffer.Take(read));
             // The reply is matched against the command body that was sent.
             var status = CivProtocol.TryGetResponse(response, address, body, out var payload);
-            if (status != CivStatus.Pending) return (status, payload);
+            if (status != CivStatus.Incomplete) return (status, payload);
         }
-        return (CivStatus.Pending, Array.Empty<byte>());
+        return (CivStatus.Incomplete, Array.Empty<byte>());
     }
 
     private static bool? ReadToggle(byte[] cmd, byte address, SerialPort port)

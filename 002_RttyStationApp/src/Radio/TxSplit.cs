@@ -26,7 +26,7 @@ public sealed class TxSplit
         // Cleared first so a dial frequency from an earlier start is never reported when this call
         // changes nothing.
         RxDialMHz = null;
-        if (mode == SplitMode.Off || rig.LastVfo?.RxMHz is not {} dial)
+        if (mode == SplitMode.None || rig.LastVfo?.RxMHz is not {} dial)
             return new(audioHz, 0, null, null);
         RxDialMHz = dial;
         var shift = SplitPlan.ShiftHz(audioHz);
@@ -34,7 +34,7 @@ public sealed class TxSplit
         // shift gives 14.0815.
         var txMHz = Math.Round(dial + shift / 1e6, 6);
 
-        if (mode == SplitMode.Split) {
+        if (mode == SplitMode.Rig) {
             // Reuse the split already set on this radio for the same TX frequency.
             if (!ReferenceEquals(_splitRadio, rig) || _splitTxMHz != txMHz
                 || rig.LastVfo?.Split != true) {
