@@ -8,15 +8,15 @@ public sealed class FtxMonitor
     private readonly double[] _re, _im;
     private readonly MixedRadixFft _fft;
     /// <summary>
-    /// For FT8 at 12000 Hz: BlockSize 576, SubblockSize 288, Nfft 1152, MaxBlocks 156, bins 9..144
-    /// (NumBins 136).
+    /// For FT8 at 12000 Hz: BlockSize 1920, SubblockSize 960, Nfft 3840, MaxBlocks 93, bins 32..480
+    /// (NumBins 449); FT4 (0.048 s symbols, 7.5 s slots) gives BlockSize 576 and MaxBlocks 156.
     /// </summary>
     public FtxMonitor(FtxProtocol protocol, int sampleRate = 12000, float fMin = 200, float fMax = 3000, int timeOsr = 2, int freqOsr = 2)
     {
         Protocol = protocol;
         SampleRate = sampleRate;
-        float maxSeconds = protocol == FtxProtocol.Ft8 ? 7.5f : 15f;
-        SymbolPeriod = protocol == FtxProtocol.Ft8 ? 0.048f : 0.16f;
+        float maxSeconds = protocol == FtxProtocol.Ft8 ? 15f : 7.5f;
+        SymbolPeriod = protocol == FtxProtocol.Ft8 ? 0.16f : 0.048f;
         BlockSize = (int)(sampleRate * SymbolPeriod);
         SubblockSize = BlockSize / timeOsr;
         Nfft = BlockSize * freqOsr;

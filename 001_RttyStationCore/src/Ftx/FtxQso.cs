@@ -320,7 +320,7 @@ public sealed class FtxQso
 
         // For MaxDistance, a caller without a grid (bare call or report) scores -1 and sorts last.
         // The ordering is stable, so equal distances keep decode order.
-        if (callers.Count == 0 || cqResponse == FtxCqResponse.Off)
+        if (callers.Count == 0 || cqResponse == FtxCqResponse.None)
             return new FtxSequenceResult(false, false, false, false, null);
 
         // One new DX per slot — the first caller, or the farthest one.

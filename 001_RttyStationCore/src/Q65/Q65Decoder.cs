@@ -77,7 +77,7 @@ public sealed class Q65Decoder
             if (seen.Any(p => p.AsSpan().SequenceEqual(payload))) continue;
             var msg = new FtxMessage();
             payload.CopyTo(msg.Payload, 0);
-            if (msg.Decode(Callsigns, out string text) != FtxMessageStatus.Ok || string.IsNullOrWhiteSpace(text)) continue;
+            if (msg.Decode(Callsigns, out string text) != FtxMessageRc.Ok || string.IsNullOrWhiteSpace(text)) continue;
 
             seen.Add(payload);
             // Example, T/R 60 (step 1800): fineJ = 8 gives 8 * 1800 / 12000 - 1.0 = 0.2 s.
@@ -204,7 +204,7 @@ public sealed class Q65Decoder
         }
         foreach (string t in cands)
         {
-            if (FtxMessage.Encode(t, null, out var msg) != FtxMessageStatus.Ok) continue;
+            if (FtxMessage.Encode(t, null, out var msg) != FtxMessageRc.Ok) continue;
             int[] info = Q65Code.MessageSymbols(msg.Payload);
             // Transmitted symbols are stored so TryDecode can score each entry without encoding.
             _apList.Add((t, info, Q65Code.Encode(info)));

@@ -1,0 +1,29 @@
+using RttyStation.Core.Ftx;
+
+namespace RttyStation.Core.Tests;
+
+public sealed class FtxMessageTests
+{
+    [Fact]
+    public void MessagesPackAndUnpackUnchanged()
+    {
+        var table = new FtxCallsignHashTable();
+        string[] texts =
+        {
+            "CQ K1ABC FN42", "CQ DX K1ABC FN42", "K1ABC W9XYZ -15", "W9XYZ K1ABC/P R-07", "K1ABC W9XYZ RR73",
+            "CQ PJ4/K1ABC", "<W9XYZ> PJ4/K1ABC RR73", "TNX BOB 73 GL", "K1ABC RR73; W9XYZ <KH1/KH7Z> -08",
+            "K1ABC W9XYZ 6A WI", "TU; W9XYZ K1ABC R 579 MA", "<PA3XYZ> <G4ABC/P> R 590003 IO91NP", "123456789ABCDEF01",
+        };
+        foreach (var text in texts)
+        {
+            Assert.Equal(FtxMessageRc.Ok, FtxMessage.Encode(text, table, out var msg));
+            Assert.Equal(FtxMessageRc.Ok, msg.Decode(table, out var back));
+            Assert.Equal(text, back);
+        }
+        // A hash nobody has heard stays unresolved; text outside the alphabet is refused.
+        FtxMessage.Encode("<W9XYZ> PJ4/K1ABC RR73", null, out var hashed);
+        hashed.Decode(new FtxCallsignHashTable(), out var unresolved);
+        Assert.Equal("<...> PJ4/K1ABC RR73", unresolved);
+        Assert.Equal(FtxMessageRc.InvalidCharacters, FtxMessage.Encode("K1ABC Ä", null, out _));
+    }
+}
