@@ -299,10 +299,10 @@ public sealed class TimeSyncService : IDisposable
         if (est is null) return false;
         double add;
         // The estimate is added to the offset in force, not substituted for it.
-        lock (_lock) { add = est.Value.Offset; _offset += add; _source = TimeSource.DecodedSignals; _lastError = null; }
+        lock (_lock) { add = est.Value.correctionSeconds; _offset += add; _source = TimeSource.DecodedSignals; _lastError = null; }
         SignalClock.Reset();
         AddLog(new TimeSyncLogEntry(DateTime.Now, Localization.Strings.T("ClockSourceSignals"), true, add, 0, 0,
-            Localization.Strings.T("NtpSignalEstimate", est.Value.Concordant), true));
+            Localization.Strings.T("NtpSignalEstimate", est.Value.samples), true));
         return true;
     }
 
