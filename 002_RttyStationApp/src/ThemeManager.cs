@@ -23,6 +23,7 @@ public static class ThemeManager
         ["WindowBackgroundBrush"] = ("#FF14161B", "#FFE9EDF2"),
         ["PanelBackgroundBrush"] = ("#FF1D2028", "#FFFFFFFF"),
         ["PanelBorderBrush"] = ("#FF313644", "#FFD0D7E1"),
+        ["CardBorderBrush"] = ("#FF3A4152", "#FFC9D2DD"),
         ["HeaderBackgroundBrush"] = ("#FF252933", "#FFF2F4F8"),
         ["TextPrimaryBrush"] = ("#FFE6E8EE", "#FF1D2330"),
         ["TextSecondaryBrush"] = ("#FF98A0B1", "#FF5F6879"),

@@ -8,7 +8,7 @@ public interface ISystemClockSetter
     /// <summary>
     /// Il messaggio di stato da mostrare all'operatore.
     /// </summary>
-    string Adjust(double offsetSeconds);
+    string? Adjust(double offsetSeconds);
 }
 
 /// <summary>
