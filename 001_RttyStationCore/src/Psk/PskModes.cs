@@ -1,0 +1,11 @@
+namespace RttyStation.Core.Psk;
+
+/// <summary>Names and symbol rates of the <see cref="PskMode"/> speeds.</summary>
+public static class PskModes
+{
+    /// <summary>The program's name of a speed, as the log and the ADIF writer use it ("PSK31").</summary>
+    public static string Name(PskMode mode) => "PSK" + (int)Baud(mode);
+
+    /// <summary>Symbol rate in baud: 31.25 doubled for each step.</summary>
+    internal static double Baud(PskMode mode) => 31.25 * (1 << (int)mode);
+}
