@@ -34,6 +34,20 @@ public sealed class LocalizationDataTests
         }
     }
 
+    [Theory]
+    [InlineData("en", "Macros")]
+    [InlineData("it", "Macro")]
+    [InlineData("es", "Macros")]
+    public void ManualHasSectionsAndMacroTagTable(string language, string macroHeading)
+    {
+        string html = Manual.BuildHtml(language, "1.0");
+        Assert.True(Manual.SectionCount(language) >= 5);
+        Assert.Contains($"<h2>{macroHeading}</h2>", html);
+        Assert.Contains("<td><code>&lt;MYCALL&gt;</code></td>", html);
+        Assert.Contains(Strings.Get("MacroTagsHis", language), html);
+        Assert.DoesNotContain("{{MACROTAGS}}", html);
+    }
+
     [Fact]
     public void BuiltInCountryFileFindsCommonCalls()
     {
