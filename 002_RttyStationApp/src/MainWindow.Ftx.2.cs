@@ -425,7 +425,7 @@ public partial class MainWindow
             // Logging is queued at background priority so a possible confirmation dialog opens
             // after this tick finishes, not inside it.
             Dispatcher.BeginInvoke(DispatcherPriority.Background,
-                () => LogFtxQso(snapshot, _config.FtxLogMode == FtxLogMode.ConfirmBefore));
+                () => LogFtxQso(snapshot, _config.FtxLogMode == FtxLogMode.Prompt));
         }
         UpdateFtxTxState();
     }
@@ -529,7 +529,7 @@ public partial class MainWindow
         {
             StatusText.Text = Strings.T("HoundQsoComplete", logNow.DxCall);
             Dispatcher.BeginInvoke(DispatcherPriority.Background,
-                () => LogFtxQso(logNow, _config.FtxLogMode == FtxLogMode.ConfirmBefore));
+                () => LogFtxQso(logNow, _config.FtxLogMode == FtxLogMode.Prompt));
         }
         if (status.StopTx)
         {

@@ -36,6 +36,9 @@ public static class RttyPresets
     /// <summary>SITOR/NAVTEX ha framing proprio e non passa dallo stesso decoder.</summary>
     public static bool IsSitor(RttyType type) => type == RttyType.Navtex;
 
+    /// <summary>Unshift-on-space is a Baudot decoder option: every type but SITOR can use it.</summary>
+    public static bool AllowsUnshiftOnSpace(RttyType type) => !IsSitor(type);
+
     public static string ShortName(RttyType type) => type switch
     {
         RttyType.Dwd50 => "DWD",
