@@ -389,7 +389,7 @@ public static partial class Strings
         ["CqFirst"] = ["Rispondi al primo CQ", "Answer the first CQ", "Ersten CQ beantworten", "Répondre au premier CQ", "Responder al primer CQ"],
         ["CqMaxDist"] = ["Rispondi al CQ più lontano", "Answer the farthest CQ", "Entferntesten CQ beantworten", "Répondre au CQ le plus lointain", "Responder al CQ más lejano"],
         ["NoCqStations"] = ["Nessuna stazione in CQ nell'ultimo periodo", "No station calling CQ in the last period", "Keine CQ-Station in der letzten Periode", "Aucune station en CQ à la dernière période", "Ninguna estación en CQ en el último periodo"],
-        ["ReportLabel"] = ["Rapporto ", "Report ", "Rapport ", "Report ", "Informe "],
+        ["ReportLabel"] = ["Rapporto", "Report", "Rapport", "Report", "Informe"],
         ["RxFrequencyTitle"] = ["Frequenza RX {0} Hz", "RX frequency {0} Hz", "RX-Frequenz {0} Hz", "Fréquence RX {0} Hz", "Frecuencia RX {0} Hz"],
         ["RxQsoWith"] = ["QSO con {0}", "QSO with {0}", "QSO mit {0}", "QSO avec {0}", "QSO con {0}"],
         ["WsprStatus"] = ["{0}: {1} spot in {2} ms · prossimo tra {3}", "{0}: {1} spots in {2} ms · next in {3}", "{0}: {1} Spots in {2} ms · nächste in {3}", "{0} : {1} spots en {2} ms · suivant dans {3}", "{0}: {1} spots en {2} ms · siguiente en {3}"],
