@@ -120,6 +120,43 @@ public sealed class FtxLiveEngine : IFtxLiveEngine
         }
     }
 
+    /// <summary>
+    /// Takes audio at the input rate, decimates it to the monitor rate, stamps each sample with
+    /// its slot time (file position or wall clock, as Jt65LiveEngine does) and feeds the monitors.
+    /// </summary>
+    public void ProcessAudio(ReadOnlySpan<float> input)
+    {
+        lock (_lock)
+        {
+            if (input.Length == 0) return;
+            ReadOnlySpan<float> samples = input;
+            if (_decimator is not null)
+            {
+                var decimated = new float[input.Length / _factor + 1];
+                samples = decimated.AsSpan(0, _decimator.Process(input, decimated));
+            }
+            int n = samples.Length;
+            if (n == 0) return;
+            if (_virtualStart is double vs)
+            {
+                // On the file clock the timeline is anchored once and then advances by sample count.
+                if (!_anchored) { _t0 = vs; _count = 0; _anchored = true; }
+            }
+            else
+            {
+                // Wall-clock time of this block's first sample; re-anchored only on a drift over 0.1 s.
+                double estT0 = (_utcNow() - Epoch).TotalSeconds - AudioLatencySeconds - (n - 1.0) / _monitorRate;
+                if (!_anchored || Math.Abs(_t0 + _count / (double)_monitorRate - estT0) > 0.1)
+                {
+                    _t0 = estT0;
+                    _count = 0;
+                    _anchored = true;
+                }
+            }
+            foreach (float x in samples) FeedSample(x, _t0 + _count++ / (double)_monitorRate);
+        }
+    }
+
     private void FeedSample(float sample, double t)
     {
         double slotSec = _protocol == FtxProtocol.Ft4 ? 7.5 : 15.0;
