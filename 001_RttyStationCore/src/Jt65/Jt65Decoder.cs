@@ -2,6 +2,10 @@ using RttyStation.Core.Ftx;
 
 namespace RttyStation.Core.Jt65;
 
+/// <summary>One JT65 decode. <paramref name="FromExpected"/> marks an a-priori (expected QSO
+/// message) decode, <paramref name="Shorthand"/> an RO/RRR/73 shorthand message.</summary>
+public sealed record Jt65Decoded(string Text, int Snr, double Dt, double FrequencyHz, bool FromExpected, bool Shorthand);
+
 /// <summary>
 /// JT65 decoder: 4096-sample symbol spectra (11025 Hz, zero-padded to 8192,
 /// quarter-symbol steps), sync-pattern candidate search, soft-decision
