@@ -47,7 +47,7 @@ public sealed class Jt65LiveEngine : IFtxLiveEngine
         _buffer = new float[(int)((1 + Jt65Mode.Duration + 2) * Rate)];
     }
 
-    public void SetContext(double rxFrequency, string myCall, string hisCall, string hisGrid)
+    public void SetContext(double rxFrequency, string? myCall, string? hisCall, string? hisGrid)
     {
         lock (_lock) { _rx = rxFrequency; _ctxMy = myCall; _ctxHis = hisCall; _ctxGrid = hisGrid; }
     }
