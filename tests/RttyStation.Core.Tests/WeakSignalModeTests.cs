@@ -36,9 +36,7 @@ public sealed class WeakSignalModeTests
         var audio = Noise(50 * 11025, 11025);
         Add(audio, Jt65Encoder.Synthesize(Jt65Code.Tones(Cq), 0, 800, 11025), 11025, Weak);
         Add(audio, Jt65Encoder.Synthesize(Jt65Code.Tones(report), 0, 1500, 11025), 11025, Weak);
-        var texts = Run(new Jt65LiveEngine(0, 11025, () => Clock), audio, FtxProtocol.Jt65);
-        Assert.Contains(Cq, texts);
-        Assert.Contains(report, texts);
+        Assert.Equal([Cq, report], Run(new Jt65LiveEngine(0, 11025, () => Clock), audio, FtxProtocol.Jt65));
     }
 
     [Fact]
@@ -48,9 +46,7 @@ public sealed class WeakSignalModeTests
         var audio = Noise(15 * 12000, 12000);
         Add(audio, Q65Encoder.Synthesize(Q65Code.Tones(Payload(Cq)), 15, 0, 800, 12000), 6000, Weak);
         Add(audio, Q65Encoder.Synthesize(Q65Code.Tones(Payload(report)), 15, 0, 1500, 12000), 6000, Weak);
-        var texts = Run(new Q65LiveEngine(15, 0, 12000, () => Clock), audio, FtxProtocol.Q65);
-        Assert.Contains(Cq, texts);
-        Assert.Contains(report, texts);
+        Assert.Equal([Cq, report], Run(new Q65LiveEngine(15, 0, 12000, () => Clock), audio, FtxProtocol.Q65));
     }
 
     [Fact]
@@ -61,12 +57,10 @@ public sealed class WeakSignalModeTests
         // Two short pings, each a few 72 ms frames long.
         foreach (var (text, at) in new[] { (Cq, 2 * 12000), (report, 9 * 12000) })
             Add(audio, Msk144Code.Synthesize(Msk144Code.Tones(Msk144Code.FrameBitsFor(Payload(text))), 0.4, 12000), at);
-        var texts = Run(new Msk144LiveEngine(15, 12000, () => Clock), audio, FtxProtocol.Msk144);
-        Assert.Contains(Cq, texts);
-        Assert.Contains(report, texts);
+        Assert.Equal([Cq, report], Run(new Msk144LiveEngine(15, 12000, () => Clock), audio, FtxProtocol.Msk144));
     }
 
-    /// <summary>Amplitude of the JT65 and Q65 signals against noise of σ = 1: about -20 dB in
+    /// <summary>Amplitude of the JT65 and Q65 signals against noise of σ = 1: about -17 dB in
     /// 2500 Hz, where a signal's own data tones raise no false sync candidates.</summary>
     const float Weak = 0.13f;
 
@@ -93,7 +87,8 @@ public sealed class WeakSignalModeTests
         for (int i = 0; i < signal.Length && at + i < audio.Length; i++) audio[at + i] += gain * signal[i];
     }
 
-    /// <summary>Feeds the audio on the file clock and returns the texts of the first slot decoded.</summary>
+    /// <summary>Feeds the audio on the file clock and returns the texts of the first slot decoded,
+    /// in ordinal order.</summary>
     static List<string> Run(IFtxLiveEngine engine, float[] audio, FtxProtocol protocol)
     {
         var result = new TaskCompletionSource<FtxSlotResult>();
@@ -103,6 +98,6 @@ public sealed class WeakSignalModeTests
             engine.ProcessAudio(audio.AsSpan(i, Math.Min(4096, audio.Length - i)));
         Assert.True(result.Task.Wait(TimeSpan.FromSeconds(30)));
         Assert.Equal(protocol, result.Task.Result.Protocol);
-        return result.Task.Result.Messages.Select(m => m.Text).ToList();
+        return result.Task.Result.Messages.Select(m => m.Text).Order(StringComparer.Ordinal).ToList();
     }
 }
