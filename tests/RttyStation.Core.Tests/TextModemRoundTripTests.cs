@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using RttyStation.Core.Dominoex;
+using RttyStation.Core.Mfsk;
 using RttyStation.Core.Olivia;
+using RttyStation.Core.Thor;
 using RttyStation.Core.Tx;
 
 namespace RttyStation.Core.Tests;
@@ -43,6 +45,23 @@ public sealed class TextModemRoundTripTests
         var mode = DominoexMode.Standard[5];
         var rx = new DominoexReceiver(Rate, mode, 1500);
         string got = RoundTrip(new DominoexTxSource(mode, 1500, Rate), rx.Process, rx.ReceivedChars, "CQ DE IK0ABC K");
+        Assert.Contains("CQ DE IK0ABC K", got);
+    }
+
+    [Fact]
+    public void ThorTextComesBack()
+    {
+        var mode = ThorMode.Standard[5];
+        var rx = new ThorReceiver(Rate, mode, 1500);
+        string got = RoundTrip(new ThorTxSource(mode, 1500, Rate), rx.Process, rx.ReceivedChars, "CQ DE IK0ABC K");
+        Assert.Contains("CQ DE IK0ABC K", got);
+    }
+
+    [Fact]
+    public void MfskTextComesBack()
+    {
+        var rx = new MfskReceiver(Rate, MfskMode.Default, 1500);
+        string got = RoundTrip(new MfskTxSource(MfskMode.Default, 1500, Rate), rx.Process, rx.ReceivedChars, "CQ DE IK0ABC K");
         Assert.Contains("CQ DE IK0ABC K", got);
     }
 }

@@ -186,6 +186,38 @@ public sealed partial class MfskReceiver
         private readonly StringBuilder _bits = new();   // Undecided Varicode-bit tail.
         private bool _afterCr;
 
+        /// <summary>
+        /// One symbol's tone energies: four soft bits from the Gray-coded tones (positive = 1),
+        /// de-interleaved and fed pairwise to the Viterbi decoder.
+        /// </summary>
+        public void AddSymbol(double[] energy)
+        {
+            double peak = 0, sum = 1e-20;
+            foreach (double e in energy) { sum += e; peak = Math.Max(peak, e); }
+            Sharpness = 0.85 * Sharpness + 0.15 * (peak / sum);
+
+            Span<double> soft = stackalloc double[BitsPerSymbol];
+            for (int b = 0; b < BitsPerSymbol; b++)
+            {
+                // Bit b of the weight, most significant first: the strongest tone with it set
+                // against the strongest without.
+                int mask = 1 << (BitsPerSymbol - 1 - b);
+                double one = 0, zero = 0;
+                for (int t = 0; t < Tones; t++)
+                    if ((ToneToWeight(t) & mask) != 0) one = Math.Max(one, energy[t]);
+                    else zero = Math.Max(zero, energy[t]);
+                soft[b] = (one - zero) / (one + zero + 1e-20);
+            }
+            _deinterleaver.Process(soft);
+            foreach (double s in soft)
+            {
+                if (_pending is not { } first) { _pending = s; continue; }
+                _pending = null;
+                int bit = _viterbi.Decode(first, s);
+                if (bit >= 0) AddBit(bit);
+            }
+        }
+
         private void AddBit(int bit)
         {
             _bits.Append(bit == 1 ? '1' : '0');

@@ -121,6 +121,46 @@ public sealed partial class MfskTxSource : IAudioTextSource, ITextTxQueue
     }
 
     /// <summary>
+    /// Encodes until four coded bits are ready and queues their tone: ten NUL characters of
+    /// lead-in, then the queued text (NUL while idle); after the end marker one NUL ends the last
+    /// character and FlushBits zero bits push it through the interleaver and the receiver's
+    /// Viterbi decoder. False once the flush is sent.
+    /// </summary>
+    private bool FillTones()
+    {
+        while (_codedBits.Count < MfskMode.BitsPerSymbol)
+        {
+            if (_flushing)
+            {
+                if (_flushLeft-- <= 0) return false;
+                EncodeBit(0);
+            }
+            else if (_leadInChars > 0) { _leadInChars--; EncodeChar(0); }
+            else if (!_chars.TryDequeue(out char c)) EncodeChar(0);
+            else if (c == EndMarker)
+            {
+                _endRequested = _flushing = true;
+                _flushLeft = FlushBits;
+                EncodeChar(0);
+            }
+            else
+            {
+                CharacterSent?.Invoke(c);
+                // A newline goes out as CR LF; anything beyond 255 as '?'.
+                EncodeChar(c == '\n' ? '\r' : c > 255 ? '?' : c);
+                if (c == '\n') EncodeChar('\n');
+            }
+        }
+        Span<double> group = stackalloc double[MfskMode.BitsPerSymbol];
+        for (int i = 0; i < group.Length; i++) group[i] = _codedBits.Dequeue();
+        _interleaver.Process(group);
+        int weight = 0;
+        foreach (double b in group) weight = (weight << 1) | (b > 0.5 ? 1 : 0);
+        _tones.Enqueue(MfskMode.WeightToTone(weight));
+        return true;
+    }
+
+    /// <summary>
     /// Varicode → convolutional encoding of one character.
     /// </summary>
     private void EncodeChar(int code)

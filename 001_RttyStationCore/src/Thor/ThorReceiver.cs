@@ -240,12 +240,48 @@ public sealed partial class ThorReceiver
     // Un decodificatore per fase: deinterleaver, Viterbi e Varicode MFSK.
     private sealed partial class PhaseDecoder
     {
-        private readonly DiagonalInterleaver _deinterleaver = new(4, ThorMode.InterleaveDepth);
+        private readonly DiagonalInterleaver _deinterleaver = new(4, ThorMode.InterleaveDepth, false);
         private readonly ConvolutionalCode _viterbi = new(ThorMode.Poly1, ThorMode.Poly2);
         private int _previousPos = int.MinValue;
         private double? _pending;
         private readonly StringBuilder _bits = new();
         private bool _afterCr;
+
+        /// <summary>
+        /// One symbol window: the strongest tone, its step from the previous one as a nibble (as
+        /// in DominoEX), the nibble's four bits weighted by the tone's sharpness (an invalid step
+        /// gives four erasures), then de-interleaving, Viterbi and Varicode.
+        /// </summary>
+        public void AddSymbol(double[] tones, int offsetQuarters)
+        {
+            int peak = 0;
+            double strongest = 1e-20, sum = 1e-20;
+            for (int t = 0; t < tones.Length; t++)
+            {
+                sum += tones[t];
+                if (tones[t] > strongest) { strongest = tones[t]; peak = t; }
+            }
+            LastSharpness = strongest / sum;
+            Sharpness = 0.85 * Sharpness + 0.15 * LastSharpness;
+            int pos = peak * Quarter + offsetQuarters;
+            int previous = _previousPos;
+            _previousPos = pos;
+            if (previous == int.MinValue) return;
+
+            int nibble = (((int)Math.Round((pos - previous) / (double)Quarter) - 2) % ThorMode.Tones + ThorMode.Tones) % ThorMode.Tones;
+            Span<double> soft = stackalloc double[ThorMode.BitsPerSymbol];
+            if (nibble < 16)
+                for (int b = 0; b < soft.Length; b++)
+                    soft[b] = ((nibble >> (soft.Length - 1 - b)) & 1) == 1 ? LastSharpness : -LastSharpness;
+            _deinterleaver.Process(soft);
+            foreach (double s in soft)
+            {
+                if (_pending is not { } first) { _pending = s; continue; }
+                _pending = null;
+                int bit = _viterbi.Decode(first, s);
+                if (bit >= 0) AddBit(bit);
+            }
+        }
 
         private void AddBit(int bit)
         {

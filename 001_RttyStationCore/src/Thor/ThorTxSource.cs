@@ -20,7 +20,7 @@ public sealed partial class ThorTxSource : IAudioTextSource, ITextTxQueue
     private readonly int _sampleRate;
     private readonly double _samplesPerSymbol;
     private readonly ConvolutionalCode _code = new(109, 79);
-    private readonly DiagonalInterleaver _interleaver = new(rows: 4, columns: 10, encode: true);
+    private readonly DiagonalInterleaver _interleaver = new(4, 10, true);
     private readonly Queue<int> _codedBits = new();
 
     private int _tone;
@@ -121,6 +121,50 @@ public sealed partial class ThorTxSource : IAudioTextSource, ITextTxQueue
         // Always reports the full count, padding with silence before Start and after Finished, so
         // the caller never sees a short read.
         return count;
+    }
+
+    /// <summary>
+    /// Starts the next symbol: encodes until four coded bits are ready (ten NUL characters of
+    /// lead-in, then the queued text, NUL while idle; after the end marker one NUL ends the last
+    /// character and FlushBits zero bits push it through), interleaves them and steps the tone by
+    /// 2 + the nibble around the 18-tone ring. False on abort or once the flush is sent.
+    /// </summary>
+    private bool NextSymbol()
+    {
+        if (_abort) return false;
+        while (_codedBits.Count < ThorMode.BitsPerSymbol)
+        {
+            if (_flushing)
+            {
+                if (_flushLeft-- <= 0) return false;
+                EncodeBit(0);
+            }
+            else if (_leadInChars > 0) { _leadInChars--; EncodeChar(0); }
+            else if (!_chars.TryDequeue(out char c)) EncodeChar(0);
+            else if (c == EndMarker)
+            {
+                _endRequested = _flushing = true;
+                _flushLeft = FlushBits;
+                EncodeChar(0);
+            }
+            else
+            {
+                CharacterSent?.Invoke(c);
+                // A newline goes out as CR LF; anything beyond 255 as '?'.
+                EncodeChar(c == '\n' ? '\r' : c > 255 ? '?' : c);
+                if (c == '\n') EncodeChar('\n');
+            }
+        }
+        Span<double> group = stackalloc double[ThorMode.BitsPerSymbol];
+        for (int i = 0; i < group.Length; i++) group[i] = _codedBits.Dequeue();
+        _interleaver.Process(group);
+        int nibble = 0;
+        foreach (double b in group) nibble = (nibble << 1) | (b > 0.5 ? 1 : 0);
+        _tone = (_tone + 2 + nibble) % ThorMode.Tones;
+        _toneFreq = Mode.ToneFrequency(Frequency, _tone);
+        _symbolIndex++;
+        _symbolEnd = (long)Math.Round(_symbolIndex * _samplesPerSymbol);
+        return true;
     }
 
     /// <summary>Varicode-encode a character and queue its bits for FEC.</summary>
