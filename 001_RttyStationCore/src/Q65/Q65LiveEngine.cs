@@ -12,13 +12,13 @@ public sealed class Q65LiveEngine : IFtxLiveEngine
     static readonly DateTime Epoch = DateTime.UnixEpoch;
 
     public FtxProtocol Protocol => FtxProtocol.Q65;
-    public int Period { get; }
-    public int Submode { get; }
     public FtxCallsignHashTable Callsigns => _decoder.Callsigns;
     public bool Decoding { get; private set; }
-    public double AudioLatencySeconds { get; set; } = 0.02;
+    /// <summary>Delay from the sound card to the sample timestamps (s), real clock only.</summary>
+    const double AudioLatencySeconds = 0.02;
     public event Action<FtxSlotResult>? SlotDecoded;
 
+    readonly int _period;
     readonly Func<DateTime> _utcNow;
     readonly WsprLiveEngine.Resampler _resampler;
     readonly Q65Decoder _decoder;
@@ -36,8 +36,7 @@ public sealed class Q65LiveEngine : IFtxLiveEngine
     public Q65LiveEngine(int period, int submode, int inputSampleRate, Func<DateTime> utcNow)
     {
         _utcNow = utcNow;
-        Period = period;
-        Submode = submode;
+        _period = period;
         _resampler = new WsprLiveEngine.Resampler(inputSampleRate, Rate);
         _decoder = new Q65Decoder(period, submode);
         // Covers the nominal start, the transmission and the decoder's late-start search
@@ -57,7 +56,7 @@ public sealed class Q65LiveEngine : IFtxLiveEngine
         {
             // File audio starts on the boundary of the current period.
             double now = (_utcNow() - Epoch).TotalSeconds;
-            _virtualStart = Math.Floor(now / Period) * Period;
+            _virtualStart = Math.Floor(now / _period) * _period;
             _anchored = false;
             _slot = long.MinValue;
         }
@@ -98,16 +97,16 @@ public sealed class Q65LiveEngine : IFtxLiveEngine
             {
                 double t = _t0 + _count / (double)Rate;
                 _count++;
-                long slot = (long)Math.Floor(t / Period);
+                long slot = (long)Math.Floor(t / _period);
                 if (slot != _slot)
                 {
                     _slot = slot;
                     // A period joined later than its nominal start offset is skipped.
-                    _collecting = t - slot * Period < Q65Mode.StartOffset(Period);
+                    _collecting = t - slot * _period < Q65Mode.StartOffset(_period);
                     if (_collecting) Array.Clear(_buffer);
                 }
                 if (!_collecting) continue;
-                int index = (int)Math.Round((t - slot * Period) * Rate);
+                int index = (int)Math.Round((t - slot * _period) * Rate);
                 if (index < 0) continue;
                 if (index >= _buffer.Length) { _collecting = false; StartDecode(slot); }
                 else _buffer[index] = rs[i];
@@ -119,7 +118,7 @@ public sealed class Q65LiveEngine : IFtxLiveEngine
     {
         // A copy, so the next period can reuse the buffer while this one decodes.
         var audio = (float[])_buffer.Clone();
-        DateTime start = Epoch.AddSeconds(slot * Period);
+        DateTime start = Epoch.AddSeconds(slot * _period);
         double? rx = _rx;
         string? my = _ctxMy, his = _ctxHis, grid = _ctxGrid;
         Decoding = true;
