@@ -466,6 +466,8 @@ public static partial class Strings
         ["SvcNavtexNational"] = ["NAVTEX nazionale", "NAVTEX national", "NAVTEX national", "NAVTEX national", "NAVTEX nacional"],
         ["SvcNavtexHf"] = ["NAVTEX HF", "NAVTEX HF", "NAVTEX KW", "NAVTEX HF", "NAVTEX HF"],
         ["SvcSitorMsi"] = ["SITOR-B avvisi ai naviganti", "SITOR-B maritime safety", "SITOR-B Seesicherheit", "SITOR-B sécurité maritime", "SITOR-B seguridad marítima"],
+        ["SitorSynced"] = ["Agganciato", "In sync", "Synchron", "Synchronisé", "Sincronizado"],
+        ["RttyReceiveOnly"] = ["{0} è solo ricezione: niente trasmissione.", "{0} is receive only: no transmitting.", "{0} ist nur Empfang: kein Senden.", "{0} est en réception seule : pas d'émission.", "{0} es solo recepción: sin transmisión."],
         ["WeatherWindowTitle"] = ["Meteo SYNOP", "SYNOP weather", "SYNOP-Wetter", "Météo SYNOP", "Meteo SYNOP"],
         ["WeatherHint"] = ["I bollettini SYNOP decodificati compaiono qui, tradotti in chiaro.", "Decoded SYNOP reports appear here in plain words.", "Decodierte SYNOP-Meldungen erscheinen hier im Klartext.", "Les messages SYNOP décodés apparaissent ici en clair.", "Los partes SYNOP decodificados aparecen aquí en claro."],
         ["WeatherCopy"] = ["Copia", "Copy", "Kopieren", "Copier", "Copiar"],
