@@ -104,7 +104,7 @@ public partial class MainWindow : Window
 
             // The search window spans twice the offset plus 40 Hz, so it covers both possible
             // landing points; heard 700 Hz at pitch 600 gives 240 Hz.
-            rx.Reacquire(pitch, Math.Abs(2 * (heard - pitch)) + 40);
+            rx.Acquire(pitch, Math.Abs(2 * (heard - pitch)) + 40);
             // Waits at most 3.5 s, polling every 100 ms.
             var until = DateTime.UtcNow.AddSeconds(3.5);
             while (rx.Acquiring && DateTime.UtcNow < until)
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
                 // flip marks the side as verified.
                 _config.CwSideSign = -_config.CwSideSign;
                 _config.CwSideVerified = err == null;
-                rx.Reacquire(pitch, 40);
+                rx.Acquire(pitch, 40);
                 CwNotice(err ?? Strings.T("ZeroBeatSideFixed", (-correction).ToString("+0;-0", inv)));
             }
             else if (check == ZeroBeatCheck.Confirmed)
