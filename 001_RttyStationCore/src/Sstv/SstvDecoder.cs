@@ -278,6 +278,92 @@ public sealed partial class SstvDecoder
   /// </summary>
   private double Bin(long k) => Math.Clamp(_bins[k % _bins.Length], 1000, 2300);
 
+  // Pulses taken as sync: at least 100 Hz below their surroundings, inside within 250 Hz of 1200 Hz.
+  private const double MinContrast = 100;
+  private const int AutoMinPulses = 4;
+
+  // Auto-detection without VIS, every 50 ms while idle. Each mode's sync print is followed back
+  // from its newest pulse over the last 7.5 s (since the decoder last became idle); the train
+  // with the most pulses wins, and a Robot36 group period is checked for half-group pulses. The
+  // image starts when the same train has grown by a pulse since the previous sweep. After Stop
+  // nothing starts until no train has been seen for 3 s.
+  private void TryDetectBySync()
+  {
+    var lo = Math.Max(_autoSuppressed ? 0 : _idleSinceBin, _binCount - 7500) + 3;
+    AutoCandidate? best = null;
+    foreach (var (mode, ms) in SyncPrints)
+      if (FollowPulses(mode, ms, lo) is { } c && (best == null || c.Pulses > best.Pulses))
+        best = c;
+    if (best != null && best.PeriodMs == SstvMode.Robot36.GroupMs && TryRobot36(best) is { } robot)
+      best = robot;
+
+    if (_autoSuppressed)
+    {
+      if (best != null)
+        _autoLastSeen = _binCount;
+      else if (_binCount - _autoLastSeen > 3000)
+        _autoSuppressed = false;
+      return;
+    }
+
+    var previous = _autoCandidate;
+    _autoCandidate = best;
+    if (best != null && previous != null && previous.Mode == best.Mode && best.LastPulse > previous.LastPulse
+        && Math.Abs(best.FirstPulse - previous.FirstPulse) <= 3)
+      StartFromSync(best);
+  }
+
+  // Steps back one period at a time from the newest pulse, re-anchoring on each pulse found within
+  // 2 ms, until two periods in a row hold none. Null unless AutoMinPulses pulses fill at least
+  // three quarters of the periods they span.
+  private AutoCandidate? FollowPulses(SstvMode mode, double periodMs, long lo)
+  {
+    var inMs = (int)mode.SyncMs;
+    // Pulse reads up to inMs + 2 bins after its start.
+    var hi = _binCount - inMs - 3;
+
+    long Strongest(long from, long to)
+    {
+      long at = -1;
+      double top = MinContrast;
+      for (var s = Math.Max(from, lo); s <= Math.Min(to, hi); s++)
+      {
+        var (inside, contrast) = Pulse(s, inMs);
+        if (contrast >= top && Math.Abs(inside - 1200) < 250)
+        {
+          top = contrast;
+          at = s;
+        }
+      }
+      return at;
+    }
+
+    var last = Strongest(hi - (long)Math.Ceiling(periodMs) - 2, hi);
+    if (last < 0)
+      return null;
+    long first = last;
+    var pulses = 1;
+    int misses = 0, gaps = 0;
+    var inside = Pulse(last, inMs).Inside;
+    for (double pos = last - periodMs; pos - 2 >= lo && misses < 2; pos -= periodMs)
+    {
+      var s = Strongest((long)Math.Round(pos) - 2, (long)Math.Round(pos) + 2);
+      if (s < 0)
+      {
+        misses++;
+        continue;
+      }
+      pos = first = s;
+      pulses++;
+      gaps += misses;
+      misses = 0;
+      inside += Pulse(s, inMs).Inside;
+    }
+    return pulses >= AutoMinPulses && pulses >= 3 * (pulses + gaps) / 4.0
+      ? new AutoCandidate(mode, periodMs, inMs, first, last, inside / pulses, pulses)
+      : null;
+  }
+
   // Robot36: a candidate found at the group period also needs a pulse halfway between each pair of pulses.
   private AutoCandidate? TryRobot36(AutoCandidate c)
   {
@@ -287,7 +373,7 @@ public sealed partial class SstvDecoder
     {
       pairs++;
       for (var s = t - 2; s <= t + 2; s++)
-        if (Pulse(s, c.InsideMs).Contrast >= 100)
+        if (Pulse(s, c.InsideMs) is { Contrast: >= MinContrast } p && Math.Abs(p.Inside - 1200) < 250)
         {
           gap++;
           break;
