@@ -45,13 +45,8 @@ public sealed class QsoSummaryWindow : Window
 
         _form.Row("", DialogForm.Buttons(() =>
         {
-            if (string.IsNullOrWhiteSpace(call.Text))
-            {
-                MessageBox.Show(this, Strings.T("CabCallsignMissing"), Title);
-                call.Focus();
-                return;
-            }
-            if (!Time(timeOn, "QsoTimeOn", out var on) || !Time(timeOff, "QsoTimeOff", out var off)
+            if (call.Text.Trim().Length == 0 && !DialogForm.Refuse(this, call, Strings.T("ColCall"))
+                || !Time(timeOn, "QsoTimeOn", out var on) || !Time(timeOff, "QsoTimeOff", out var off)
                 || !Frequency(freq, "ColFreq", out var mhz) || !Frequency(freqRx, "QsoFreqRx", out var mhzRx))
                 return;
             int? number = null;

@@ -36,20 +36,12 @@ public sealed class StationSetupWindow : Window
     }
 
     /// <summary>
-    /// Checks a call sign and locator as the station needs them; refuses the first bad one on
-    /// <paramref name="owner"/> and returns false. Shared with the settings window.
+    /// Checks a call sign and locator as the station needs them; refuses the first empty or bad
+    /// one on <paramref name="owner"/> and returns false. Shared with the settings window.
     /// </summary>
-    internal static bool CheckStation(Window owner, TextBox call, TextBox locator)
-    {
-        if (string.IsNullOrWhiteSpace(call.Text))
-        {
-            MessageBox.Show(owner, Strings.T("CabCallsignMissing"), owner.Title);
-            call.Focus();
-            return false;
-        }
-        return (StationInfo.IsValidCallsign(call.Text) || DialogForm.Refuse(owner, call, Strings.T("SetCall")))
-               && (StationInfo.IsValidLocator(locator.Text) || DialogForm.Refuse(owner, locator, Strings.T("SetLocator")));
-    }
+    internal static bool CheckStation(Window owner, TextBox call, TextBox locator) =>
+        (StationInfo.IsValidCallsign(call.Text) || DialogForm.Refuse(owner, call, Strings.T("SetCall")))
+        && (StationInfo.IsValidLocator(locator.Text) || DialogForm.Refuse(owner, locator, Strings.T("SetLocator")));
 
     private void Accept()
     {
