@@ -20,6 +20,10 @@ public sealed class FtxMessageTests
             Assert.Equal(FtxMessageRc.Ok, msg.Decode(table, out var back));
             Assert.Equal(text, back);
         }
+        // The published FT8 tone sequence of "CQ K1ABC FN42" (CRC, LDPC, Gray map, Costas).
+        FtxMessage.Encode(texts[0], null, out var cq);
+        Assert.Equal("3140652000000001005476704606021533433140652736011047517007334745455133543140652",
+            string.Concat(FtxEncoder.Tones(cq.Payload, FtxProtocol.Ft8)));
         // A hash nobody has heard stays unresolved; text outside the alphabet is refused.
         FtxMessage.Encode("<W9XYZ> PJ4/K1ABC RR73", null, out var hashed);
         hashed.Decode(new FtxCallsignHashTable(), out var unresolved);
