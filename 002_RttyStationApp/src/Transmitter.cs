@@ -124,14 +124,21 @@ public sealed class Transmitter : IDisposable
             {
                 var keyer = Rig.OpenCwKeyer(config.FrequencyPort ?? config.CwPort, config.CwWpm);
                 s.Keyer = keyer;
-                source.CharacterSent += c => keyer.Send(c.ToString());
+                // A tag such as <AR> goes to the keyer whole, as the radio's keyer sends a prosign.
+                var tag = new System.Text.StringBuilder();
+                source.CharacterSent += c =>
+                {
+                    if (c == '<' || tag.Length > 0) tag.Append(c);
+                    if (tag.Length == 0) keyer.Send(c is '\r' or '\n' ? " " : c.ToString());
+                    else if (c == '>' || tag.Length >= 5) { keyer.Send(tag.ToString()); tag.Clear(); }
+                };
             }
             else
             {
                 line = new SerialKeyLine(KeyPort(config, config.CwPort),
                     config.CwKeying == CwKeyMethod.Rts ? SerialLine.Rts : SerialLine.Dtr, true);
             }
-            StartKeying(s, line, false, source.Next, 1);
+            StartKeying(s, line, false, source.Next, 0.001);
         });
     }
 
