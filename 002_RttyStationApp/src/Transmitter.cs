@@ -197,7 +197,12 @@ public sealed class Transmitter : IDisposable
     public static List<string> GetOutputDeviceNames()
     {
         var names = new List<string>();
-        for (int i = 0; i < WaveOut.DeviceCount; i++) names.Add(WaveOut.GetCapabilities(i).ProductName);
+        // WaveOut's own helpers live in NAudio.WinForms; these are the WinMM calls they make.
+        for (int i = 0; i < WaveInterop.waveOutGetNumDevs(); i++)
+        {
+            NAudio.MmException.Try(WaveInterop.waveOutGetDevCaps(i, out var caps, Marshal.SizeOf<WaveOutCapabilities>()), "waveOutGetDevCaps");
+            names.Add(caps.ProductName);
+        }
         return names;
     }
 
@@ -239,7 +244,7 @@ public sealed class Transmitter : IDisposable
         s.Player = player;
         s.Output = output;
         output.PlaybackStopped += (_, e) => Finish(s, e.Exception?.Message, false);
-        output.Init(new SampleToWaveProvider16(player));
+        output.Init(new NAudio.Wave.SampleProviders.SampleToWaveProvider16(player));
         output.Play();
     }
 
