@@ -36,7 +36,7 @@ public sealed class HamlibRadioTests
             radio.Start(config);
             Assert.Null(Retry(() => radio.SetFrequency(14.074, usbData: true)));
             Assert.Null(radio.SetSplit(14.0755));
-            var vfo = radio.ReadVfo();
+            var vfo = Retry(radio.ReadVfo);
             Assert.NotNull(vfo);
             Assert.Equal(14.074, vfo.SelectedMHz, 6);
             Assert.True(vfo.Split);
@@ -85,6 +85,17 @@ public sealed class HamlibRadioTests
             Thread.Sleep(250);
         }
         return error;
+    }
+
+    /// <summary>A read that the poll timer's own exchange may crowd out, tried until it answers.</summary>
+    internal static T? Retry<T>(Func<T?> read) where T : class
+    {
+        for (int i = 0; i < 40; i++)
+        {
+            if (read() is { } value) return value;
+            Thread.Sleep(250);
+        }
+        return null;
     }
 
     /// <summary>The loopback port of the rigctld that HamlibRadio started itself.</summary>

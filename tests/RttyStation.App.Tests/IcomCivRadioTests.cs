@@ -30,9 +30,9 @@ public sealed class IcomCivRadioTests
             Assert.IsType<IcomCivRadio>(radio);
             radio.Start(config);
 
-            Assert.Equal(14.074, radio.ReadVfo()!.SelectedMHz, 6);
+            Assert.Equal(14.074, HamlibRadioTests.Retry(radio.ReadVfo)!.SelectedMHz, 6);
             Assert.Null(radio.SetFrequency(7.040, usbData: true));
-            var vfo = radio.ReadVfo()!;
+            var vfo = HamlibRadioTests.Retry(radio.ReadVfo)!;
             Assert.Equal(7.040, vfo.SelectedMHz, 6);
             Assert.Equal(14.080, vfo.UnselectedMHz!.Value, 6);
             Assert.False(vfo.Split);

@@ -16,7 +16,7 @@ public sealed class LogSenderTests
     };
 
     [Fact]
-    public void EachFormatCarriesCallBandModeAndTime()
+    public async Task EachFormatCarriesCallBandModeAndTime()
     {
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         int udpPort = ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
@@ -24,11 +24,13 @@ public sealed class LogSenderTests
         tcp.Start();
         int tcpPort = ((IPEndPoint)tcp.LocalEndpoint).Port;
         var file = Path.Combine(Directory.CreateTempSubdirectory("log").FullName, "out.adi");
-        var n3fjp = Task.Run(() =>
+        // Accepted asynchronously, so a busy thread pool cannot hold up N3FJP's connect timeout.
+        async Task<string> AcceptN3fjp()
         {
-            using var client = tcp.AcceptTcpClient();
-            return new StreamReader(client.GetStream(), Encoding.ASCII).ReadToEnd();
-        });
+            using var client = await tcp.AcceptTcpClientAsync();
+            return await new StreamReader(client.GetStream(), Encoding.ASCII).ReadToEndAsync();
+        }
+        var n3fjpRead = AcceptN3fjp();
 
         var errors = LogSender.SendAll(Qso, new[]
         {
@@ -44,15 +46,16 @@ public sealed class LogSenderTests
         var remote = new IPEndPoint(IPAddress.Any, 0);
         string Next() => Encoding.UTF8.GetString(udp.Receive(ref remote));
         string adif = Next(), n1mm = Next(), heartbeat = Next(), logged = Next(), loggedAdif = Next();
+        var n3fjp = await n3fjpRead;
 
-        foreach (var record in new[] { adif, loggedAdif, n3fjp.Result, File.ReadAllText(file) })
+        foreach (var record in new[] { adif, loggedAdif, n3fjp, File.ReadAllText(file) })
         {
             Assert.Contains("<CALL:6>DL1ABC", record, StringComparison.OrdinalIgnoreCase);
             Assert.Contains("<BAND:3>20m", record, StringComparison.OrdinalIgnoreCase);
             Assert.Contains("<MODE:4>RTTY", record, StringComparison.OrdinalIgnoreCase);
             Assert.Contains("<TIME_ON:6>102030", record, StringComparison.OrdinalIgnoreCase);
         }
-        Assert.Contains("<CHECKLOG>", n3fjp.Result);
+        Assert.Contains("<CHECKLOG>", n3fjp);
         Assert.Contains("<call>DL1ABC</call>", n1mm);
         Assert.Contains("<band>14</band>", n1mm);
         Assert.Contains("<mode>RTTY</mode>", n1mm);

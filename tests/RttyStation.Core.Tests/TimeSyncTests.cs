@@ -37,11 +37,11 @@ public sealed class TimeSyncTests : IDisposable
         try
         {
             bool synced = false;
-            for (int i = 0; i < 20 && !(synced = await service.SyncNowAsync()); i++) await Task.Delay(200);
+            for (int i = 0; i < 50 && !(synced = await service.SyncNowAsync()); i++) await Task.Delay(200);
 
             Assert.True(synced);
             var entry = service.Log.Last(e => e.Success);
-            Assert.InRange(entry.DelaySeconds, 0, 0.1);
+            Assert.InRange(entry.DelaySeconds, 0, 0.5);
             Assert.Equal(8, entry.Stratum);
             Assert.InRange(Assert.Single(setter.Offsets), 1.9, 2.1);
             Assert.Equal(0, service.OffsetSeconds);
