@@ -371,6 +371,17 @@ public static partial class Strings
             "{0} Stationen ({1} per Locator, {2} per Land) in den letzten {3} min",
             "{0} stations ({1} par locator, {2} par pays) ces {3} dernières min",
             "{0} estaciones ({1} por locator, {2} por país) en los últimos {3} min"],
+        ["MapBandOnly"] = ["Solo banda attuale", "Current band only", "Nur aktuelles Band", "Bande actuelle seule", "Solo banda actual"],
+        ["MapCqOnly"] = ["Solo CQ", "CQ only", "Nur CQ", "CQ seuls", "Solo CQ"],
+        ["MapSnrColours"] = ["Colori per SNR", "Colours by SNR", "Farben nach SNR", "Couleurs selon SNR", "Colores por SNR"],
+        ["MapGreyline"] = ["Linea grigia", "Greyline", "Graulinie", "Ligne grise", "Línea gris"],
+        ["MapDockLeft"] = ["A sinistra", "Left", "Links", "À gauche", "A la izquierda"],
+        ["MapDockRight"] = ["A destra", "Right", "Rechts", "À droite", "A la derecha"],
+        ["MapDockBottom"] = ["In basso", "Bottom", "Unten", "En bas", "Abajo"],
+        ["RotorOffline"] = ["Rotore assente", "Rotor offline", "Rotor aus", "Rotor absent", "Rotor ausente"],
+        ["RotorStarting"] = ["Avvio rotore…", "Rotor starting…", "Rotor startet…", "Rotor démarre…", "Rotor arranca…"],
+        ["RotorWaiting"] = ["Antenna a {0}° ({1}) appena RotoStation risponde", "Antenna to {0}° ({1}) as soon as RotoStation answers", "Antenne auf {0}° ({1}), sobald RotoStation antwortet", "Antenne à {0}° ({1}) dès que RotoStation répond", "Antena a {0}° ({1}) en cuanto RotoStation responda"],
+        ["RotorTurning"] = ["Antenna verso {0}° ({1})", "Antenna turning to {0}° ({1})", "Antenne dreht auf {0}° ({1})", "Antenne vers {0}° ({1})", "Antena girando a {0}° ({1})"],
         ["CtyUpdatedStatus"] = ["Elenco dei paesi aggiornato: {0}", "Country list updated: {0}", "Länderliste aktualisiert: {0}", "Liste des pays mise à jour : {0}", "Lista de países actualizada: {0}"],
 
         // --- Macros ---
