@@ -19,12 +19,10 @@ public sealed class CwDecoder
     private const double TickMs = 1, WindowMs = 8, AcquireSeconds = 1, AfcRangeHz = 50;
 
     private readonly int _sampleRate;
-    private readonly double _tickStep;
-    private readonly double[] _re, _im;
+    private readonly BasebandMixer _mixer;
     private readonly StringBuilder _code = new();
-    private int _index, _runTicks, _flipTicks;
-    private long _samples;
-    private double _sumRe, _sumIm, _phase, _nextTickAt, _prevRe, _prevIm;
+    private int _runTicks, _flipTicks;
+    private double _prevRe, _prevIm;
     private double _centre, _peak, _floor, _markLevel, _spaceLevel, _dot = 60, _dash = 180;
     private bool _down, _wordDone = true;
 
@@ -38,10 +36,7 @@ public sealed class CwDecoder
     {
         _sampleRate = sampleRate;
         _centre = centerHz;
-        _tickStep = sampleRate * TickMs / 1000;
-        _nextTickAt = _tickStep;
-        _re = new double[Math.Max(1, (int)Math.Round(sampleRate * WindowMs / 1000))];
-        _im = new double[_re.Length];
+        _mixer = new BasebandMixer(sampleRate, sampleRate * WindowMs / 1000, sampleRate * TickMs / 1000);
         _fftSize = (int)System.Numerics.BitOperations.RoundUpToPowerOf2((uint)(sampleRate / 8));
         _block = new double[_fftSize];
         _power = new double[_fftSize / 2];
@@ -120,24 +115,7 @@ public sealed class CwDecoder
         foreach (float s in samples)
         {
             if (Acquiring) AddAcquireSample(s);
-            double re = s * Math.Cos(_phase), im = -s * Math.Sin(_phase);
-            _phase += 2 * Math.PI * Frequency / _sampleRate;
-            if (_phase > 2 * Math.PI) _phase -= 2 * Math.PI;
-            _sumRe += re - _re[_index];
-            _sumIm += im - _im[_index];
-            _re[_index] = re;
-            _im[_index] = im;
-            if (++_index == _re.Length)
-            {
-                _index = 0;
-                _sumRe = _re.Sum();
-                _sumIm = _im.Sum();
-            }
-            if (++_samples >= _nextTickAt)
-            {
-                _nextTickAt += _tickStep;
-                Tick(_sumRe / _re.Length, _sumIm / _re.Length);
-            }
+            if (_mixer.Step(s, Frequency)) Tick(_mixer.SumRe / _mixer.Length, _mixer.SumIm / _mixer.Length);
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using RttyStation.Core.Dsp;
 
 namespace RttyStation.Core.Hell;
 
@@ -12,23 +13,18 @@ public sealed class HellReceiver
 {
     private const int MaxColumns = 4000;
 
-    private readonly int _sampleRate;
-    private readonly double _samplesPerPixel, _decay;
-    private readonly double[] _re, _im;
+    private readonly double _decay;
+    private readonly BasebandMixer _mixer;
     private readonly byte[] _column = new byte[HellFont.Rows];
-    private int _index, _row;
-    private long _samples;
-    private double _sumRe, _sumIm, _phase, _nextPixelAt, _peak, _floor;
+    private int _row;
+    private double _peak, _floor;
 
     public HellReceiver(int sampleRate, HellMode mode, double centerHz)
     {
         Mode = mode;
         Frequency = centerHz;
-        _sampleRate = sampleRate;
-        _samplesPerPixel = sampleRate / (2 * HellModes.Baud(mode));
-        _re = new double[Math.Max(1, (int)Math.Round(_samplesPerPixel))];
-        _im = new double[_re.Length];
-        _nextPixelAt = _samplesPerPixel;
+        double samplesPerPixel = sampleRate / (2 * HellModes.Baud(mode));
+        _mixer = new BasebandMixer(sampleRate, samplesPerPixel, samplesPerPixel);
         // The level references follow the signal over about three seconds.
         _decay = 1.0 / (3 * 2 * HellModes.Baud(mode));
     }
@@ -56,26 +52,8 @@ public sealed class HellReceiver
     {
         if (Hold) return;
         foreach (float s in samples)
-        {
-            double re = s * Math.Cos(_phase), im = -s * Math.Sin(_phase);
-            _phase += 2 * Math.PI * Frequency / _sampleRate;
-            if (_phase > 2 * Math.PI) _phase -= 2 * Math.PI;
-            _sumRe += re - _re[_index];
-            _sumIm += im - _im[_index];
-            _re[_index] = re;
-            _im[_index] = im;
-            if (++_index == _re.Length)
-            {
-                _index = 0;
-                _sumRe = _re.Sum();
-                _sumIm = _im.Sum();
-            }
-            if (++_samples >= _nextPixelAt)
-            {
-                _nextPixelAt += _samplesPerPixel;
-                Pixel(Math.Sqrt(_sumRe * _sumRe + _sumIm * _sumIm) * 2 / _re.Length);
-            }
-        }
+            if (_mixer.Step(s, Frequency))
+                Pixel(Math.Sqrt(_mixer.SumRe * _mixer.SumRe + _mixer.SumIm * _mixer.SumIm) * 2 / _mixer.Length);
     }
 
     private void Pixel(double level)

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using RttyStation.Core.Dsp;
 
 namespace RttyStation.Core.Psk;
 
@@ -14,13 +15,12 @@ public sealed class PskDemodulator
     private const int Sub = 16;
     private const int MaxPhasePoints = 1000;
 
-    private readonly int _sampleRate;
-    private readonly double _baud, _subStep;
-    private readonly double[] _re, _im;
+    private readonly double _baud;
+    private readonly BasebandMixer _mixer;
     private readonly double[] _energy = new double[Sub];
-    private int _index, _best;
-    private double _sumRe, _sumIm, _phase, _nextSubAt, _prevRe, _prevIm, _quality, _level;
-    private long _samples, _sub, _lastDecision;
+    private int _best;
+    private double _prevRe, _prevIm, _quality, _level;
+    private long _sub, _lastDecision;
     private int _code;
     private bool _afterCr;
 
@@ -28,12 +28,8 @@ public sealed class PskDemodulator
     {
         Mode = mode;
         Frequency = centerHz;
-        _sampleRate = sampleRate;
         _baud = PskModes.Baud(mode);
-        _subStep = sampleRate / _baud / Sub;
-        _re = new double[Math.Max(1, (int)Math.Round(sampleRate / _baud))];
-        _im = new double[_re.Length];
-        _nextSubAt = _subStep;
+        _mixer = new BasebandMixer(sampleRate, sampleRate / _baud, sampleRate / _baud / Sub);
     }
 
     public PskMode Mode { get; }
@@ -75,29 +71,10 @@ public sealed class PskDemodulator
     public void Process(ReadOnlySpan<float> samples)
     {
         if (Hold) return;
+        // The mixer brings the carrier to DC; its one-symbol running sum filters it.
         foreach (float s in samples)
-        {
-            // Mixing with cos − j·sin brings the carrier to DC; a one-symbol running sum filters it.
-            double re = s * Math.Cos(_phase), im = -s * Math.Sin(_phase);
-            _phase += 2 * Math.PI * (Frequency + AfcOffsetHz) / _sampleRate;
-            if (_phase > 2 * Math.PI) _phase -= 2 * Math.PI;
-            _sumRe += re - _re[_index];
-            _sumIm += im - _im[_index];
-            _re[_index] = re;
-            _im[_index] = im;
-            if (++_index == _re.Length)
-            {
-                // Re-summed once per window so rounding does not build up.
-                _index = 0;
-                _sumRe = _re.Sum();
-                _sumIm = _im.Sum();
-            }
-            if (++_samples >= _nextSubAt)
-            {
-                _nextSubAt += _subStep;
-                SubSample(_sumRe / _re.Length, _sumIm / _re.Length);
-            }
-        }
+            if (_mixer.Step(s, Frequency + AfcOffsetHz))
+                SubSample(_mixer.SumRe / _mixer.Length, _mixer.SumIm / _mixer.Length);
     }
 
     private void SubSample(double re, double im)
