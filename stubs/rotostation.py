@@ -19,6 +19,7 @@ moved_at = time.monotonic()
 
 sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
 sock.bind(("127.0.0.1", port))
+print("ready", flush=True)
 
 
 def advance():

@@ -13,23 +13,22 @@ public sealed class RotoStationLinkTests
     {
         int port = FreeUdpPort();
         using var stub = Process.Start(new ProcessStartInfo("python3",
-            $"{Path.Combine(Root(), "stubs", "rotostation.py")} {port} 10 60") { UseShellExecute = false })!;
+            $"{Path.Combine(Root(), "stubs", "rotostation.py")} {port} 10 60") { UseShellExecute = false, RedirectStandardOutput = true })!;
         using var link = new RotoStationLink(port);
         try
         {
-            double? start = null;
-            for (int i = 0; i < 20 && start is null; i++) start = await link.QueryAsync(TimeSpan.FromMilliseconds(200));
-            Assert.Equal(10, start);
+            Assert.Equal("ready", await stub.StandardOutput.ReadLineAsync());
+            Assert.Equal(10, await link.QueryAsync(TimeSpan.FromSeconds(2)));
 
             await link.TurnAsync(190);
             await Task.Delay(700);
-            var turning = await link.QueryAsync(TimeSpan.FromSeconds(1));
+            var turning = await link.QueryAsync(TimeSpan.FromSeconds(2));
             Assert.InRange(turning!.Value, 30, 180);
 
             await link.StopAsync();
-            var stopped = await link.QueryAsync(TimeSpan.FromSeconds(1));
+            var stopped = await link.QueryAsync(TimeSpan.FromSeconds(2));
             await Task.Delay(300);
-            Assert.Equal(stopped, await link.QueryAsync(TimeSpan.FromSeconds(1)));
+            Assert.Equal(stopped, await link.QueryAsync(TimeSpan.FromSeconds(2)));
         }
         finally
         {
