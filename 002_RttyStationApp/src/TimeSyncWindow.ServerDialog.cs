@@ -22,52 +22,18 @@ public sealed partial class TimeSyncWindow
     /// </summary>
     private sealed class ServerDialog : Window
     {
-        private readonly TextBox _host = new() { MinWidth = 260 };
+        private readonly TextBox _host = new();
         private readonly TextBox _note = new();
         private readonly CheckBox _enabled = new() { VerticalAlignment = VerticalAlignment.Center };
 
         public ServerDialog(NtpServerEntry? entry)
         {
-            Title = Strings.T(entry == null ? "TimeAdd" : "TimeEdit");
-            SizeToContent = SizeToContent.WidthAndHeight;
-            ResizeMode = ResizeMode.NoResize;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            SetResourceReference(BackgroundProperty, "WindowBackgroundBrush");
-            SetResourceReference(ForegroundProperty, "TextPrimaryBrush");
-            _host.Text = entry?.Host ?? "";
-            _note.Text = entry?.Note ?? "";
-            _enabled.IsChecked = entry?.Enabled ?? true;
-
-            var form = new Grid { Margin = new Thickness(14) };
-            form.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            void Row(string label, FrameworkElement control)
-            {
-                int row = form.RowDefinitions.Count;
-                form.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                var text = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 3, 10, 3) };
-                control.Margin = new Thickness(0, 3, 0, 3);
-                Grid.SetRow(text, row);
-                Grid.SetRow(control, row);
-                Grid.SetColumn(control, 1);
-                form.Children.Add(text);
-                form.Children.Add(control);
-            }
-            Row(Strings.T("TimeColServer"), _host);
-            Row(Strings.T("TimeColNote"), _note);
-            Row(Strings.T("TimeColEnabled"), _enabled);
-
-            var ok = new Button { Content = "OK", Width = 90, IsDefault = true, Margin = new Thickness(0, 0, 8, 0) };
-            ok.Click += (_, _) => Accept();
-            var cancel = new Button { Content = Strings.T("Cancel"), Width = 90, IsCancel = true };
-            var buttons = new StackPanel
-            {
-                Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
-                Margin = new Thickness(0, 12, 0, 0),
-            };
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            Row("", buttons);
+            DialogForm.Setup(this, Strings.T(entry == null ? "TimeAdd" : "TimeEdit"));
+            var form = DialogForm.Form();
+            form.Row(Strings.T("TimeColServer"), _host).Text = entry?.Host ?? "";
+            form.Row(Strings.T("TimeColNote"), _note).Text = entry?.Note ?? "";
+            form.Row(Strings.T("TimeColEnabled"), _enabled).IsChecked = entry?.Enabled ?? true;
+            form.Row("", DialogForm.Buttons(Accept));
             Content = form;
             Loaded += (_, _) => _host.Focus();
         }
