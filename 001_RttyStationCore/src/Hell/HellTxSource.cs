@@ -26,14 +26,12 @@ public sealed class HellTxSource : IAudioTextSource, ITextTxQueue
 
     public HellTxSource(HellMode mode, double hz, int sampleRate)
     {
-        Mode = mode;
         Frequency = hz;
         _sampleRate = sampleRate;
         _samplesPerPixel = sampleRate / (2 * HellModes.Baud(mode));
         _ramp = Math.Max(1, _samplesPerPixel / 4);
     }
 
-    public HellMode Mode { get; }
     public double Frequency { get; }
     public double Amplitude { get; set; } = 0.3;
 

@@ -31,7 +31,6 @@ public sealed class PskTxSource : IAudioTextSource, ITextTxQueue
 
     public PskTxSource(PskMode mode, double hz, int sampleRate)
     {
-        Mode = mode;
         Frequency = hz;
         _sampleRate = sampleRate;
         double baud = PskModes.Baud(mode);
@@ -40,7 +39,6 @@ public sealed class PskTxSource : IAudioTextSource, ITextTxQueue
         _ambleSymbols = _preamble = (int)(baud * 32 / 31.25);
     }
 
-    public PskMode Mode { get; }
     public double Frequency { get; }
     public double Amplitude { get; set; } = 0.3;
 

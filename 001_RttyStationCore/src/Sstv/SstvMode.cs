@@ -90,6 +90,4 @@ public sealed record SstvMode(string Name, int Vis, int Width, int Height, doubl
         static byte C(double x) => (byte)Math.Round(Math.Clamp(x, 0, 255));
         return (C(l + 1.596 * v), C(l - 0.813 * v - 0.392 * u), C(l + 2.017 * u));
     }
-
-    public override string ToString() => Name;
 }

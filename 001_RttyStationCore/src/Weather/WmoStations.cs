@@ -3,8 +3,8 @@ using System.Reflection;
 
 namespace RttyStation.Core.Weather;
 
-/// <summary>A land weather station of the WMO list: five-digit index, name, country and position.</summary>
-public sealed record WmoStation(string Id, string Name, string Country, double Lat, double Lon);
+/// <summary>A land weather station of the WMO list: name, country and position.</summary>
+public sealed record WmoStation(string Name, string Country, double Lat, double Lon);
 
 /// <summary>
 /// The WMO stations the program knows, read once from the embedded list <c>RttyStation.wmo.dat</c>
@@ -28,7 +28,7 @@ public static class WmoStations
         {
             var f = line.Split(';');
             if (f.Length == 5 && !line.StartsWith('#'))
-                list[f[0]] = new WmoStation(f[0], f[1], f[2], double.Parse(f[3], inv), double.Parse(f[4], inv));
+                list[f[0]] = new WmoStation(f[1], f[2], double.Parse(f[3], inv), double.Parse(f[4], inv));
         }
         return list;
     }
