@@ -43,7 +43,8 @@ public sealed class TimeSyncTests : IDisposable
             var entry = service.Log.Last(e => e.Success);
             Assert.InRange(entry.DelaySeconds, 0, 0.5);
             Assert.Equal(8, entry.Stratum);
-            Assert.InRange(Assert.Single(setter.Offsets), 1.9, 2.1);
+            // NTP bounds the offset's error by half the round trip; a busy machine stretches that.
+            Assert.InRange(Assert.Single(setter.Offsets), 1.99 - entry.DelaySeconds / 2, 2.01 + entry.DelaySeconds / 2);
             Assert.Equal(0, service.OffsetSeconds);
         }
         finally
