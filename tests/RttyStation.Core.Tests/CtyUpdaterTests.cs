@@ -52,11 +52,11 @@ public sealed class CtyUpdaterTests
         server.Stop();
     }
 
-    /// <summary>A cty.dat with Italy (holding the call the updater probes) and 320 made-up entities, versioned by an =VER entry.</summary>
+    /// <summary>A cty.dat with Italy, as a real file holds it, and 320 made-up entities, versioned by an =VER entry.</summary>
     private static string CtyFile(string version, string name)
     {
         var text = new StringBuilder();
-        text.Append($"Italy: 15: 28: EU: 42.82: -12.58: -1.0: I:\n    I,=BRALAZO,=VER{version};\n");
+        text.Append($"Italy: 15: 28: EU: 42.82: -12.58: -1.0: I:\n    I,IK,IZ,=VER{version};\n");
         for (int i = 0; i < 320; i++)
             text.Append($"{name} {i}: 1: 1: EU: 10.00: -10.00: -1.0: T{i:000}:\n    T{i:000},TL{i};\n");
         return text.ToString();

@@ -65,9 +65,9 @@ public static class CtyUpdater {
 
             string text = Encoding.Latin1.GetString(bytes);
             CountryLookup candidate = CountryLookup.Parse(text);
-            // Sanity probe: a usable file has at least 300 entities and resolves this call to
-            // prefix "I".
-            if (candidate.EntityCount < 300 || candidate.Find("BRALAZO")?.PrimaryPrefix != "I")
+            // Sanity probe: a usable file has at least 300 entities and resolves an ordinary
+            // Italian call to prefix "I".
+            if (candidate.EntityCount < 300 || candidate.Find("I2ABC")?.PrimaryPrefix != "I")
                 return new(CtyUpdateOutcome.Failed, Error: $"file non valido ({candidate.EntityCount} paesi)");
 
             string? current = CountryLookup.Default.Version;
