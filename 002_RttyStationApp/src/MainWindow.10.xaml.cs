@@ -126,7 +126,7 @@ public partial class MainWindow : Window
             return;
 
         // drop split when the user disables it
-        if (oldSplitMode == SplitMode.FakeIt && _config.SplitMode != SplitMode.FakeIt)
+        if (oldSplitMode == SplitMode.Rig && _config.SplitMode != SplitMode.Rig)
             _txSplit.Clear(Rig);
         _tx.ConfigureRig(_config);
 

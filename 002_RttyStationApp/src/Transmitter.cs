@@ -331,17 +331,18 @@ public sealed class Transmitter : IDisposable
         catch (Exception ex) { Error?.Invoke(ex.Message); }
     }
 
-    /// <summary>PTT by PttMethod: a pin of PttPort (through the rig when its driver holds that port),
-    /// the rig's CAT PTT, CI-V 1C 00 on PttPort when no rig is controlled, or none.</summary>
+    /// <summary>PTT by PttMethod: a pin of PttPort as set, as HamlibRadio reads it (through the rig
+    /// when its driver holds that port), the rig's CAT PTT, CI-V 1C 00 on PttPort when no rig is
+    /// controlled, or none. CAT and CI-V fall back to the CAT port when PttPort is blank.</summary>
     private IPtt? CreatePtt(AppConfig config)
     {
         var port = string.IsNullOrWhiteSpace(config.PttPort) ? config.FrequencyPort : config.PttPort;
         return config.PttMethod switch
         {
             PttMethod.None => null,
-            PttMethod.Rts or PttMethod.Dtr when Rig.OwnsPort(port) => Rig.CreateCatPtt(port),
-            PttMethod.Rts => new SerialKeyLine(Serial(config, port), SerialLine.Rts, true),
-            PttMethod.Dtr => new SerialKeyLine(Serial(config, port), SerialLine.Dtr, true),
+            PttMethod.Rts or PttMethod.Dtr when Rig.OwnsPort(config.PttPort) => Rig.CreateCatPtt(config.PttPort),
+            PttMethod.Rts => new SerialKeyLine(Serial(config, config.PttPort), SerialLine.Rts, true),
+            PttMethod.Dtr => new SerialKeyLine(Serial(config, config.PttPort), SerialLine.Dtr, true),
             _ when Rig is NoRadio => new CivPtt(Serial(config, port), IcomCivRadio.ParseCivAddress(config.CivAddress)),
             _ => Rig.CreateCatPtt(port),
         };

@@ -36,7 +36,9 @@ public sealed class HamlibRadioTests
             radio.Start(config);
             Assert.Null(Retry(() => radio.SetFrequency(14.074, usbData: true)));
             Assert.Null(radio.SetSplit(14.0755));
-            var vfo = Retry(radio.ReadVfo);
+            // A poll between SetFrequency and SetSplit caches split off until the next poll, one
+            // poll period (10 s) later, so the wait outlasts that period.
+            var vfo = Retry(() => radio.ReadVfo() is { Split: true } v ? v : null, tries: 80);
             Assert.NotNull(vfo);
             Assert.Equal(14.074, vfo.SelectedMHz, 6);
             Assert.True(vfo.Split);
@@ -88,9 +90,9 @@ public sealed class HamlibRadioTests
     }
 
     /// <summary>A read that the poll timer's own exchange may crowd out, tried until it answers.</summary>
-    internal static T? Retry<T>(Func<T?> read) where T : class
+    internal static T? Retry<T>(Func<T?> read, int tries = 40) where T : class
     {
-        for (int i = 0; i < 40; i++)
+        for (int i = 0; i < tries; i++)
         {
             if (read() is { } value) return value;
             Thread.Sleep(250);
