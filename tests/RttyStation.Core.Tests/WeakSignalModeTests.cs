@@ -1,7 +1,9 @@
+using RttyStation.Core.Config;
 using RttyStation.Core.Ftx;
 using RttyStation.Core.Jt65;
 using RttyStation.Core.Msk144;
 using RttyStation.Core.Q65;
+using RttyStation.Core.Rig;
 
 namespace RttyStation.Core.Tests;
 
@@ -10,6 +12,21 @@ namespace RttyStation.Core.Tests;
 public sealed class WeakSignalModeTests
 {
     const string Cq = "CQ K1ABC FN42";
+
+    [Fact]
+    public void BandPlanGivesEachModeItsDialSegment()
+    {
+        var dials = new[] { ("20m", DigitalMode.Jt65, 14.076), ("2m", DigitalMode.Q65, 144.116), ("70cm", DigitalMode.Msk144, 432.360) };
+        foreach (var (band, mode, dial) in dials)
+        {
+            var segment = ModeBandPlan.Find(band, mode);
+            Assert.NotNull(segment);
+            Assert.Equal(dial, segment.Default, 6);
+            Assert.Equal(dial - 0.0005, segment.Low, 6);
+            Assert.Equal(dial + 0.0005, segment.High, 6);
+        }
+        Assert.Null(ModeBandPlan.Find("20m", DigitalMode.Q65));
+    }
 
     [Fact]
     public void ReedSolomonCorrectsErrorsAndErasuresAndRefusesTooMany()
