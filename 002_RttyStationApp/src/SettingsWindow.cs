@@ -55,6 +55,7 @@ public sealed class SettingsWindow : Window
         Check("AFC", c.Afc, v => c.Afc = v);
         Check("ATC", c.Atc, v => c.Atc = v);
         Check(T("SetUnshift"), c.UnshiftOnSpace, v => c.UnshiftOnSpace = v);
+        Check(T("SetAutoStart"), c.AutoStartListening, v => c.AutoStartListening = v);
         Number(T("SetTxTimeout"), c.TxTimeoutSeconds, 0, 3600, v => c.TxTimeoutSeconds = (int)v, true);
         Number(T("SetFtxWatchdog"), c.FtxWatchdogMinutes, 0, 60, v => c.FtxWatchdogMinutes = (int)v, true);
 
@@ -69,6 +70,7 @@ public sealed class SettingsWindow : Window
         Editable(T("SetPttPort"), ports, c.PttPort, v => c.PttPort = v);
         Choice(T("SetCwKeying"), Enum.GetValues<CwKeyMethod>(), c.CwKeying, v => c.CwKeying = v);
         Editable(T("SetCwPort"), ports, c.CwPort, v => c.CwPort = v);
+        Check(T("SetCwAutoZeroBeat"), c.CwAutoZeroBeat, v => c.CwAutoZeroBeat = v);
 
         Tab(T("SetTabStation"));
         var call = Text(T("SetCall"), c.MyCall, v => c.MyCall = v.ToUpperInvariant());
@@ -93,10 +95,13 @@ public sealed class SettingsWindow : Window
         _apply.Add(() => c.NormalizeLogDestinations(true));
         Text(T("SetWorkedAdif"), c.WorkedAdifPath, v => c.WorkedAdifPath = v);
         Log4Om();
+        Check(T("SetContestEnabled"), c.ContestEnabled, v => c.ContestEnabled = v);
         Text(T("SetContestFolder"), c.ContestFolder, v => c.ContestFolder = v);
         Check(T("SetContestAdif"), c.ContestAdifFile, v => c.ContestAdifFile = v);
         Check(T("SetContestCabrillo"), c.ContestCabrilloFile, v => c.ContestCabrilloFile = v);
         Check(T("SetCtyUpdate"), c.CtyAutoUpdate, v => c.CtyAutoUpdate = v);
+        Choice(T("SetFtxLogMode"), Enum.GetValues<FtxLogMode>(), c.FtxLogMode, v => c.FtxLogMode = v);
+        Check(T("SetFtxReportInComments"), c.FtxReportInComments, v => c.FtxReportInComments = v);
 
         Tab(T("SetTabRadio"));
         Choice(T("SetRigType"), new[] { RigTypes.None, RigTypes.IcomCiv, RigTypes.Hamlib, RigTypes.HamlibNet },
@@ -122,6 +127,7 @@ public sealed class SettingsWindow : Window
         Number(T("SetRigPoll"), c.RigPollSeconds, 1, 10, v => c.RigPollSeconds = (int)v, true);
         Choice("Split", Enum.GetValues<SplitMode>(), c.SplitMode, v => c.SplitMode = v);
         Check(T("SetAutoBandPlan"), c.AutoBandPlan, v => c.AutoBandPlan = v);
+        Check(T("SetAutoRigMode"), c.AutoRigMode, v => c.AutoRigMode = v);
         Number(T("SetRotorPort"), c.RotorUdpPort, 1, 65535, v => c.RotorUdpPort = (int)v, true);
         Check(T("SetRotorAuto"), c.RotorAutoTurn, v => c.RotorAutoTurn = v);
 
