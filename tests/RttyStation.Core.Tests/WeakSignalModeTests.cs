@@ -8,7 +8,7 @@ using RttyStation.Core.Rig;
 namespace RttyStation.Core.Tests;
 
 /// <summary>JT65, Q65 and MSK144: encoder audio plus noise through each live engine, and the
-/// JT65 Reed-Solomon decoder.</summary>
+/// JT65 Reed-Solomon decoder; the three modes' band-plan dials.</summary>
 public sealed class WeakSignalModeTests
 {
     const string Cq = "CQ K1ABC FN42";
