@@ -39,7 +39,7 @@ public static class WavFile
             if (id == "fmt ")
             {
                 // A fmt chunk shorter than 16 bytes would read into the next chunk.
-                format   = r.ReadInt16();
+                format   = r.ReadUInt16();
                 channels = r.ReadInt16();
                 rate     = r.ReadInt32();
                 r.ReadInt32();                               // byte/secondo
