@@ -153,7 +153,7 @@ public static class Jt65Message
         // The slash part is read as a prefix when the first part has at most 4 characters and
         // either the second part is longer than 3 or the first part ends in a digit. Otherwise it
         // is a suffix of up to 3 characters.
-        if ((first.Length <= 4 && second.Length > 3) || (first.Length <= 4 && second.Length <= 3 && char.IsDigit(first[^1])))
+        if ((first.Length <= 4 && second.Length > 3) || (first.Length is >= 1 and <= 4 && second.Length <= 3 && char.IsDigit(first[^1])))
         {
             if (!PackCall(second, out nc2) || !Base37(first.PadRight(4), out int k)) return false;
             nc1 = (c1 == "CQ" ? CqPrefixBase : c1 == "QRZ" ? QrzPrefixBase : DePrefixBase) + k;
@@ -191,7 +191,7 @@ public static class Jt65Message
         if (call == "DE") { n = DeAlone; return true; }
         if (call.Length < 3) return false;
 
-        string base6 = call.Length <= 6 ? call : call[..6];
+        string base6 = call;
         // "3DA0" is shortened and "3X"+letter becomes "Q"+letter so the call fits the
         // six-character pattern. UnpackCall undoes both.
         if (base6.StartsWith("3DA0", StringComparison.Ordinal)) base6 = "3D0" + base6[4..];
