@@ -151,7 +151,7 @@ public static class Jt65Message
         // Picks the prefix or suffix form, e.g. "VE3/K1ABC" is a prefix and "K1ABC/QRP" is a
         // suffix.
         if (pre.Length <= 4 && post.Length > 3 ||
-            pre.Length <= 4 && post.Length <= 3 && char.IsDigit(pre[^1]))
+            pre.Length is > 0 and <= 4 && post.Length <= 3 && char.IsDigit(pre[^1]))
         {
             // A prefix always fills 4 base-37 digits and a suffix fills 3, with spaces as padding.
             if (!PackCall(post, out nc2) || !Base37(pre.PadRight(4), out int n1)) return false;
@@ -200,8 +200,7 @@ public static class Jt65Message
         if (call == "DE") { n = DeAlone; return true; }
         if (call.Length < 3) return false;
 
-        // Calls longer than 6 characters are truncated.
-        string c = call.Length > 6 ? call[..6] : call;
+        string c = call;
         // Maps 3DA0 to 3D0 and 3X+letter to Q+letter so the digit lands third; UnpackCall reverses
         // both.
         if (c.StartsWith("3DA0", StringComparison.Ordinal)) c = "3D0" + c[4..];
