@@ -46,10 +46,12 @@ public static class Cabrillo
         if (mhz is { } f && f < 30)
             return ((int)Math.Round(f * 1000)).ToString(CultureInfo.InvariantCulture);  // <30 MHz is always kHz
         var value = mhz.GetValueOrDefault();
-        // With no positive frequency, the band name is used with its trailing "m" stripped, so
-        // "20m" becomes "20". Otherwise the frequency is mapped to a band designator, so 146.52
-        // gives "144".
-        return value <= 0 && band != null ? band.TrimEnd('m', 'M') : (value switch
+        // With no positive frequency, a VHF and up band name is mapped to its designator, and any
+        // other band name is used with its trailing "m" stripped, so "20m" becomes "20". With
+        // neither, the column is left blank. Otherwise the frequency is mapped to a band
+        // designator, so 146.52 gives "144".
+        if (value <= 0) return band == null ? "" : BandDesignator(band);
+        return (value switch
         {
             < 54    => "50",
             < 71    => "70",
@@ -66,6 +68,23 @@ public static class Cabrillo
             _       => "LIGHT",
         });
     }
+
+    private static string BandDesignator(string band) => band.Trim().ToLowerInvariant() switch
+    {
+        "6m"     => "50",
+        "4m"     => "70",
+        "2m"     => "144",
+        "1.25m"  => "222",
+        "70cm"   => "432",
+        "33cm"   => "902",
+        "23cm"   => "1.2G",
+        "13cm"   => "2.3G",
+        "9cm"    => "3.4G",
+        "6cm"    => "5.7G",
+        "3cm"    => "10G",
+        "1.25cm" => "24G",
+        _        => band.TrimEnd('m', 'M'),
+    };
 
     /// <summary>One cell of the QSO line's sent column, per the header's choice.</summary>
     public static string SentExchange(QsoRecord q, CabrilloSentExchange kind)
