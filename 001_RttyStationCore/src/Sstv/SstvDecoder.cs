@@ -419,19 +419,29 @@ public sealed partial class SstvDecoder
     if (mode == SstvMode.Robot36)
     {
       double even = 0, odd = 0;
+      int evenN = 0, oddN = 0;
       for (var i = 0; i < c.Pulses; i++)
       {
         var t = first + (long)Math.Round(i * 150.0);
+        // Pulses whose separator bins are not yet written are left out.
+        if (t + 104 > _binCount)
+          continue;
         if (i % 2 == 0)
+        {
           even += Sep(t);
+          evenN++;
+        }
         else
+        {
           odd += Sep(t);
+          oddN++;
+        }
       }
 
       // Even and odd pulse counts differ by at most one, e.g. 7 pulses give 4 even and 3 odd.
       // Max(1, …) avoids a zero divisor for a single pulse. When the odd pulses show the lower
       // level, the group starts one half-period later.
-      if (odd / Math.Max(1, c.Pulses / 2) < even / Math.Max(1, (c.Pulses + 1) / 2))
+      if (odd / Math.Max(1, oddN) < even / Math.Max(1, evenN))
         first += 150;
     }
 
