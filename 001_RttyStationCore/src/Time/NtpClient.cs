@@ -131,7 +131,7 @@ public static class NtpClient
 
             var t2 = ReadTimestamp(reply, 32);
             var t3 = ReadTimestamp(reply, 40);
-            if (t3 == NtpEpoch)
+            if (BinaryPrimitives.ReadUInt64BigEndian(reply.AsSpan(40)) == 0)
             {
                 return Fail(host, NtpErrorKind.Invalid, Strings.T("NtpErrInvalid"), address.ToString(), stratum);
             }
