@@ -150,6 +150,8 @@ public partial class MainWindow
                     faxAdded++;
                     break;
                 case ImageEventKind.FaxEnd:
+                    if (faxAdded > 0) DrawFaxRows();
+                    faxAdded = 0;
                     OnFaxEnd(ev.Flag);
                     break;
             }
