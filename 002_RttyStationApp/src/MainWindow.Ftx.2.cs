@@ -641,7 +641,7 @@ public partial class MainWindow
                 && f.Station.Name + "|" + f.PublishedKHz.ToString(System.Globalization.CultureInfo.InvariantCulture) == _config.FaxStation)
             ?? FaxStationCombo.Items[0];
 
-        int[] lpms = [TuneSeconds, 90, 120, 240];
+        int[] lpms = [60, 90, 120, 240];
         foreach (int l in lpms)
         {
             FaxLpmCombo.Items.Add($"{l} LPM");
