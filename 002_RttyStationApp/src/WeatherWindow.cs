@@ -90,7 +90,7 @@ public sealed class WeatherWindow : Window
 
         _grid.ItemsSource = _rows;
         SetupGrid(_grid);
-        _grid.KeyDown += (_, e) =>
+        _grid.PreviewKeyDown += (_, e) =>
         {
             if (e.Key == Key.C && Keyboard.Modifiers == ModifierKeys.Control)
             {
