@@ -231,7 +231,7 @@ public sealed class DominoexReceiver
         public void AddSymbol(double[] tones, int offsetQuarters)
         {
             int peak = 0;
-            double strongest = 1e-20, sum = 1e-20;
+            double strongest = 0, sum = 1e-20;
             for (int t = 0; t < tones.Length; t++)
             {
                 sum += tones[t];
