@@ -68,6 +68,12 @@ public sealed class LogFilesTests
     }
 
     [Fact]
+    public void CabrilloFrequencyWithoutAFrequencyComesFromTheBand()
+    {
+        Assert.Equal(["144", "432", "40", ""], new[] { "2m", "70cm", "40m", null }.Select(band => Cabrillo.Frequency(null, band)));
+    }
+
+    [Fact]
     public void DupeNeedsTheSameCallBandAndMode()
     {
         var log = new List<ContestQso>

@@ -25,6 +25,23 @@ public sealed class StationFilesTests
     }
 
     [Fact]
+    public void ExtensibleWavIsReadByItsSubFormat()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"ext-{Guid.NewGuid():N}.wav");
+        using (var w = new BinaryWriter(File.Create(path)))
+        {
+            w.Write("RIFF"u8); w.Write(64); w.Write("WAVE"u8);
+            w.Write("fmt "u8); w.Write(40); w.Write((ushort)0xFFFE); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+            w.Write((short)22); w.Write((short)16); w.Write(4);   // extension size, valid bits, channel mask
+            w.Write((short)1); w.Write(new byte[14]);             // PCM sub-format GUID
+            w.Write("data"u8); w.Write(4); w.Write((short)16384); w.Write((short)-16384);
+        }
+        var wav = WavFile.Read(path);
+        File.Delete(path);
+        Assert.Equal([0.5f, -0.5f], wav.Samples);
+    }
+
+    [Fact]
     public void SynopReportIsDecodedWithItsWmoStation()
     {
         var scanner = new SynopScanner();

@@ -44,6 +44,8 @@ public sealed class TextModemRoundTripTests
     {
         var mode = DominoexMode.Standard[5];
         var rx = new DominoexReceiver(Rate, mode, 1500);
+        rx.Process(new float[Rate * 2]);
+        Assert.Equal(0, rx.Quality);
         string got = RoundTrip(new DominoexTxSource(mode, 1500, Rate), rx.Process, rx.ReceivedChars, "CQ DE IK0ABC K");
         Assert.Contains("CQ DE IK0ABC K", got);
     }
@@ -53,6 +55,8 @@ public sealed class TextModemRoundTripTests
     {
         var mode = ThorMode.Standard[5];
         var rx = new ThorReceiver(Rate, mode, 1500);
+        rx.Process(new float[Rate * 2]);
+        Assert.Equal(0, rx.Quality);
         string got = RoundTrip(new ThorTxSource(mode, 1500, Rate), rx.Process, rx.ReceivedChars, "CQ DE IK0ABC K");
         Assert.Contains("CQ DE IK0ABC K", got);
     }

@@ -66,6 +66,23 @@ public sealed class TimeSyncTests : IDisposable
         Assert.False(await new TimeSyncService(new TimeSyncSettings { Servers = [new(host)], TimeoutMs = 300 }).SyncNowAsync());
     }
 
+    [Fact]
+    public async Task ReplyWithoutATransmitTimeIsRefused()
+    {
+        using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var query = NtpClient.QueryAsync($"127.0.0.1:{((IPEndPoint)server.Client.LocalEndPoint!).Port}", 1000);
+        var request = await server.ReceiveAsync();
+        var reply = new byte[48];
+        reply[0] = 0x24;                                        // version 4, server mode
+        reply[1] = 2;                                           // stratum
+        request.Buffer.AsSpan(40, 8).CopyTo(reply.AsSpan(24));  // originate echoes the request
+        await server.SendAsync(reply, request.RemoteEndPoint);
+
+        var result = await query;
+
+        Assert.Equal((false, NtpErrorKind.Invalid), (result.Success, result.Kind));
+    }
+
     public void Dispose()
     {
         _chrony.Kill();

@@ -8,7 +8,7 @@ using RttyStation.Core.Rig;
 namespace RttyStation.Core.Tests;
 
 /// <summary>JT65, Q65 and MSK144: encoder audio plus noise through each live engine, and the
-/// JT65 Reed-Solomon decoder; the three modes' band-plan dials.</summary>
+/// JT65 message packer and Reed-Solomon decoder; the three modes' band-plan dials.</summary>
 public sealed class WeakSignalModeTests
 {
     const string Cq = "CQ K1ABC FN42";
@@ -26,6 +26,13 @@ public sealed class WeakSignalModeTests
             Assert.Equal(dial + 0.0005, segment.High, 6);
         }
         Assert.Null(ModeBandPlan.Find("20m", DigitalMode.Q65));
+    }
+
+    [Fact]
+    public void Jt65MessageKeepsASlashAffixAndASevenCharacterCall()
+    {
+        foreach (string text in new[] { "CQ /AB JO22", "K1ABC 3DA0XYZ -15" })
+            Assert.Equal(text, Jt65Message.Unpack(Jt65Message.Pack(text)));
     }
 
     [Fact]
