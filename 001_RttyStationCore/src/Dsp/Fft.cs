@@ -3,7 +3,6 @@ namespace RttyStation.Core.Dsp;
 /// <summary>
 /// FFT radix-2 in-place, in doppia precisione: serve per l'autosintonia, che con
 /// risoluzione di pochi Hz accumula per ore e sommerebbe l'errore dei float a 24 bit.
-/// (b779da4)
 /// </summary>
 public static class Fft
 {
