@@ -83,7 +83,7 @@ public sealed class WavRecorder : IDisposable
     /// <summary>Aggiunge campioni al file. Non scrive mai a vuoto.</summary>
     public void Write(ReadOnlySpan<float> samples)
     {
-        string? rolloverReason = null;
+        string? errorMessage = null;
         bool stopped = false;
         lock (_lock)
         {
@@ -128,7 +128,7 @@ public sealed class WavRecorder : IDisposable
             catch (Exception ex)
             {
                 // Disco pieno, supporto rimosso, cartella rinominata: si chiude il file e si avvisa.
-                rolloverReason = ex.Message;
+                errorMessage = ex.Message;
                 // Closing can fail again on a broken stream; that is swallowed so the event below
                 // still fires.
                 try { CloseLocked(); } catch { }
@@ -138,7 +138,7 @@ public sealed class WavRecorder : IDisposable
 
         // The event is raised after the lock is released, so the handler does not run while
         // holding it.
-        if (stopped) StoppedByItself?.Invoke(rolloverReason);
+        if (stopped) StoppedByItself?.Invoke(errorMessage);
     }
 
     /// <summary>
@@ -217,8 +217,8 @@ public sealed class WavRecorder : IDisposable
         name.Append(utc.ToString("yyyy-MM-dd_HHmmss", CultureInfo.InvariantCulture)).Append('Z');
         // Null, zero, negative, NaN or infinite frequencies omit the frequency part. 14.0835 MHz
         // becomes "_14083.500kHz".
-        if (dialMHz is { } hz && hz > 0 && Double.IsFinite(hz))
-            name.Append('_').Append((hz * 1000).ToString("0.000", CultureInfo.InvariantCulture)).Append("kHz");
+        if (dialMHz is { } mhz && mhz > 0 && Double.IsFinite(mhz))
+            name.Append('_').Append((mhz * 1000).ToString("0.000", CultureInfo.InvariantCulture)).Append("kHz");
 
         string m = CleanPart(mode);
         if (m.Length > 0) name.Append('_').Append(m);

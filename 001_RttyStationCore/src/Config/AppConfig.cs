@@ -461,10 +461,10 @@ public sealed class AppConfig
                 // from a default. LogDestinations has an initializer, so it is never null after
                 // loading even when the file lacks it. The raw text is searched for the quoted key
                 // names anywhere in the file.
-                var savedDestinations = File.ReadAllText(path);
+                var savedJson = File.ReadAllText(path);
                 config.NormalizeLogDestinations(
-                    savedDestinations.Contains("\"LogDestinations\"", StringComparison.Ordinal),
-                    savedDestinations.Contains("\"Program\"", StringComparison.Ordinal));
+                    savedJson.Contains("\"LogDestinations\"", StringComparison.Ordinal),
+                    savedJson.Contains("\"Program\"", StringComparison.Ordinal));
                 return config;
             }
         }

@@ -249,7 +249,7 @@ public sealed class DominoexReceiver
                 // then 52 give 3 tones, so nibble 1.
                 int delta = (((int)Math.Round((pos - _previousPos) / (double)Quarter) - 2) % DominoexMode.Tones + DominoexMode.Tones) % DominoexMode.Tones;
                 // 16 and 17 are not nibbles. The partial word is discarded.
-                if (delta >= DominoexMode.Tones - SearchTones) _nibbles.Clear();   // not a valid step
+                if (delta >= 16) _nibbles.Clear();   // not a valid step
                 else AddNibble(delta);
             }
             _previousPos = pos;

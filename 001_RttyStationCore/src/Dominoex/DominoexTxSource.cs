@@ -138,7 +138,7 @@ public sealed class DominoexTxSource : IAudioTextSource, ITextTxQueue
         {
             // With TailChars = 2, two spaces are sent, and the third call ends the transmission.
             if (_tail-- == 0) return false;
-            AddSymbol(DominoexVaricode.EncodeSecondary(32));
+            AddNibbles(DominoexVaricode.EncodeSecondary(32));
             return true;
         }
 
@@ -146,7 +146,7 @@ public sealed class DominoexTxSource : IAudioTextSource, ITextTxQueue
         if (_leadIn > 0)
         {
             _leadIn--;
-            AddSymbol(DominoexVaricode.EncodeSecondary(32));
+            AddNibbles(DominoexVaricode.EncodeSecondary(32));
             return true;
         }
 
@@ -164,22 +164,22 @@ public sealed class DominoexTxSource : IAudioTextSource, ITextTxQueue
             CharacterSent?.Invoke(c);
             // A newline goes out as CR followed by LF; anything beyond 255 is sent as '?'.
             int code = c == '\n' ? '\r' : c > 255 ? '?' : c;
-            AddSymbol(DominoexVaricode.EncodePrimary(code));
+            AddNibbles(DominoexVaricode.EncodePrimary(code));
             if (c == '\n')
-                AddSymbol(DominoexVaricode.EncodePrimary('\n'));
+                AddNibbles(DominoexVaricode.EncodePrimary('\n'));
         }
         else
         {
             // With nothing queued, the idle text cycles as secondary characters.
-            AddSymbol(DominoexVaricode.EncodeSecondary(_idleText[_idlePos]));
+            AddNibbles(DominoexVaricode.EncodeSecondary(_idleText[_idlePos]));
             _idlePos = (_idlePos + 1) % _idleText.Length;
         }
         return true;
     }
 
     /// <summary>Queues the nibbles of one encoded character.</summary>
-    private void AddSymbol(int[] codes)
+    private void AddNibbles(int[] nibbles)
     {
-        foreach (int code in codes) _nibbles.Enqueue(code);
+        foreach (int nibble in nibbles) _nibbles.Enqueue(nibble);
     }
 }

@@ -3,7 +3,7 @@ namespace RttyStation.Core.Dsp;
 /// <summary>
 /// Analisi spettrale a risoluzione fine per l'autosintonia: media i modelli quadrati di
 /// bin da ~5.9 Hz sulla sottobanda benigna e misura il contrasto alle due frequenze
-/// attese (b779da4). Con 20-30 Hz di errore sui toni la separazione diventa incerta e
+/// attese. Con 20-30 Hz di errore sui toni la separazione diventa incerta e
 /// l'auto-shift sceglie coppie errate.
 /// </summary>
 public static class AutoTune
@@ -51,11 +51,11 @@ public static class AutoTune
         int bestK = -1;
         for (int k = lo; k <= hi; k++)
         {
-            double q = Peak(power, k);
-            double bq = Peak(power, k + shiftBins);
+            double lowPeak = Peak(power, k);
+            double highPeak = Peak(power, k + shiftBins);
             // Weighting the weaker tone by four stops a single strong carrier from beating a
             // balanced pair.
-            double score = Math.Min(q, bq) * 4 + q + bq; // premia basso valore minimo + livello di coppia
+            double score = Math.Min(lowPeak, highPeak) * 4 + lowPeak + highPeak; // premia basso valore minimo + livello di coppia
             // Ties keep the lowest k. Because best starts at 0, an all-zero spectrum leaves bestK
             // at -1.
             if (score > best) { best = score; bestK = k; }

@@ -73,15 +73,15 @@ public sealed class RttyDemodulator
         // the fraction carries from bit to bit.
         _samplesPerBit = sampleRate / _settings.BaudRate;
 
-        double cutoff = 1.0 / _settings.BaudRate; // un passabasso larga usata come inviluppo, non come rifiuto canale
+        double windowSeconds = 1.0 / _settings.BaudRate; // un passabasso larga usata come inviluppo, non come rifiuto canale
 
         // With Reverse set, the frequencies are swapped so that _mark always follows the logical
         // mark tone.
         double markF = _settings.Reverse ? _settings.SpaceFrequency : _settings.MarkFrequency;
         double spaceF = _settings.Reverse ? _settings.MarkFrequency : _settings.SpaceFrequency;
         _markBase = markF; _spaceBase = spaceF;
-        _mark = new ToneFilter(markF, sampleRate, cutoff);
-        _space = new ToneFilter(spaceF, sampleRate, cutoff);
+        _mark = new ToneFilter(markF, sampleRate, windowSeconds);
+        _space = new ToneFilter(spaceF, sampleRate, windowSeconds);
 
         _baudot = new Baudot.BaudotDecoder(_settings);
         _scopeDecimation = 1;
@@ -216,12 +216,12 @@ public sealed class RttyDemodulator
     // uscirne subito quando il segnale ritorna.
     private void UpdateSnr(double m, double s)
     {
-        double mark = Math.Max(m, s);   // il vincente ha potenza del segnale + rumore
-        double space = Math.Min(m, s);  // il perdente ha solo potenza di rumore
+        double strong = Math.Max(m, s);   // il vincente ha potenza del segnale + rumore
+        double weak = Math.Min(m, s);  // il perdente ha solo potenza di rumore
 
         double n = _samplesPerBit * 8;  // media su ~8 bit
-        _strongPow = DecayAvg(_strongPow, mark * mark, n);
-        _weakPow = DecayAvg(_weakPow, space * space, n);
+        _strongPow = DecayAvg(_strongPow, strong * strong, n);
+        _weakPow = DecayAvg(_weakPow, weak * weak, n);
 
         // E[mark] / noise ≈ (strongPow - weakPow) / weakPow - 1, limitato in basso a -20 dB.
         double ratio = (_strongPow - _weakPow) / Math.Max(_weakPow, 1e-20) - 1.0;
@@ -261,11 +261,11 @@ public sealed class RttyDemodulator
 
         // Phase divided by 2π·lag gives cycles per sample. The unambiguous range is
         // ±SampleRate/(2·lag), for example about ±91 Hz at 48 kHz with a lag of 264.
-        double shiftErr = Math.Atan2(dIm, dRe) * SampleRate / (2 * Math.PI * _afcLag);
+        double errorHz = Math.Atan2(dIm, dRe) * SampleRate / (2 * Math.PI * _afcLag);
         double range = _settings.AfcRangeHz;
         // Applied every sample, a constant error is absorbed with a time constant of about 0.3 s.
         // Retuning both filters by the same offset keeps the shift fixed.
-        AfcOffsetHz = Math.Clamp(AfcOffsetHz + shiftErr * _afcGain, -range, range);
+        AfcOffsetHz = Math.Clamp(AfcOffsetHz + errorHz * _afcGain, -range, range);
         _mark.Retune(_markBase + AfcOffsetHz);
         _space.Retune(_spaceBase + AfcOffsetHz);
     }

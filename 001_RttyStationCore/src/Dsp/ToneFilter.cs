@@ -88,13 +88,13 @@ public sealed class ToneFilter
         // Scaling by 2/length makes a sine of amplitude A at Frequency read a Magnitude of about A
         // once the window is full.
         double scale = 2.0 / _length;
-        double ri = _sumRe * scale;
-        double qu = _sumIm * scale;
-        Re = ri;
-        Im = qu;
-        Magnitude = Math.Sqrt(ri * ri + qu * qu);
+        double re = _sumRe * scale;
+        double im = _sumIm * scale;
+        Re = re;
+        Im = im;
+        Magnitude = Math.Sqrt(re * re + im * im);
         // Re·cos − Im·sin rebuilds the in-band component as a real signal in step with the input.
-        BandPass = ri * c - qu * s;
+        BandPass = re * c - im * s;
 
         _phase += _phaseInc;
         // Wrapping keeps the phase small, so Math.Cos and Math.Sin do not lose precision over long
