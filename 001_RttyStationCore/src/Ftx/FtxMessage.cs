@@ -131,7 +131,7 @@ public sealed class FtxMessage
                 break;
             }
             case FtxMessageType.Telemetry:
-                text = ((v >> 6) == 0 ? "0" : ((UInt128)(v >> 6)).ToString("X").TrimStart('0'));
+                text = ((v >> 6) == 0 ? "0" : (v >> 6).ToString("X").TrimStart('0'));
                 break;
             case FtxMessageType.Dxpedition:
             {

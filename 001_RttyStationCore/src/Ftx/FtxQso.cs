@@ -360,7 +360,7 @@ public sealed class FtxQso
         if (caller == null)
             return new FtxSequenceResult(false, false, false, false, null);
 
-        var lastSent = Next;
+        var previousNext = Next;
         var kind = Classify(caller.Extra, out var value);
 
         // Report and R-report are handled alike here, since Tx3 is the only reply a hound has.
@@ -369,7 +369,7 @@ public sealed class FtxQso
             ReportReceived = value;
             Next = 3;
             TimeOnUtc ??= utcNow;
-            return new FtxSequenceResult(Next != lastSent, false, false, true, null);
+            return new FtxSequenceResult(Next != previousNext, false, false, true, null);
         }
 
         if (kind == Extra.Rogers)
@@ -388,7 +388,7 @@ public sealed class FtxQso
 
     private FtxSequenceResult Advance(FtxMessageInfo info, FtxDecoded decoded, DateTime utcNow)
     {
-        var lastSent = Next;
+        var previousNext = Next;
         Extra kind = Classify(info.Extra, out var value);
         bool completed = false;
 
@@ -429,7 +429,7 @@ public sealed class FtxQso
         if (Next is 2 or 3)
             TimeOnUtc ??= utcNow;
 
-        return new FtxSequenceResult(Next != lastSent, false, completed, true, null);
+        return new FtxSequenceResult(Next != previousNext, false, completed, true, null);
     }
 
     /// <summary>

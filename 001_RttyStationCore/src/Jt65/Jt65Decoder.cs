@@ -263,7 +263,7 @@ public sealed class Jt65Decoder
                     double sum = 0;
                     for (int i = 0; i < 126; i++)
                     {
-                        float tone = Tone(lag + i * 4, bb, spacingSpec);
+                        float tone = Tone(lag + i * StepsPerSymbol, bb, spacingSpec);
                         sum += Jt65Code.Sync[i] == 1 ? tone : -tone;
                     }
                     if (sum > bestSync) { bestSync = sum; bestSyncLag = lag; }
@@ -382,7 +382,7 @@ public sealed class Jt65Decoder
         {
             if (Jt65Code.Sync[i] == 1) continue;
             var mags = new double[64];
-            int j = j0 + i * 4;
+            int j = j0 + i * StepsPerSymbol;
             for (int v = 0; v < 64; v++)
             {
                 // Data value v sits v+2 tone spacings above the sync tone, with a spacing of
@@ -449,7 +449,7 @@ public sealed class Jt65Decoder
 
         var erasures = new List<int>(51);
         var key = new double[63];
-        var karTmp = new int[63];
+        var ranks = new int[63];
         for (int trial = 0; trial < trials; trial++)
         {
             erasures.Clear();
@@ -467,31 +467,31 @@ public sealed class Jt65Decoder
                     double y = Math.Pow(1 - k / 63.0, alpha) + 1e-6;
                     // The 1e-300 keeps the logarithm finite when NextDouble returns 0.
                     key[k] = Math.Log(_random.NextDouble() + 1e-300) / y;
-                    karTmp[k] = k;
+                    ranks[k] = k;
                 }
                 // Sorts the keys ascending and carries the ranks along, so the last nEras entries
                 // are the chosen ranks.
-                Array.Sort(key, karTmp);
+                Array.Sort(key, ranks);
                 // A rank maps through byRel to a sent-order symbol, then to the decoder's index
                 // order.
-                for (int k = 62; k >= 63 - nEras; k--) erasures.Add(Jt65Rs.KarnIndexOfSent(byRel[karTmp[k]]));
+                for (int k = 62; k >= 63 - nEras; k--) erasures.Add(Jt65Rs.KarnIndexOfSent(byRel[ranks[k]]));
             }
             // Decode writes its result into the array, so each trial starts from a fresh copy of
             // the hard decisions.
             var code = (int[])kar.Clone();
             int n = Jt65Rs.Decode(code, erasures.ToArray());
             if (n < 0) continue;
-            var sknt = new int[63];
+            var sentOrder = new int[63];
             // Converts back to sent order. Positions 0-11 land at 62 down to 51 and 12-62 at 50
             // down to 0, so the 12 message symbols end at 51..62, where TryDecode reads them.
-            for (int i = 0; i < 12; i++) sknt[62 - i] = code[i];
-            for (int i = 0; i < 51; i++) sknt[50 - i] = code[12 + i];
-            double llh = Llh(prob, sknt) - llhRand;
+            for (int i = 0; i < 12; i++) sentOrder[62 - i] = code[i];
+            for (int i = 0; i < 51; i++) sentOrder[50 - i] = code[12 + i];
+            double llh = Llh(prob, sentOrder) - llhRand;
             int hard = 0;
-            for (int s = 0; s < 63; s++) if (sknt[s] != best[s]) hard++;
+            for (int s = 0; s < 63; s++) if (sentOrder[s] != best[s]) hard++;
             if (llh >= LlhMargin && hard <= MaxHardErrors)
             {
-                sent = sknt;
+                sent = sentOrder;
                 return true;
             }
         }
@@ -524,10 +524,10 @@ public sealed class Jt65Decoder
     {
         double core = 0;
         for (int s = 0; s < sent.Length; s++) core += x[s][sent[s]];
-        double noise = core / sent.Length;
+        double mean = core / sent.Length;
         // mean normalized power of the decoded tones less the unit noise
         // floor, scaled from the bin width to a 2500 Hz reference bandwidth.
-        double sigBins = Math.Max(noise - 1, 0.003) * w;
+        double sigBins = Math.Max(mean - 1, 0.003) * w;
         // Example: mean decoded-tone power 2 with w = 1 gives sigBins 1 and snrHz 2 x 5.38e-4 =
         // 1.08e-3. That is about -29.7 dB, or -28.7 dB after the default correction.
         const double toRmsPerHz = 5512.5 / 2500.0 / 4096.0;
@@ -564,7 +564,7 @@ public sealed class Jt65Decoder
                     double sum = 0;
                     for (int i = 0; i < 126; i++)
                     {
-                        int j = lag + i * 4;
+                        int j = lag + i * StepsPerSymbol;
                         float p0 = Tone(j, b, rows), p1 = Tone(j, b + spacing, rows);
                         // The tones swap every 4 symbols: i 0-3 favour the lower one and 4-7 the
                         // upper.
@@ -590,7 +590,7 @@ public sealed class Jt65Decoder
             string text = tap.Spacing switch { 2 => "RO", 3 => "RRR", _ => "73" };
             // Example: z = 10 gives 0 - 26 + 1 = -25 dB with the default correction.
             double db = Math.Clamp(10 * Math.Log10(tap.Metric / 10.0) - 26 + SnrCorrection, -35, 0);
-            double dt = tap.Lag * Step / 11025.0 - 1.0;
+            double dt = tap.Lag * Step / (double)Rate - 1.0;
             found.Add(new Jt65Decoded(text, (int)Math.Round(db), Math.Round(dt, 1), Math.Round(freq), false, true));
             if (found.Count >= 4) break;
         }

@@ -439,13 +439,13 @@ public static class Jt65Message
         // Other token values decode to an empty string.
         if (n >= NBase) return "";
 
-        int rem = n % 27; n /= 27;
         int i6 = n % 27; n /= 27;
         int i5 = n % 27; n /= 27;
-        int i4 = n % 10; n /= 10;
+        int i4 = n % 27; n /= 27;
+        int i3 = n % 10; n /= 10;
         int i2 = n % 36; n /= 36;
         int i1 = n;
-        string c = $"{Ch(i1)}{Ch(i2)}{(char)('0' + i4)}{L(i5)}{L(i6)}{L(rem)}".Trim();
+        string c = $"{Ch(i1)}{Ch(i2)}{(char)('0' + i3)}{L(i4)}{L(i5)}{L(i6)}".Trim();
         if (c.StartsWith("3D0", StringComparison.Ordinal)) c = "3DA0" + c[3..];
         if (c.Length >= 2 && c[0] == 'Q' && char.IsLetter(c[1])) c = "3X" + c[1..];
         return c;

@@ -125,7 +125,7 @@ public static class Msk144Code
             int useHigh = tones[bit % FrameBits];
             // The high tone is lowToneHz + 1000 Hz, which is 2000 Hz by default. Accumulating the
             // phase keeps it continuous across tone changes.
-            ph += 2 * Math.PI * (lowToneHz + LowToneHz * useHigh) / sampleRate;
+            ph += 2 * Math.PI * (lowToneHz + 1000.0 * useHigh) / sampleRate;
             if (ph > 2 * Math.PI) ph -= 2 * Math.PI;
             double env = n < ramp ? 0.5 - 0.5 * Math.Cos(Math.PI * n / ramp)
                        : (n >= total - ramp ? 0.5 - 0.5 * Math.Cos(Math.PI * (total - 1 - n) / ramp) : 1.0);
@@ -261,17 +261,16 @@ public sealed class Msk144Decoder
 
         // Audio shorter than 4096 samples yields a noise power of 1.
         if (used == 0) return 1;
-        double dfSum = Fs / (double)framelen;  // each DFT bin in Hz
+        double df = Fs / (double)framelen;  // each DFT bin in Hz
         var stats = new List<double>();
         for (int i = 0; i < framelen / 2; i++)
         {
-            double f = i * dfSum;
+            double f = i * df;
             // At 12000 / 4096 ≈ 2.93 Hz per bin, each band holds about 170 bins.
             if (f >= 300 && (f <= 800 || (f >= 2200 && f <= 2800))) stats.Add(noisePow[i] / used);
         }
         stats.Sort();
-        double noise = stats[stats.Count / 2] / 1536.0;       // 4096 × 3/8, the Hann window's power sum
-        return noise;
+        return stats[stats.Count / 2] / 1536.0;       // 4096 × 3/8, the Hann window's power sum
     }
 
     /// <summary>Start sample, within the frame, of the half-sine pulse carrying bit <paramref name="k"/> (1-based).</summary>
@@ -363,13 +362,13 @@ public sealed class Msk144Decoder
             r[i] = c[start + i] * new Complex(Math.Cos(ang), Math.Sin(ang));   // frequency-corrected working array
         }
 
-        int noiseBody = len - Nspm;
-        if (noiseBody <= 0) return null;
+        int lagCount = len - Nspm;
+        if (lagCount <= 0) return null;
 
         // Sync correlation at every lag: both sync slivers of the frame (bits 0 and 56).
-        var corr0 = new double[noiseBody];
+        var corr0 = new double[lagCount];
         // Keeping lag below len − 864 keeps the second sliver's reads, up to lag + 377, inside r.
-        for (int lag = 0; lag < noiseBody; lag++)
+        for (int lag = 0; lag < lagCount; lag++)
         {
             Complex p1 = Complex.Zero, p2 = Complex.Zero;
             for (int k = 0; k < 42; k++)
@@ -383,7 +382,7 @@ public sealed class Msk144Decoder
 
         // Up to six best lags, at least 10 samples apart.
         var bestLags = new List<int>();
-        foreach (int t in Enumerable.Range(0, noiseBody).OrderByDescending(i => corr0[i]))
+        foreach (int t in Enumerable.Range(0, lagCount).OrderByDescending(i => corr0[i]))
         {
             // A lag within 10 samples of one already chosen belongs to the same peak.
             if (bestLags.Any(p => Math.Abs(p - t) < 10)) continue;

@@ -35,7 +35,7 @@ public static class Q65Code
     /// Nonzero GF(64) elements form a cyclic group of order 63, so exponents are taken mod 63 and
     /// Exp has 63 entries.
     /// </summary>
-    public static readonly int[] Exp = new int[DataSymbols];
+    public static readonly int[] Exp = new int[63];
     public static readonly int[] Log = new int[Q];
     public static readonly int[] SyncPositions =
     {
@@ -51,7 +51,7 @@ public static class Q65Code
     {
         // GF(64) exp/log tables over x^6+x+1.
         int x = 1;
-        for (int i = 0; i < DataSymbols; i++)
+        for (int i = 0; i < 63; i++)
         {
             Exp[i] = x;
             Log[x] = i;
@@ -69,11 +69,11 @@ public static class Q65Code
     /// Two logs sum to at most 124; mod 63 wraps the sum back into the table.
     /// </summary>
     public static int Mul(int a, int b) =>
-        a == 0 || b == 0 ? 0 : Exp[(Log[a] + Log[b]) % DataSymbols];
+        a == 0 || b == 0 ? 0 : Exp[(Log[a] + Log[b]) % 63];
 
     /// <summary>Multiply by the symbol x^wlog in GF(64): exponent wlog = 0
     /// is the identity (a * x^0 == a).</summary>
-    public static int MulLog(int a, int wlog) => a == 0 ? 0 : Exp[(Log[a] + wlog) % DataSymbols];
+    public static int MulLog(int a, int wlog) => a == 0 ? 0 : Exp[(Log[a] + wlog) % 63];
 
     /// <summary>CRC-12 over six-bit symbols, LSB shifted in first; returns
     /// the low and high six bits.</summary>

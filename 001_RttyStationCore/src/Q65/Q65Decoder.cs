@@ -251,31 +251,31 @@ public sealed class Q65Decoder
         Array.Fill(sync, double.MinValue);
 
         // Sync sums over 1, mode and 4*mode bins per tone.
-        int[] poxList = _mode > 1 ? new[] { 1, _mode, 4 * _mode } : new[] { 1 };
-        var neg = new double[nb];
-        var negLag = new int[nb];
-        foreach (int pox in poxList)
+        int[] widths = _mode > 1 ? new[] { 1, _mode, 4 * _mode } : new[] { 1 };
+        var perBin = new double[nb];
+        var perBinLag = new int[nb];
+        foreach (int width in widths)
         {
             for (int b = fMinB; b <= fMaxB; b++)
             {
-                double best = double.MinValue; int bestJj = j0Lo, bTop = b - (pox - 1) / 2;
+                double best = double.MinValue; int bestJj = j0Lo, bStart = b - (width - 1) / 2;
                 for (int jj = j0Lo; jj <= j0Hi; jj++)
                 {
                     double s = 0;
                     for (int n = 0; n < Q65Code.ChannelSymbols; n++)
                     {
-                        float p = Tone(jj + n * StepsPerSymbol, bTop, pox);
+                        float p = Tone(jj + n * StepsPerSymbol, bStart, width);
                         // 22 sync against 63 data symbols: equal power in all 85 gives 22p - 63 *
                         // (22/63)p = 0, so flat noise or a steady carrier scores zero.
                         s += Q65Code.IsSync(n) ? p : -0.3492063492063492 * p;
                     }
                     if (s > best) { best = s; bestJj = jj; }
                 }
-                neg[b - fMinB] = best; negLag[b - fMinB] = bestJj;
+                perBin[b - fMinB] = best; perBinLag[b - fMinB] = bestJj;
             }
 
             // Robust z-score: median and scaled median absolute deviation.
-            double[] sorted = (double[])neg.Clone();
+            double[] sorted = (double[])perBin.Clone();
             Array.Sort(sorted);
             double median = sorted[sorted.Length / 2];
             double[] deviations = sorted.Select(v => Math.Abs(v - median)).OrderBy(v => v).ToArray();
@@ -284,9 +284,9 @@ public sealed class Q65Decoder
             double sigma = Math.Max(deviations[deviations.Length / 2] * 1.4826, 1e-9);
             for (int i = 0; i < nb; i++)
             {
-                double z = (neg[i] - median) / sigma;
+                double z = (perBin[i] - median) / sigma;
                 // Each bin keeps its best z-score over all widths, together with that width's lag.
-                if (z > sync[i]) { sync[i] = z; bestJ[i] = negLag[i]; }
+                if (z > sync[i]) { sync[i] = z; bestJ[i] = perBinLag[i]; }
             }
         }
 
