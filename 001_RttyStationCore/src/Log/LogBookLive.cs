@@ -14,19 +14,19 @@ public static class LogBookLive
     public static string Draft(string call, string name, string qth, string mode, string grid, DateTime? startUtc)
     {
         var sb = new StringBuilder();
-        P("APP_LOGBOOK_CMD", "DRAFT", ref sb);
-        P("CALL", call.ToUpperInvariant(), ref sb);
-        P("NAME", name, ref sb);
-        P("QTH", qth, ref sb);
+        Put("APP_LOGBOOK_CMD", "DRAFT", ref sb);
+        Put("CALL", call.ToUpperInvariant(), ref sb);
+        Put("NAME", name, ref sb);
+        Put("QTH", qth, ref sb);
         var (modeName, submode) = Adif.ModeFields(mode);            // ADIF modes, not program names (MFSK16 ...)
-        P("MODE", modeName, ref sb);
-        P("SUBMODE", submode, ref sb);
-        P("GRIDSQUARE", grid?.ToUpperInvariant(), ref sb);
+        Put("MODE", modeName, ref sb);
+        Put("SUBMODE", submode, ref sb);
+        Put("GRIDSQUARE", grid?.ToUpperInvariant(), ref sb);
         // The date and time are sent only when the start is known.
         if (startUtc is { } t)
         {
-            P("QSO_DATE", t.ToString("yyyyMMdd", CultureInfo.InvariantCulture), ref sb);
-            P("TIME_ON", t.ToString("HHmmss", CultureInfo.InvariantCulture), ref sb);
+            Put("QSO_DATE", t.ToString("yyyyMMdd", CultureInfo.InvariantCulture), ref sb);
+            Put("TIME_ON", t.ToString("HHmmss", CultureInfo.InvariantCulture), ref sb);
         }
         // One record per datagram, with no ADIF header.
         sb.Append("<EOR>");
@@ -62,10 +62,10 @@ public static class LogBookLive
     /// <summary>
     /// Same tag framing as Adif.Put: blank values are skipped and values trimmed.
     /// </summary>
-    private static void P(string n, string? v, ref StringBuilder sb)
+    private static void Put(string name, string? value, ref StringBuilder sb)
     {
-        if (string.IsNullOrWhiteSpace(v)) return;
-        v = v.Trim();
-        sb.Append('<').Append(n).Append(':').Append(v.Length).Append('>').Append(v).Append(' ');
+        if (string.IsNullOrWhiteSpace(value)) return;
+        value = value.Trim();
+        sb.Append('<').Append(name).Append(':').Append(value.Length).Append('>').Append(value).Append(' ');
     }
 }

@@ -104,12 +104,12 @@ public static class OliviaCodec
             }
 
             // A negative peak means the inverted row, i.e. a code in the upper half.
-            int m2 = corr[idx] >= 0 ? idx : idx + n;
+            int code = corr[idx] >= 0 ? idx : idx + n;
             // Cauchy-Schwarz keeps this between 0 and 1. It is 1 only when the metrics match the
             // codeword in sign with equal magnitudes, and zero energy counts as 0.
             quality += energy > 0 ? best / Math.Sqrt(energy * n) : 0;
 
-            char ch = CodeToChar(mode, m2);
+            char ch = CodeToChar(mode, code);
             // Code-0 padding and non-printing codes are dropped, so a part-filled block decodes to
             // shorter text.
             if (ch != 0) chars[count++] = ch;

@@ -47,9 +47,9 @@ public sealed class OliviaReceiver
 
         // This is samples per symbol; a hop is half of it and may be fractional. Example, 8000 Hz
         // and Olivia 8/250: 256 samples per symbol, hop 128, window 512.
-        double hopSeconds = sampleRate * mode.SymbolSeconds;
-        _hop = hopSeconds / 2;
-        _window = (int)Math.Round(2 * hopSeconds);      // two symbols
+        double samplesPerSymbol = sampleRate * mode.SymbolSeconds;
+        _hop = samplesPerSymbol / 2;
+        _window = (int)Math.Round(2 * samplesPerSymbol);      // two symbols
         _ring = new float[_window];
 
         // A grid a quarter of a tone spacing fine, reaching one spacing beyond the
@@ -214,9 +214,9 @@ public sealed class OliviaReceiver
                 }
             }
 
-            var block2 = OliviaCodec.DecodeBlock(_mode, soft);
+            var decoded = OliviaCodec.DecodeBlock(_mode, soft);
             // Strict comparison keeps the lowest offset on a tie.
-            if (best == null || block2.Quality > best.Block.Quality) best = new Candidate(hop, off, block2);
+            if (best == null || decoded.Quality > best.Block.Quality) best = new Candidate(hop, off, decoded);
         }
 
         if (best != null) _candidates.Add(best);

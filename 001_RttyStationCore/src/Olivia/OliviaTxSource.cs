@@ -130,7 +130,7 @@ public sealed class OliviaTxSource : IAudioTextSource, ITextTxQueue
             if (_flushed && _readPos - _bufferStart >= _buffer.Count) Finished = true;
 
             // Trimming runs after the symbol loop, so every later symbol starts at or after the
-            // new _bufferStart and start2 stays non-negative.
+            // new _bufferStart and bufferOffset stays non-negative.
             if (_readPos - _bufferStart > 8192)
             {
                 int drop = (int)(_readPos - _bufferStart);
@@ -173,12 +173,12 @@ public sealed class OliviaTxSource : IAudioTextSource, ITextTxQueue
         _lastFreq = freq;
         double step = 2 * Math.PI * freq / _sampleRate;
 
-        int start2 = (int)(start - _bufferStart);
-        while (_buffer.Count < start2 + _burst) _buffer.Add(0);
+        int bufferOffset = (int)(start - _bufferStart);
+        while (_buffer.Count < bufferOffset + _burst) _buffer.Add(0);
 
         for (int i = 0; i < _burst; i++)
         {
-            _buffer[start2 + i] += _window[i] * Math.Cos(_phase + step * i);
+            _buffer[bufferOffset + i] += _window[i] * Math.Cos(_phase + step * i);
         }
 
         _symbolIndex++;

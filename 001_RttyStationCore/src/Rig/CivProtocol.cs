@@ -145,7 +145,7 @@ public static class CivProtocol
                 start++;
             // Only a three-byte frame addressed to the controller from this radio counts, so
             // echoes of sent commands are passed over. FB means accepted and FA means rejected.
-            if (end - start == 3 && data[start] == 0xe0 && data[start + 1] == radioAddress)
+            if (end - start == 3 && data[start] == Controller && data[start + 1] == radioAddress)
             {
                 if (data[start + 2] == 0xfb)
                     return CivStatus.Ok;
@@ -168,7 +168,7 @@ public static class CivProtocol
         frame[0] = 0xfe;
         frame[1] = 0xfe;
         frame[2] = radioAddress;
-        frame[3] = 0xe0;
+        frame[3] = Controller;
         body.CopyTo(frame, 4);
         frame[^1] = 0xfd;
         return frame;
@@ -204,7 +204,7 @@ public static class CivProtocol
                 start++;
             // Frames that are too short, or not sent from this radio to the controller, are
             // skipped; this includes echoes of sent commands.
-            if (end - start < 3 || data[start] != 0xe0 || data[start + 1] != radioAddress)
+            if (end - start < 3 || data[start] != Controller || data[start + 1] != radioAddress)
             {
                 i = end;
                 continue;

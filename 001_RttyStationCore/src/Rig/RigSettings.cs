@@ -77,12 +77,12 @@ public static class ModeBandPlan
     {
         // Either code 3 or 7 counts as already set for CW; otherwise 3 is requested with data off.
         if (mode == DigitalMode.Cw)
-            return currentMode is 3 or 7 ? null : new RigSetting(3, false);
+            return currentMode is RigSetting.Cw or RigSetting.CwReverse ? null : new RigSetting(RigSetting.Cw, false);
         // In the same way, 4 or 8 counts as already set for FSK RTTY.
         if (mode == DigitalMode.Rtty && options.TxMode == TxMode.Fsk)
-            return currentMode is 4 or 8 ? null : new RigSetting(4, false);
+            return currentMode is RigSetting.Rtty or RigSetting.RttyReverse ? null : new RigSetting(RigSetting.Rtty, false);
         // On the AFSK path, normal RTTY uses 0, while reversed RTTY and every other mode use 1.
-        byte target = mode == DigitalMode.Rtty && !options.Reverse ? (byte)0 : (byte)1;
+        byte target = mode == DigitalMode.Rtty && !options.Reverse ? RigSetting.Lsb : RigSetting.Usb;
         // An unknown data flag (null) is not taken as on, so the setting is still sent.
         return currentMode == target && currentData == true ? null : new RigSetting(target, true);
     }
@@ -95,8 +95,8 @@ public static class ModeBandPlan
         // -0.002295 MHz.
         return rigMode switch
         {
-            0 => options.MarkHz / 1_000_000.0,
-            1 => -(options.MarkHz + options.ShiftHz) / 1_000_000.0,
+            RigSetting.Lsb => options.MarkHz / 1_000_000.0,
+            RigSetting.Usb => -(options.MarkHz + options.ShiftHz) / 1_000_000.0,
             _ => 0,
         };
     }
@@ -119,7 +119,7 @@ public static class ModeBandPlan
         {
             // SSTV overrides RigFor: mode 1 at 10 MHz and above, mode 0 below. For example, 7.165
             // gives 0 and 14.230 gives 1.
-            byte wanted = seg.Default >= 10 ? (byte)1 : (byte)0;
+            byte wanted = seg.Default >= 10 ? RigSetting.Usb : RigSetting.Lsb;
             rig = currentRigMode is byte { } c && c == wanted && currentData == true
                 ? null : new RigSetting(wanted, true);
         }
@@ -200,7 +200,7 @@ public static class BandDefaults
     public static readonly string[] Bands =
         { "160m", "80m", "60m", "40m", "30m", "20m", "17m", "15m", "12m", "10m", "6m", "4m" };
 
-    private static readonly Dictionary<string, (double Rtty, double Phone, double Digital, double Ft8)> Table = new()
+    private static readonly Dictionary<string, (double Cw, double Rtty, double Digital, double Ft8)> Table = new()
     {
         ["160m"] = (1.830, 1.838, 1.838, 1.840), ["80m"] = (3.530, 3.590, 3.580, 3.573),
         ["60m"] = (5.352, 5.360, 5.360, 5.357), ["40m"] = (7.025, 7.040, 7.040, 7.074),
@@ -212,14 +212,14 @@ public static class BandDefaults
 
     /// <summary>
     /// An unknown band gives 14.080 whatever the mode key. A key that does not match exactly, case
-    /// included, takes the Phone column.
+    /// included, takes the Rtty column.
     /// </summary>
     public static double Frequency(string band, string modeKey) => Table.TryGetValue(band, out var t) ? modeKey switch
     {
-        "CW" => t.Rtty,
+        "CW" => t.Cw,
         "PSK" or "HELL" or "OLIVIA" => t.Digital,
         "FT" => t.Ft8,
-        _ => t.Phone,
+        _ => t.Rtty,
     } : 14.080;
 }
 

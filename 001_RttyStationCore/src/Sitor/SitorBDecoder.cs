@@ -171,7 +171,7 @@ public sealed class SitorBDecoder
             // Fourteen starting offsets cover every phase of the 14-bit period.
             for (int j = lo; j < hi; j++)
             {
-                int score = 0, pos = 0;
+                int score = 0, repeats = 0;
                 for (int idx = tail + j; idx + 7 <= _bits.Count; idx += 14)
                 {
                     int c = Code(idx);
@@ -179,13 +179,13 @@ public sealed class SitorBDecoder
                     score++;
                     // stesso simbolo 35 bit prima, esclusi i segnali di fasatura
                     if (Code(idx - 35) == c && c != 15 && c != 102)
-                        pos++;
+                        repeats++;
                     else if (c == 15 && Code(idx - 7) == 102) // coppia di segnali di fasatura
-                        pos++;
+                        repeats++;
                 }
                 // At least two repeat matches are required, and strict > keeps the earliest
                 // candidate on a tie.
-                if (pos >= 2 && score + pos > bestScore) { bestScore = score + pos; bestStart = tail + j; bestPolarity = polarity; }
+                if (repeats >= 2 && score + repeats > bestScore) { bestScore = score + repeats; bestStart = tail + j; bestPolarity = polarity; }
             }
         }
         // This restores the best polarity even when lock fails, since the loop leaves it at −1.

@@ -367,7 +367,7 @@ public sealed partial class SstvDecoder
   // Robot36: a candidate found at the group period also needs a pulse halfway between each pair of pulses.
   private AutoCandidate? TryRobot36(AutoCandidate c)
   {
-    var gap = 0;
+    var midpoints = 0;
     var pairs = 0;
     for (var t = c.FirstPulse + 150; t < c.LastPulse; t += 300)
     {
@@ -375,14 +375,14 @@ public sealed partial class SstvDecoder
       for (var s = t - 2; s <= t + 2; s++)
         if (Pulse(s, c.InsideMs) is { Contrast: >= MinContrast } p && Math.Abs(p.Inside - 1200) < 250)
         {
-          gap++;
+          midpoints++;
           break;
         }
     }
 
     // Pulses*2-1 counts the midpoint pulses too: n pulses at 300 ms leave n-1 gaps, so 4 pulses
     // become 7. One missing midpoint is tolerated.
-    return pairs > 0 && gap >= pairs - 1 ? c with
+    return pairs > 0 && midpoints >= pairs - 1 ? c with
     {
       Mode = SstvMode.Robot36,
       PeriodMs = 150,
@@ -467,60 +467,60 @@ public sealed partial class SstvDecoder
   private void SearchSync()
   {
     var mode = _mode!;
-    var half = (int)Math.Round(mode.SyncMs * _samplesPerMs);
+    var syncSamples = (int)Math.Round(mode.SyncMs * _samplesPerMs);
     var edge = EdgeSamples;
     var end = _bufStart + _buf.Count;
 
     if (_candidate >= 0)
     {
       // Look for the next pulse within 15 ms of one group after the candidate.
-      var third = (long)Math.Round(_candidate + GroupSamples(mode));
+      var expected = (long)Math.Round(_candidate + GroupSamples(mode));
       var slack = (long)Math.Round(15 * _samplesPerMs);
-      if (third + slack + half + edge >= end)
+      if (expected + slack + syncSamples + edge >= end)
         return;
-      const double Span = 0.5;
-      var cOrigin = third - slack - edge;
-      var cPrefix = Prefix(cOrigin, third + slack + half + edge + 1);
+      const double ConfirmQuality = 0.5;
+      var cOrigin = expected - slack - edge;
+      var cPrefix = Prefix(cOrigin, expected + slack + syncSamples + edge + 1);
       bool confirmed = false;
-      for (var c = third - slack; c <= third + slack && !confirmed; c++)
+      for (var c = expected - slack; c <= expected + slack && !confirmed; c++)
       {
-        var (inside, outside) = SyncContrast(cPrefix, cOrigin, c, half, edge);
+        var (contrast, inside) = SyncContrast(cPrefix, cOrigin, c, syncSamples, edge);
         // Confirmation accepts a weaker pulse (0.5) than the first detection (0.7).
-        confirmed = PlausibleSync(inside, outside, Span);
+        confirmed = PlausibleSync(contrast, inside, ConfirmQuality);
       }
 
       if (confirmed)
       {
-        var aligned = RefineSyncStart(_candidate, half);
+        var aligned = RefineSyncStart(_candidate, syncSamples);
         _candidate = -1;
         BeginImage(aligned - mode.SyncStartMs * _samplesPerMs, fromVis: false);
         return;
       }
 
       // Not confirmed: resume the search just after the candidate.
-      _searchPos = _candidate + half;
+      _searchPos = _candidate + syncSamples;
       _candidate = -1;
     }
 
     var pos = Math.Max(_searchPos, _bufStart + edge);
-    if (pos + half + edge >= end)
+    if (pos + syncSamples + edge >= end)
       return;
     var origin = pos - edge;
     var prefix = Prefix(origin, end);
-    for (var x = pos; x + half + edge < end; x++)
+    for (var x = pos; x + syncSamples + edge < end; x++)
     {
       // The scan position advances per sample so the next call resumes here rather than
       // rescanning.
       _searchPos = x + 1;
-      var (siginer, outsider) = SyncContrast(prefix, origin, x, half, edge);
-      if (PlausibleSync(siginer, outsider, 0.7) && siginer > _searchBest)
+      var (contrast, inside) = SyncContrast(prefix, origin, x, syncSamples, edge);
+      if (PlausibleSync(contrast, inside, 0.7) && contrast > _searchBest)
       {
-        _searchBest = siginer;
+        _searchBest = contrast;
         _searchBestPos = x;
       }
 
       // Once the scan has passed the best pulse by a pulse length, take it as the candidate.
-      if (_searchBestPos >= 0 && x > _searchBestPos + half)
+      if (_searchBestPos >= 0 && x > _searchBestPos + syncSamples)
       {
         SyncQuality = _searchBest;
         _candidate = _searchBestPos;
@@ -628,7 +628,7 @@ public sealed partial class SstvDecoder
     => Math.Clamp(_buf[(int)(index - _bufStart)] - _offsetHz, 1000, 2300);
 
   // Contrast of a sync pulse: mean of the edges on both sides minus the mean inside, scaled by 300 Hz.
-  private (double Siginer, double Outsider) SyncContrast(double[] prefix, long origin, long x, int len, int edge)
+  private (double Contrast, double Inside) SyncContrast(double[] prefix, long origin, long x, int len, int edge)
   {
     var baseIndex = (int)(x - origin);
     // prefix[i] holds the sum of the first i clipped samples from origin. The left edge needs
@@ -704,36 +704,36 @@ public sealed partial class SstvDecoder
   // Searches around the predicted sync start for the pulse with the best contrast.
   private void MeasureSync(SstvMode mode, int k, double predicted, double window)
   {
-    var half = (int)Math.Round(mode.SyncMs * MsScale(mode));
+    var syncSamples = (int)Math.Round(mode.SyncMs * MsScale(mode));
     var edge = EdgeSamples;
     var predictedStart = (long)Math.Round(predicted + mode.SyncStartMs * MsScale(mode));
     var from = Math.Max(_bufStart + edge, predictedStart - (long)window);
     var to = predictedStart + (long)window;
     var end = (_bufStart + _buf.Count);
-    if (to + half + edge >= end)
+    if (to + syncSamples + edge >= end)
       return;
 
     var origin = from - edge;
-    var prefix = Prefix(origin, to + half + edge + 1);
+    var prefix = Prefix(origin, to + syncSamples + edge + 1);
 
     double score = double.MinValue;
     double inside = 0;
     long best = predictedStart;
     for (var x = from; x <= to; x++)
     {
-      var (siginer, outsider) = SyncContrast(prefix, origin, x, half, edge);
+      var (pulseContrast, pulseInside) = SyncContrast(prefix, origin, x, syncSamples, edge);
       // A small penalty for the distance from the prediction decides between equal peaks.
-      var value = siginer - 0.0001 * Math.Abs(x - predictedStart);
+      var value = pulseContrast - 0.0001 * Math.Abs(x - predictedStart);
       if (value > score)
       {
         score = value;
         best = x;
-        inside = outsider;
+        inside = pulseInside;
       }
     }
 
     // Recomputed without the distance penalty so the threshold sees the true contrast.
-    var contrast = SyncContrast(prefix, origin, best, half, edge).Siginer;
+    var contrast = SyncContrast(prefix, origin, best, syncSamples, edge).Contrast;
     SyncQuality = Math.Max(0, contrast);
 
     // A group without a plausible pulse keeps its predicted start.
@@ -744,14 +744,14 @@ public sealed partial class SstvDecoder
     }
 
     _autoMisses = 0;
-    best = RefineSyncStart(best, half);
+    best = RefineSyncStart(best, syncSamples);
     var start = best - mode.SyncStartMs * MsScale(mode);
 
     _syncs.Add((k, start));
     // A VIS start keeps the VIS offset. Otherwise the offset moves 10% toward each pulse reading,
     // e.g. from 0 to 5 Hz for a 50 Hz reading.
     if (!_fromVis)
-      RefineOffset(best, half);
+      RefineOffset(best, syncSamples);
     Fit(mode);
   }
 

@@ -176,10 +176,10 @@ public sealed partial class ThorReceiver
             t[u] = e[u * _toneStep + _offset];
 
         // Ogni hop alimenta a turno uno degli 8 decodificatori di fase.
-        int first = (int)(_hopIndex++ % PhaseCount);
+        int phase = (int)(_hopIndex++ % PhaseCount);
         // Each phase gets one hop in eight, so it sees one symbol per symbol period, each at its
         // own eighth-of-a-symbol timing.
-        _phases[first].AddSymbol(t, _offset);
+        _phases[phase].AddSymbol(t, _offset);
 
         // Fase più nitida: la si adotta dopo PhaseCount conferme da candidata.
         int bestPhase = 0;
@@ -240,7 +240,7 @@ public sealed partial class ThorReceiver
     // Un decodificatore per fase: deinterleaver, Viterbi e Varicode MFSK.
     private sealed partial class PhaseDecoder
     {
-        private readonly DiagonalInterleaver _deinterleaver = new(4, ThorMode.InterleaveDepth, false);
+        private readonly DiagonalInterleaver _deinterleaver = new(ThorMode.BitsPerSymbol, ThorMode.InterleaveDepth, false);
         private readonly ConvolutionalCode _viterbi = new(ThorMode.Poly1, ThorMode.Poly2);
         private int _previousPos = int.MinValue;
         private double? _pending;

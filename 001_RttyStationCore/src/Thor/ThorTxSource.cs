@@ -19,8 +19,8 @@ public sealed partial class ThorTxSource : IAudioTextSource, ITextTxQueue
 
     private readonly int _sampleRate;
     private readonly double _samplesPerSymbol;
-    private readonly ConvolutionalCode _code = new(109, 79);
-    private readonly DiagonalInterleaver _interleaver = new(4, 10, true);
+    private readonly ConvolutionalCode _code = new(ThorMode.Poly1, ThorMode.Poly2);
+    private readonly DiagonalInterleaver _interleaver = new(ThorMode.BitsPerSymbol, ThorMode.InterleaveDepth, true);
     private readonly Queue<int> _codedBits = new();
 
     private int _tone;

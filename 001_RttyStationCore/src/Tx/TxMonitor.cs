@@ -74,10 +74,10 @@ public sealed class TxMonitor : IDisposable
         {
             // Three uniform values minus 1.5 give zero-mean, roughly bell-shaped noise within
             // ±1.5. Scaled by 0.03, that is ±0.045.
-            float tone = (float)(_random.NextDouble() + _random.NextDouble() + _random.NextDouble() - 1.5) * NoiseLevel;
+            float noise = (float)(_random.NextDouble() + _random.NextDouble() + _random.NextDouble() - 1.5) * NoiseLevel;
             // _phase carries over between elements, so mark/space shifts stay phase-continuous and
             // do not click.
-            buf[i] = Amplitude * (float)Math.Sin(_phase) + tone;
+            buf[i] = Amplitude * (float)Math.Sin(_phase) + noise;
 
             // alimenta anche la visualizzazione scope dello stesso tono (forme d'onda Mark e Space)
             _markFilter.Process(buf[i]); _spaceFilter.Process(buf[i]);

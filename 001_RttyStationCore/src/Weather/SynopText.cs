@@ -218,9 +218,9 @@ public static class SynopText
         var speed = r.WindSpeed is { } s
             ? $"{s} {unit} ({Kmh(s, r.WindInKnots)} km/h)"
             : "";
-        var gust = $"{dir} {speed}".Trim();
-        if (r.Gust is { } g) gust += $", {L("Gusts")} {g} {unit}";
-        return gust;
+        var text = $"{dir} {speed}".Trim();
+        if (r.Gust is { } g) text += $", {L("Gusts")} {g} {unit}";
+        return text;
     }
 
     /// <summary>
