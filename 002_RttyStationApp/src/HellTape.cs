@@ -12,8 +12,8 @@ namespace RttyStation.App
         /// <summary>
         /// 14 rows × 2 px × 2 copies = 56 px. With the 8 px gap a line is 64 px.
         /// </summary>
-        private const int TapeHeight = 14 * 2 * 2;
-        public static readonly int LineHeight = TapeHeight + 8;
+        private const int TapeHeight = 14 * RowHeight * Copies;
+        public static readonly int LineHeight = TapeHeight + Gap;
         private const int ColumnWidth = 3;
         private const int RowHeight = 2;
         private const int Copies = 2;

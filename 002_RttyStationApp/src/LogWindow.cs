@@ -274,37 +274,37 @@ public sealed class LogWindow : Window
 
     private void ExportAdif()
     {
-        var save = SelectedOrFiltered();
-        if (save.Count == 0) { MessageBox.Show(this, Strings.T("LogNothingToExport"), Title); return; }
+        var qsos = SelectedOrFiltered();
+        if (qsos.Count == 0) { MessageBox.Show(this, Strings.T("LogNothingToExport"), Title); return; }
         var dlg = new SaveFileDialog
         {
             Filter = Strings.T("AdifFilter"),
             FileName = $"rttystation-{DateTime.UtcNow:yyyyMMdd}.adi"
         };
         if (dlg.ShowDialog(this) != true) return;
-        File.WriteAllText(dlg.FileName, QsoLog.ToAdif(save.OrderBy(r => r.TimeOnUtc)), Encoding.UTF8);
-        MessageBox.Show(this, Strings.T("LogExported", save.Count, dlg.FileName), Title);
+        File.WriteAllText(dlg.FileName, QsoLog.ToAdif(qsos.OrderBy(r => r.TimeOnUtc)), Encoding.UTF8);
+        MessageBox.Show(this, Strings.T("LogExported", qsos.Count, dlg.FileName), Title);
     }
 
     private void ExportCabrillo()
     {
-        var save = SelectedOrFiltered();
-        if (save.Count == 0) { MessageBox.Show(this, Strings.T("LogNothingToExport"), Title); return; }
+        var qsos = SelectedOrFiltered();
+        if (qsos.Count == 0) { MessageBox.Show(this, Strings.T("LogNothingToExport"), Title); return; }
         // Header defaults from the window's current filter / selection; callsign from settings.
-        var currentContest = save.Where(r => r.ContestId.Length > 0)
+        var currentContest = qsos.Where(r => r.ContestId.Length > 0)
             .GroupBy(r => r.ContestId).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault() ?? "";
-        var dlg = new CabrilloWindow(_config, currentContest, save.Count, dataOnly: false) { Owner = this };
+        var dlg = new CabrilloWindow(_config, currentContest, qsos.Count, dataOnly: false) { Owner = this };
         if (dlg.ShowDialog() != true) return;
         var h = _config.Cabrillo;
-        var save2 = new SaveFileDialog
+        var saveDialog = new SaveFileDialog
         {
             Filter = Strings.T("CabFilter"),
             FileName = (h.Callsign + "-" + (h.Contest.Length > 0 ? h.Contest : "contest") + ".log").Replace('/', '-')
         };
-        if (save2.ShowDialog(this) != true) return;
-        File.WriteAllText(save2.FileName, Cabrillo.Write(h, save, $"RttyStation {AboutWindow.AppVersion}"), Encoding.ASCII);
+        if (saveDialog.ShowDialog(this) != true) return;
+        File.WriteAllText(saveDialog.FileName, Cabrillo.Write(h, qsos, $"RttyStation {AboutWindow.AppVersion}"), Encoding.ASCII);
         try { _config.Save(); } catch { /* non-critical */ }
-        MessageBox.Show(this, Strings.T("LogExported", save.Count, save2.FileName), Title);
+        MessageBox.Show(this, Strings.T("LogExported", qsos.Count, saveDialog.FileName), Title);
     }
 
     private void OpenFolder()

@@ -125,7 +125,7 @@ public sealed class MacroManagerWindow : Window
 
         var hint = new TextBlock
         {
-            Text = Strings.T("MacroManagerHint", 24),
+            Text = Strings.T("MacroManagerHint", Macros.MaxCount),
             Foreground = Brushes.DimGray,
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 8, 0, 0),
@@ -263,7 +263,7 @@ public sealed class MacroManagerWindow : Window
         _list.Focus();
         _count.Text = mode == null
             ? Strings.T("MacroManagerCountAll", _all.Count)
-            : Strings.T("MacroManagerCount", Math.Min(key, 24), 24);
+            : Strings.T("MacroManagerCount", Math.Min(key, Macros.MaxCount), Macros.MaxCount);
         UpdateButtons();
     }
 

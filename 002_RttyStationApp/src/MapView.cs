@@ -182,9 +182,9 @@ public sealed class MapView : FrameworkElement
         // the sun is over the northern hemisphere.
         double nightLat = slat >= 0 ? -90.0 : 90.0;
 
-        var dayGeo = new StreamGeometry();
+        var nightGeo = new StreamGeometry();
         var lineGeo = new StreamGeometry();
-        using (var ctx = dayGeo.Open())
+        using (var ctx = nightGeo.Open())
         using (var lns = lineGeo.Open())
         {
             ctx.BeginFigure(new Point(-180, -nightLat), true, true);
@@ -202,8 +202,8 @@ public sealed class MapView : FrameworkElement
             }
             ctx.LineTo(new Point(180, -nightLat), false, false);
         }
-        dayGeo.Freeze(); lineGeo.Freeze();
-        dc.DrawGeometry(Night, null, dayGeo);
+        nightGeo.Freeze(); lineGeo.Freeze();
+        dc.DrawGeometry(Night, null, nightGeo);
         dc.DrawGeometry(null, new Pen(TerminatorPen.Brush, 1.2 / s), lineGeo);
     }
 
@@ -212,8 +212,8 @@ public sealed class MapView : FrameworkElement
         // Your own station: a small red house shape with a white outline.
         var fill = Frozen(Color.FromRgb(255, 77, 77));
         var pen = new Pen(Brushes.White, 1.5);
-        var star = new StreamGeometry();
-        using (var ctx = star.Open())
+        var house = new StreamGeometry();
+        using (var ctx = house.Open())
         {
             // Roof apex at the top, walls down to the base.
             ctx.BeginFigure(new Point(p.X, p.Y - 8), isFilled: true, isClosed: true);
@@ -227,8 +227,8 @@ public sealed class MapView : FrameworkElement
                 new Point(p.X - 7, p.Y - 2)
             }, true, false);
         }
-        star.Freeze();
-        dc.DrawGeometry(fill, pen, star);
+        house.Freeze();
+        dc.DrawGeometry(fill, pen, house);
     }
 
     private Color StationColor(HeardStation st)

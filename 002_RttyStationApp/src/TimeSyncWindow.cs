@@ -415,7 +415,7 @@ public sealed partial class TimeSyncWindow : Window
             return null;
         }
 
-        var s = new TimeSyncSettings
+        return new TimeSyncSettings
         {
             Enabled = _enabled.IsChecked == true,
             Servers = _servers.Select(x => x.Clone()).ToList(),
@@ -427,7 +427,6 @@ public sealed partial class TimeSyncWindow : Window
             Mode = _modeSystem.IsChecked == true ? TimeCorrectionMode.SystemClock : TimeCorrectionMode.Internal,
             UseDecodedSignals = _useSignals.IsChecked == true
         };
-        return s;
     }
 
     // Saves into the config and applies the new options to the running service.

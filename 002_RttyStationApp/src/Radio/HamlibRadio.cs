@@ -730,16 +730,16 @@ public sealed class HamlibRadio : IRadio
             {
                 // Mode is sent before the dial. A refusal returns the decision with the error and
                 // sends no frequency.
-                var modeReply2 = Send("M " + HamlibMode(set.Mode, set.Data) + " -1");
-                if (!modeReply2.Ok)
-                    return (decision, Strings.T("HamlibRefused", modeReply2.Code));
+                var setModeReply = Send("M " + HamlibMode(set.Mode, set.Data) + " -1");
+                if (!setModeReply.Ok)
+                    return (decision, Strings.T("HamlibRefused", setModeReply.Code));
             }
 
             if (decision.DialMHz is { } dial)
             {
-                var freqReply2 = Send("F " + Hz(dial));
-                if (!freqReply2.Ok)
-                    return (decision, Strings.T("HamlibRefused", freqReply2.Code));
+                var setFreqReply = Send("F " + Hz(dial));
+                if (!setFreqReply.Ok)
+                    return (decision, Strings.T("HamlibRefused", setFreqReply.Code));
             }
 
             _vfo = null;

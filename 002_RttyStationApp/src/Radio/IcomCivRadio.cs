@@ -31,7 +31,7 @@ public sealed class IcomCivRadio : IRadio
 
     public string Name => "Icom CI-V";
 
-    public RadioCapabilities Capabilities => RadioFactory.KnownCapabilities("IcomCiv");
+    public RadioCapabilities Capabilities => RadioFactory.KnownCapabilities(RigTypes.IcomCiv);
 
     /// <summary>COM «Частота/CI-V» использует общий пул портов (SharedSerialPorts).</summary>
     public bool OwnsPort(string portName) => false;
@@ -93,8 +93,7 @@ public sealed class IcomCivRadio : IRadio
     // Свежее значение из кэша опроса, иначе прямое чтение с рига (не во время передачи).
     public VfoStatus? ReadVfo()
     {
-        var vfo = Vfo ?? (_isTransmitting() || _config is null ? null : ReadVfoFromRadio(_config, 500));
-        return vfo;
+        return Vfo ?? (_isTransmitting() || _config is null ? null : ReadVfoFromRadio(_config, 500));
     }
 
     private VfoStatus? ReadVfoFromRadio(AppConfig config, int timeoutMs)
@@ -266,7 +265,7 @@ public sealed class IcomCivRadio : IRadio
             // A zero tick makes the next receive poll heavy, so toggles and power show the change
             // within about 200 ms.
             _stateTick = 0;
-            // A timeout (Pending) is reported as refused as well.
+            // A timeout (Incomplete) is reported as refused as well.
             return status == CivStatus.Ok ? null : RttyStation.Core.Localization.Strings.T("CivCommandRefused");
         }
         catch (Exception ex)
@@ -408,8 +407,8 @@ public sealed class IcomCivRadio : IRadio
     {
         // Hex text with an optional "0x" or trailing "h". For example, "0x7C", "7Ch" and " 7C "
         // all give 124. Values above FF fail and throw.
-        var sample = text.Trim().Replace("0x", "", StringComparison.OrdinalIgnoreCase).TrimEnd('h', 'H');
-        if (byte.TryParse(sample, System.Globalization.NumberStyles.HexNumber,
+        var hex = text.Trim().Replace("0x", "", StringComparison.OrdinalIgnoreCase).TrimEnd('h', 'H');
+        if (byte.TryParse(hex, System.Globalization.NumberStyles.HexNumber,
             System.Globalization.CultureInfo.InvariantCulture, out var value)) return value;
         throw new InvalidOperationException(RttyStation.Core.Localization.Strings.T("InvalidCiv", text));
     }
@@ -460,7 +459,7 @@ public sealed class IcomCivRadio : IRadio
         var response = new List<byte>();
         var timer = Stopwatch.StartNew();
         // Polls every 5 ms until an acknowledgement or refusal arrives. On timeout it returns
-        // Pending, which callers treat as a failure.
+        // Incomplete, which callers treat as a failure.
         while (timer.ElapsedMilliseconds < timeoutMs)
         {
             var count = port.BytesToRead;
