@@ -64,7 +64,7 @@ public partial class MainWindow
     private readonly record struct ImageEvent(ImageEventKind Kind, int Line = 0, byte[]? Row = null,
         Core.Sstv.SstvMode? Mode = null, bool Flag = false);
 
-    private void DxGridBox_LostFocus(object a, RoutedEventArgs b)
+    private void DxGridBox_LostFocus(object sender, RoutedEventArgs e)
     {
         string t = DxGridBox.Text.Trim().ToUpperInvariant();
         // Only the first four characters are tested as a locator. A longer entry with a valid

@@ -248,7 +248,7 @@ public partial class MainWindow
         int dots;
         // With no decoder the fixed width is used; the height of 600 is grown by DrawFaxRows.
         lock (_imageLock) dots = _faxRx?.Width ?? 1810;
-        _faxBitmap = new WriteableBitmap(dots, 600, 96, 96, PixelFormats.Gray8, null);
+        _faxBitmap = new WriteableBitmap(dots, FaxGrowRows, 96, 96, PixelFormats.Gray8, null);
         FaxImage.Source = null;
         ImageTitle.Text = $"{Strings.T("FaxTitle")} · {DateTime.UtcNow:HH:mm} UTC";
         _imageStatus = automatic ? Strings.T("FaxReceivingAuto") : Strings.T("FaxReceiving");
@@ -272,7 +272,7 @@ public partial class MainWindow
         {
             // The height is the next multiple of 600 strictly above the row count: 600 rows give
             // 1200, 1250 give 1800. All rows are redrawn into the new bitmap.
-            int height = (_faxRows.Count / 600 + 1) * 600;
+            int height = (_faxRows.Count / FaxGrowRows + 1) * FaxGrowRows;
             _faxBitmap = new WriteableBitmap(dots, height, 96, 96, PixelFormats.Gray8, null);
             _faxShownRows = 0;
         }

@@ -92,23 +92,23 @@ public partial class MainWindow : Window
         }
 
         // Switch global: sin él ni la casilla ni el campo del concurso se ven.
-        var st = _config.ContestEnabled ? Visibility.Visible : Visibility.Collapsed;
-        ContestCheck.Visibility = st;
-        SerialText.Visibility = st;
+        var enabledVisibility = _config.ContestEnabled ? Visibility.Visible : Visibility.Collapsed;
+        ContestCheck.Visibility = enabledVisibility;
+        SerialText.Visibility = enabledVisibility;
 
         // v1.47: los campos TX/RX del concurso solo con el switch global.
-        ExchRcvdLabel.Visibility = st;
-        ExchRcvdBox.Visibility = st;
+        ExchRcvdLabel.Visibility = enabledVisibility;
+        ExchRcvdBox.Visibility = enabledVisibility;
 
         // v1.47.0: la visibilidad del panel de QSO la lleva UpdateQsoPanelVisibility().
         UpdateQsoPanelVisibility();
 
         // The contest name and file buttons follow the check box, not the global switch. The
         // switch alone only shows the box.
-        var wd = _config.ContestMode ? Visibility.Visible : Visibility.Collapsed;
-        ContestNameBox.Visibility = wd;
-        ContestNewButton.Visibility = wd;
-        ContestFilesButton.Visibility = wd;
+        var modeVisibility = _config.ContestMode ? Visibility.Visible : Visibility.Collapsed;
+        ContestNameBox.Visibility = modeVisibility;
+        ContestNewButton.Visibility = modeVisibility;
+        ContestFilesButton.Visibility = modeVisibility;
 
         // El número de serie depende de si hay concurso; la repetida también, pero SOLO dentro
         // del concurso: indicativos repetidos fuera de él son lo normal en digitales.

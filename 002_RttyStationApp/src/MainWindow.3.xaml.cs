@@ -184,14 +184,13 @@ public partial class MainWindow : Window
     /// <summary>The bracket drawn at the foot of the scale above a band.</summary>
     private static Polyline MakePost(Color color)
     {
-        var post = new Polyline
+        return new Polyline
         {
             Stroke = new SolidColorBrush(color),
             StrokeThickness = 2,
             Visibility = Visibility.Collapsed,
             IsHitTestVisible = false,
         };
-        return post;
     }
 
     private void PlacePost(Polyline post, double x1, double x2, int row, bool visible)
@@ -252,7 +251,7 @@ public partial class MainWindow : Window
     {
         if (band.Visibility != Visibility.Visible) return false;
         double left = Canvas.GetLeft(band);
-        return x >= left - 5 && x <= left + band.Width + 5;   // a few px of grab margin
+        return x >= left - GrabMarginPx && x <= left + band.Width + GrabMarginPx;   // a few px of grab margin
     }
 
     private bool TryStartBandDrag(DragBand band, double mouseX, IInputElement captureOn)

@@ -160,8 +160,8 @@ public partial class MainWindow
         if (_mapCount != null)
         {
             // Počet presne umiestnených staníc a zvyšok.
-            var triple = stations.Count(s => s.Precise);
-            _mapCount.Text = Strings.T("MapCount", stations.Count, triple, stations.Count - triple,
+            var precise = stations.Count(s => s.Precise);
+            _mapCount.Text = Strings.T("MapCount", stations.Count, precise, stations.Count - precise,
                 _config.MapMinutes);
         }
     }

@@ -22,12 +22,12 @@ public partial class MainWindow : Window
 {
     private bool RotorInstalled => _rotorExe != null;
 
-    /// <summary>Algo está emitiéndose: el RX del descodificador no cuenta (runa F.7).</summary>
+    /// <summary>Algo está emitiéndose: el RX del descodificador no cuenta.</summary>
     private bool TransmittingNow => _tx.IsTransmitting || _ftxTransmitting;
 
     /// <summary>
-    /// GRID para el puerto UDP (F.4), solo en FT con un QSO en curso y con el corresponsal vigente en el
-    /// campo de indicativo: primero el del corresponsal (F.7) y, si no lo hay, el que se teclea en el campo DX.
+    /// GRID para el puerto UDP, solo en FT con un QSO en curso y con el corresponsal vigente en el
+    /// campo de indicativo: primero el del corresponsal y, si no lo hay, el que se teclea en el campo DX.
     /// </summary>
     private string? DxLocatorForRotor()
     {
@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         return typed.Length >= 4 ? typed : null;
     }
 
-    /// <summary>Quita del desplegable de bandas la entrada fuera de las bandas amateur (runa F.6b).</summary>
+    /// <summary>Quita del desplegable de bandas la entrada fuera de las bandas amateur.</summary>
     private void RemoveOutOfBandItem()
     {
         if (_outOfBandItem == null) return;
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
     private IRadio Rig => _tx.Rig;
 
     /// <summary>
-    /// Envía un comando al equipo fuera del hilo de la interfaz (runa F.2b): en TCP el comando puede esperar. La interfaz deja de seguir al equipo un momento para no pisar el cambio.
+    /// Envía un comando al equipo fuera del hilo de la interfaz: en TCP el comando puede esperar. La interfaz deja de seguir al equipo un momento para no pisar el cambio.
     /// </summary>
     private void SendRadio(Func<IRadio, string?> command)
     {
@@ -68,18 +68,18 @@ public partial class MainWindow : Window
 
     private void RadioBand_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // Solo el usuario con el desplegable abierto; cambios programáticos (predecir) pasan de largo (runa C.5c).
+        // Solo el usuario con el desplegable abierto; cambios programáticos (predecir) pasan de largo.
         if (_radioSync || RadioBandCombo.SelectedItem is not string band ||
             (!RadioBandCombo.IsDropDownOpen && !RadioBandCombo.IsKeyboardFocusWithin)) return;
         if (!BandDefaults.Bands.Contains(band)) return; // entrada fuera de banda ("1 MHz"): el CAT manda
         if (Rig.LastVfo?.SelectedMHz is { } cur && Bands.FromFrequency(cur) == band) return;
 
-        // Política de bandas y modos (runa C.6): el usuario ya ha elegido la banda en el desplegable;
+        // Política de bandas y modos: el usuario ya ha elegido la banda en el desplegable;
         // aquí se coloca por el modo en que se está.
         if (BandPlanApplies && ModeBandPlan.Find(band, _config.Mode) != null) { TuneToBandPlan(band); return; }
 
-        // Predeterminadas (C.5d): primero la memoria propia de banda y modo, si el usuario fijó una
-        // frecuencia antes; en FT lo siguiente es el plan por protocolo (F.23); y en último caso la
+        // Predeterminadas: primero la memoria propia de banda y modo, si el usuario fijó una
+        // frecuencia antes; en FT lo siguiente es el plan por protocolo; y en último caso la
         // predeterminada para ese modo.
         var key = BandModeKey();
         double mhz;
@@ -93,11 +93,11 @@ public partial class MainWindow : Window
         Task.Run(() => { var err = Rig.SetFrequency(mhz, usbData); Dispatcher.InvokeAsync(() => { if (err != null) StatusText.Text = Strings.T("RadioCommandFailed", err); else StatusText.Text = Strings.T("RadioBandSet", band, mhz.ToString("0.000", CultureInfo.InvariantCulture)); }); });
     }
 
-    /// <summary>Política de banda y modo aplicable ahora (runa C.6)?  Con la política desactivada o sin canal TX por radio, los desplegables son solo informativos.</summary>
+    /// <summary>Política de banda y modo aplicable ahora?  Con la política desactivada o sin canal TX por radio, los desplegables son solo informativos.</summary>
     private bool BandPlanApplies => _config.AutoBandPlan
         && (_config.Mode != DigitalMode.Rtty || RttyPresets.CanTransmit(_config.RttyType));
 
-    /// <summary>Sintoniza la banda según el plan del modo actual (runa C.6): la decisión la toma <see cref="ModeBandPlan.Decide"/> con el dial y el modo del equipo.</summary>
+    /// <summary>Sintoniza la banda según el plan del modo actual: la decisión la toma <see cref="ModeBandPlan.Decide"/> con el dial y el modo del equipo.</summary>
     private void TuneToBandPlan(string band)
     {
         if (!BandPlanApplies || !_config.CatConfigured) return;
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         });
     }
 
-    /// <summary>Ancho de filtro RTTY por CI-V (runa B.13): el botón manda su valor (Hz) al equipo.</summary>
+    /// <summary>Ancho de filtro RTTY por CI-V: el botón manda su valor (Hz) al equipo.</summary>
     private void Filter_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: string tag } || !int.TryParse(tag, out var filter)) return;
@@ -138,24 +138,24 @@ public partial class MainWindow : Window
         SendRadio(rig => rig.SetFilter(filter));
     }
 
-    /// <summary>Acoplador y test-tono desde la botonera RIG (runa C.4).</summary>
+    /// <summary>Acoplador y test-tono desde la botonera RIG.</summary>
     private void Tuner_Click(object sender, RoutedEventArgs e) { var on = TunerCheck.IsChecked == true; SendRadio(rig => rig.SetTuner(on)); }
 
-    /// <summary>Test-tono: portadora para sintonizar (runa E.52).</summary>
+    /// <summary>Test-tono: portadora para sintonizar.</summary>
     private void Tune_Click(object sender, RoutedEventArgs e) => SendRadio(rig => rig.StartTune());
 
     private void Nb_Click(object sender, RoutedEventArgs e) { var on = NbCheck.IsChecked == true; SendRadio(rig => rig.SetNoiseBlanker(on)); }
     private void Nr_Click(object sender, RoutedEventArgs e) { var on = NrCheck.IsChecked == true; SendRadio(rig => rig.SetNoiseReduction(on)); }
 
-    // --- QSOs recientes: panel acoplado o ventana separable (FTX/MSK144, runa F.21) ---
+    // --- QSOs recientes: panel acoplado o ventana separable (FTX/MSK144) ---
 
     /// <summary>Rejilla del panel QSOs recientes: las filas del cuaderno, la más reciente arriba.</summary>
     private void InitRecent()
     {
-        // Mismo estilo de log que el Cuaderno (runa F.22) y las mismas cabeceras cortas.
+        // Mismo estilo de log que el Cuaderno y las mismas cabeceras cortas.
         LogWindow.StyleGrid(RecentGrid);
         RecentGrid.ItemsSource = _recentRows;
-        RecentGrid.FontSize = 12.5; // un punto menos: la banda, no un cuaderno, pero legible (F.13)
+        RecentGrid.FontSize = 12.5; // un punto menos: la banda, no un cuaderno, pero legible
         LogWindow.AddColumn(RecentGrid, "UTC", nameof(LogRow.WhenShort), 92, "When");
         LogWindow.AddColumn(RecentGrid, Strings.T("ColCall"), nameof(LogRow.Call), 100);
         LogWindow.AddColumn(RecentGrid, Strings.T("ColBand"), nameof(LogRow.Band), 52);
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            // Sin posición guardada visible (runa F.21): bajo la ventana del programa, sin salirse
+            // Sin posición guardada visible: bajo la ventana del programa, sin salirse
             // del área de trabajo.
             window.WindowStartupLocation = WindowStartupLocation.Manual;
             window.Left = Left;
@@ -318,21 +318,21 @@ public partial class MainWindow : Window
         List<QsoRecord> records;
         try { records = QsoLog.Load(LogSender.DefaultAdifPath).Records; } catch { records = []; }
 
-        // Concurso en curso (runa P.11): solo sus QSOs, para no leer la actividad del contest
+        // Concurso en curso: solo sus QSOs, para no leer la actividad del contest
         // revuelta con el resto del cuaderno.
         var contest = _config.ContestMode && _config.ContestName.Length > 0;
         IEnumerable<QsoRecord> shown = contest ? ContestFiles.Select(_config, records) : records;
         _recentRows.Clear();
-        foreach (var r in shown.OrderByDescending(q => q.TimeOnUtc).Take(200))
+        foreach (var r in shown.OrderByDescending(q => q.TimeOnUtc).Take(RecentMax))
             _recentRows.Add(new LogRow(r));
         RecentTitle.Text = contest ? Strings.T("RecentContestTitle", _config.ContestName) : Strings.T("RecentTitle");
         RecentCount.Text = contest ? Strings.T("RecentContestCount", shown.Count())
             : Strings.T("RecentCount", records.Count);
     }
 
-    // --- Grabación de la recepción en WAV (runa E.71) ---
+    // --- Grabación de la recepción en WAV ---
 
-    /// <summary>Carpeta de la grabación (runa B.23): la de la configuración, o la ruta por defecto si no se ha fijado otra.</summary>
+    /// <summary>Carpeta de la grabación: la de la configuración, o la ruta por defecto si no se ha fijado otra.</summary>
     private string RecordingFolder => WavRecorder.FolderFor(_config.RecordingFolder);
 
     private void RecordButton_Click(object sender, RoutedEventArgs e)
@@ -345,7 +345,7 @@ public partial class MainWindow : Window
     {
         if (_running && !_audio.IsRunning)
         {
-            // El audio puede no haber arrancado por un mensaje previo (runa R.9) sin que la interfaz deje de mostrar la recepción en marcha.
+            // El audio puede no haber arrancado por un mensaje previo sin que la interfaz deje de mostrar la recepción en marcha.
             MessageBox.Show(this, Strings.T("RecordingNeedsSoundCard"), "RttyStation",
                 MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -399,7 +399,7 @@ public partial class MainWindow : Window
             : Strings.T(messageKey, file);
     }
 
-    /// <summary>El propio recorder se ha parado al llegar a su tope (reason null) o por un error de escritura (runa F.75).</summary>
+    /// <summary>El propio recorder se ha parado al llegar a su tope (reason null) o por un error de escritura.</summary>
     private void RecordingStoppedByItself(WavRecorder recorder, string? reason)
     {
         if (!ReferenceEquals(_recorder, recorder)) return; // ya se paró con el usuario
@@ -429,7 +429,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // --- Rotor (RotoStation por UDP, runa F.3) ---
+    // --- Rotor (RotoStation por UDP) ---
 
     private void InitRotor()
     {
@@ -457,9 +457,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// RotoStation donde su instalador lo deja (runa F.3): la ruta que anuncia el registro (usuario y
+    /// RotoStation donde su instalador lo deja: la ruta que anuncia el registro (usuario y
     /// equipo, vista de 64 bits), luego las carpetas habituales y la del programa, y por último un
-    /// proceso RotoStation en marcha. RttyStation nunca lo instala (F.2).
+    /// proceso RotoStation en marcha. RttyStation nunca lo instala.
     /// </summary>
     internal static string? FindRotoStation()
     {

@@ -16,24 +16,24 @@ public partial class MainWindow : Window {
     private void SetTextFrequency(double hz) {
         // The input is first clamped to 100–2900 Hz and rounded to 0.1 Hz, so 3000 becomes 2900
         // and 1234.56 becomes 1234.6. Olivia, THOR, DominoEX and MFSK then clamp again to
-        // FtxTxMinHeight–2700, and Hell to 200–2800. PSK and CW keep the first result.
+        // 300–2700, and Hell to 200–2800. PSK and CW keep the first result.
         hz = Math.Round(Math.Clamp(hz, 100.0, 2900.0), 1);
         if (IsPsk) {
             _config.PskFrequency = hz;
             _pskRx?.SetFrequency(hz);
         } else if (IsOlivia) {
-            _config.OliviaFrequency = Math.Clamp(hz, FtxTxMinHeight, 2700.0);
+            _config.OliviaFrequency = Math.Clamp(hz, 300.0, 2700.0);
             // These demodulators pick up a new frequency only when rebuilt, so they are rebuilt
             // while running. PSK, Hell and CW retune the live receiver instead.
             if (_running) EnsureTextDemods(_textRate);
         } else if (IsThor) {
-            _config.ThorFrequency = Math.Clamp(hz, FtxTxMinHeight, 2700.0);
+            _config.ThorFrequency = Math.Clamp(hz, 300.0, 2700.0);
             if (_running) EnsureTextDemods(_textRate);
         } else if (IsDomino) {
-            _config.DominoexFrequency = Math.Clamp(hz, FtxTxMinHeight, 2700.0);
+            _config.DominoexFrequency = Math.Clamp(hz, 300.0, 2700.0);
             if (_running) EnsureTextDemods(_textRate);
         } else if (IsMfsk) {
-            _config.MfskFrequency = Math.Clamp(hz, FtxTxMinHeight, 2700.0);
+            _config.MfskFrequency = Math.Clamp(hz, 300.0, 2700.0);
             if (_running) EnsureTextDemods(_textRate);
         } else if (IsHell) {
             _config.HellFrequency = Math.Clamp(hz, 200.0, 2800.0);
@@ -235,11 +235,11 @@ public partial class MainWindow : Window {
             SignalBar.Value = Math.Clamp(hell.SignalDb / 3.0, 0, SignalBar.Maximum);
             StatusText.Text = string.Format(ci, "{0}   {1,7:F1} Hz   {2} {3,4:F1} dB",
                 HellModes.Name(hell.Mode), hell.Frequency, Strings.T("Signal"), hell.SignalDb) + HoverText();
-        } else if (IsOlivia && _oliviaRx is { } ofm) {
+        } else if (IsOlivia && _oliviaRx is { } olivia) {
             // Quality here is 0–1, and the text shows it ×100. PSK quality below is already 0–100.
-            SignalBar.Value = Math.Clamp(ofm.Quality * SignalBar.Maximum, 0, SignalBar.Maximum);
+            SignalBar.Value = Math.Clamp(olivia.Quality * SignalBar.Maximum, 0, SignalBar.Maximum);
             StatusText.Text = string.Format(ci, "{0}   {1,7:F1} Hz   {2} {3,3:0}   {4} {5,4:+0;-0;0} Hz   {6} {7}",
-                ofm.Mode.Name, ofm.Frequency, Strings.T("Quality"), ofm.Quality * 100, Strings.T("OliviaOffset"), ofm.OffsetHz, Strings.T("OliviaBlocks"), ofm.BlocksDecoded) + HoverText();
+                olivia.Mode.Name, olivia.Frequency, Strings.T("Quality"), olivia.Quality * 100, Strings.T("OliviaOffset"), olivia.OffsetHz, Strings.T("OliviaBlocks"), olivia.BlocksDecoded) + HoverText();
         } else if (IsThor && _thorRx is { } thor) {
             SignalBar.Value = Math.Clamp(thor.Quality * SignalBar.Maximum, 0, SignalBar.Maximum);
             StatusText.Text = string.Format(ci, "{0}   {1,7:F1} Hz   {2} {3,3:0}   AFC {4,5:+0.0;-0.0;0.0} Hz",
@@ -265,7 +265,7 @@ public partial class MainWindow : Window {
                     _scope.TxColors = false;
                     _scope.Render(_scopePoints.AsSpan(0, count));
                     // The stride of 800 bytes is 200 pixels × 4 bytes for the 200×200 scope area.
-                    _scopeBitmap.WritePixels(new System.Windows.Int32Rect(0, 0, 200, 200), _scope.Pixels, 800, 0);
+                    _scopeBitmap.WritePixels(new System.Windows.Int32Rect(0, 0, ScopeW, ScopeH), _scope.Pixels, ScopeW * 4, 0);
                 }
             }
             SignalBar.Value = Math.Clamp(psk.Quality / 100.0 * SignalBar.Maximum, 0, SignalBar.Maximum);

@@ -199,8 +199,8 @@ public partial class MainWindow : Window
         bool ftx = IsFtx;
         // The transmission panel shows only for text modes, and not for the receive-only ones.
         bool txBar = IsTextMode;
-        bool rttyTx = txBar && IsReceiveOnly;
-        bool hidden = !txBar || rttyTx;
+        bool receiveOnly = txBar && IsReceiveOnly;
+        bool hidden = !txBar || receiveOnly;
         RttyTxPanel.Visibility = Show(!hidden);
         TxSplitter.Visibility = Show(!hidden || ftx);
         if (hidden && !_rttyLayoutSaved)
@@ -598,8 +598,8 @@ public partial class MainWindow : Window
         {
             return;
         }
-        long period = (long)Math.Floor(now / 120.0);
-        double into = now - period * 120.0;
+        long period = (long)Math.Floor(now / Core.Wspr.WsprCodec.PeriodSeconds);
+        double into = now - period * Core.Wspr.WsprCodec.PeriodSeconds;
         double start = 1 - Transmitter.BufferedStartLeadSeconds;
         if (into < start || into > start + 2 || period == _wsprLastDecidedPeriod)
         {

@@ -216,7 +216,7 @@ public partial class MainWindow : Window
         CycleBar.Maximum = period;
         CycleBar.Value = into;
         CycleBar.Foreground = _wsprTransmitting ? CycleTxBrush : CycleRxBrush;
-        CycleText.Text = $"{(_wsprTransmitting ? "TX" : "RX")} {(int)into / TuneSeconds}:{(int)into % TuneSeconds:00} / 2:00";
+        CycleText.Text = $"{(_wsprTransmitting ? "TX" : "RX")} {(int)into / 60}:{(int)into % 60:00} / 2:00";
         var dialMHz = Rig.LastVfo?.SelectedMHz;
         string band = dialMHz is double dial ? RttyStation.Core.Log.Bands.FromFrequency(dial) : null!;
 
@@ -234,7 +234,7 @@ public partial class MainWindow : Window
         // Seconds until offset 114 s into the period. With a 120 s period, into = 100 gives 14,
         // and into = 118 gives 116 because of the wrap.
         double untilStart = (114.0 - into + period) % period;
-        string countdown = $"{(int)untilStart / TuneSeconds}:{(int)untilStart % TuneSeconds:00}";
+        string countdown = $"{(int)untilStart / 60}:{(int)untilStart % 60:00}";
         // If listening has stopped, that is shown first. Next comes the last decoded period, and
         // only then the waiting countdown.
         string status = !_running ? T("FtxNotListening")
@@ -306,8 +306,8 @@ public partial class MainWindow : Window
         _config = new AppConfig();
         _audio = new AudioInput();
         _player = new WavFilePlayer();
-        _waterfall = new WaterfallImage(600, WaterfallHeight);
-        _scope = new TuningScopeImage(200);
+        _waterfall = new WaterfallImage(WaterfallWidth, WaterfallHeight);
+        _scope = new TuningScopeImage(ScopeSize);
         _scopePoints = new RttyStation.Core.Dsp.ScopePoint[2400];
         _tx = new Transmitter();
         _sentChars = new ConcurrentQueue<char>();
@@ -328,8 +328,8 @@ public partial class MainWindow : Window
         // The bitmaps are created after InitializeComponent, because WaterfallView and ScopeImage
         // exist only then. The width 600 must match WaterfallImage and the 600 * 4 stride used
         // when writing pixels.
-        _waterfallBitmap = new WriteableBitmap(600, WaterfallHeight, 96, 96, PixelFormats.Bgra32, null);
-        _scopeBitmap = new WriteableBitmap(200, 200, 96, 96, PixelFormats.Bgra32, null);
+        _waterfallBitmap = new WriteableBitmap(WaterfallWidth, WaterfallHeight, 96, 96, PixelFormats.Bgra32, null);
+        _scopeBitmap = new WriteableBitmap(ScopeW, ScopeH, 96, 96, PixelFormats.Bgra32, null);
         WaterfallView.Source = _waterfallBitmap;
         ScopeImage.Source = _scopeBitmap;
         // A tick every 33 ms is about 30 per second. The timer starts only at the end of
@@ -410,9 +410,9 @@ public partial class MainWindow : Window
         };
 
         // The stride is 600 pixels × 4 bytes for Bgra32.
-        _waterfallBitmap.WritePixels(new Int32Rect(0, 0, 600, WaterfallHeight), _waterfall.Pixels, 600 * 4, 0);
+        _waterfallBitmap.WritePixels(new Int32Rect(0, 0, WaterfallWidth, WaterfallHeight), _waterfall.Pixels, WaterfallWidth * 4, 0);
         _scope.Clear();
-        _scopeBitmap.WritePixels(new Int32Rect(0, 0, 200, 200), _scope.Pixels, 200 * 4, 0);
+        _scopeBitmap.WritePixels(new Int32Rect(0, 0, ScopeW, ScopeH), _scope.Pixels, ScopeW * 4, 0);
 
         _tx.CharacterSent += c => _sentChars.Enqueue(c);
         _tx.Stopped += OnTxStopped;

@@ -128,8 +128,8 @@ public partial class MainWindow
     {
         var low = Math.Clamp(_config.WaterfallMinHz, 0, 1000);
         var high = Math.Clamp(_config.WaterfallMaxHz, 2000, 5000);
-        var n = _engine?.SpectrumBinHz ?? 0;
-        if (n <= 0)
+        var binHz = _engine?.SpectrumBinHz ?? 0;
+        if (binHz <= 0)
         {
             _minFrequency = low;
             _maxFrequency = high;
@@ -142,12 +142,12 @@ public partial class MainWindow
         high = Math.Min(high, _engine!.SpectrumMaxFrequency);
         // Snaps the band to whole spectrum bins. With 10 Hz bins, 205..2995 Hz becomes bins
         // 20..300, shown as 200..3000 Hz.
-        _minBin = (int)Math.Floor(low / n);
+        _minBin = (int)Math.Floor(low / binHz);
         // The band is kept at least one bin wide, so the span used by XToHz and HzToX is never
         // zero.
-        _maxBin = Math.Max(_minBin + 1, (int)Math.Ceiling(high / n));
-        _minFrequency = _minBin * n;
-        _maxFrequency = _maxBin * n;
+        _maxBin = Math.Max(_minBin + 1, (int)Math.Ceiling(high / binHz));
+        _minFrequency = _minBin * binHz;
+        _maxFrequency = _maxBin * binHz;
     }
 
     private void ScaleCanvas_SizeChanged(object _, SizeChangedEventArgs e) => DrawScale();
@@ -244,7 +244,7 @@ public partial class MainWindow
             _scope.TxColors = true;
             var n = txMonitor.Scope.CopyLatest(_scopePoints);
             _scope.Render(_scopePoints.AsSpan(0, n));
-            _scopeBitmap.WritePixels(new Int32Rect(0, 0, 200, 200), _scope.Pixels, 200 * 4, 0);
+            _scopeBitmap.WritePixels(new Int32Rect(0, 0, ScopeW, ScopeH), _scope.Pixels, ScopeW * 4, 0);
         }
 
         var offset = engine?.AfcOffsetHz ?? 0.0;
@@ -338,7 +338,7 @@ public partial class MainWindow
         }
         if (rows > 0)
         {
-            _waterfallBitmap.WritePixels(new Int32Rect(0, 0, 600, WaterfallHeight), _waterfall.Pixels, 600 * 4, 0);
+            _waterfallBitmap.WritePixels(new Int32Rect(0, 0, WaterfallWidth, WaterfallHeight), _waterfall.Pixels, WaterfallWidth * 4, 0);
         }
 
         if (_running && !_tx.IsTransmitting && _config.Mode == DigitalMode.Rtty)
@@ -346,7 +346,7 @@ public partial class MainWindow
             _scope.TxColors = false;
             var n = engine.CopyScope(_scopePoints);
             _scope.Render(_scopePoints.AsSpan(0, n));
-            _scopeBitmap.WritePixels(new Int32Rect(0, 0, 200, 200), _scope.Pixels, 200 * 4, 0);
+            _scopeBitmap.WritePixels(new Int32Rect(0, 0, ScopeW, ScopeH), _scope.Pixels, ScopeW * 4, 0);
         }
 
         var receiveText = !_tx.IsTransmitting && _config.Mode == DigitalMode.Rtty && _sitorRx is null;
@@ -546,7 +546,7 @@ public partial class MainWindow
         if (!_running)
         {
             _scope.Clear();
-            _scopeBitmap.WritePixels(new Int32Rect(0, 0, 200, 200), _scope.Pixels, 200 * 4, 0);
+            _scopeBitmap.WritePixels(new Int32Rect(0, 0, ScopeW, ScopeH), _scope.Pixels, ScopeW * 4, 0);
         }
     }
 

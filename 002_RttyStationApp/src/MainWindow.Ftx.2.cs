@@ -253,12 +253,12 @@ public partial class MainWindow
             return;
         }
         // Time within the slot at which the message starts.
-        double jt65LeadSeconds = IsQ65 ? Q65Mode.StartOffset(_config.Q65Period)
+        double messageStartSeconds = IsQ65 ? Q65Mode.StartOffset(_config.Q65Period)
             : IsJt65 ? 1
             : IsMsk144 ? Transmitter.BufferedStartLeadSeconds : 0.5;
         // Subtracting the buffered-start lead queues the audio early. For MSK144 the lead equals
         // that value, so start is 0.
-        double start = jt65LeadSeconds - Transmitter.BufferedStartLeadSeconds;
+        double start = messageStartSeconds - Transmitter.BufferedStartLeadSeconds;
         // Window after it in which a late start is still allowed: FT8 0.6 s,
         // Q65 1.5–8 s depending on the period, JT65 and MSK144 3 s, otherwise 1.5 s.
         double window = CurrentProtocol switch
@@ -455,7 +455,7 @@ public partial class MainWindow
         row.Child = textBlock;
         RxList.Items.Add(row);
         // The RX list keeps at most 500 rows, dropping the oldest.
-        while (RxList.Items.Count > 500)
+        while (RxList.Items.Count > MaxRxItems)
         {
             RxList.Items.RemoveAt(0);
         }

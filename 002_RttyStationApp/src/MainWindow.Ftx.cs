@@ -108,7 +108,7 @@ public partial class MainWindow
             RxList.Items.Add(Separator(line.SlotUtc, CurrentBand()));
         }
         RxList.Items.Add(MakeItem(line));
-        while (RxList.Items.Count > 500) RxList.Items.RemoveAt(0);
+        while (RxList.Items.Count > MaxRxItems) RxList.Items.RemoveAt(0);
         RxList.ScrollIntoView(RxList.Items[^1]);
     }
 

@@ -125,7 +125,7 @@ public partial class MainWindow
             _navtexRows[index] = row;
         else
             _navtexRows.Add(row);
-        while (_navtexRows.Count > 500) _navtexRows.RemoveAt(0);
+        while (_navtexRows.Count > MaxNavtexRows) _navtexRows.RemoveAt(0);
 
         if (wasSelected) NavtexGrid.SelectedItem = row;
         if (index < 0 && NavtexPanel.IsVisible) NavtexGrid.ScrollIntoView(row);

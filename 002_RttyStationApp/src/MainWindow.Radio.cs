@@ -84,12 +84,11 @@ public partial class MainWindow
     private string BandModeKey()
     {
         var mode = _config.Mode;
-        var kat = mode switch { DigitalMode.Cw => "CW", DigitalMode.Psk => "PSK", DigitalMode.Hell => "HELL",
+        return mode switch { DigitalMode.Cw => "CW", DigitalMode.Psk => "PSK", DigitalMode.Hell => "HELL",
             DigitalMode.Olivia => "OLIVIA", DigitalMode.Mfsk => "MFSK", DigitalMode.Dominoex => "DOMINOEX",
             DigitalMode.Thor => "THOR", DigitalMode.Wspr => "WSPR", DigitalMode.Ft8 or DigitalMode.Ft4 => "FT",
             DigitalMode.Q65 => "Q65", DigitalMode.Jt65 => "JT65", DigitalMode.Msk144 => "MSK144",
             DigitalMode.Sstv => "SSTV", DigitalMode.Fax => "FAX", _ => "RTTY" };
-        return kat;
     }
 
     /// <summary>
