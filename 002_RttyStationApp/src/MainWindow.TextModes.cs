@@ -367,7 +367,7 @@ public partial class MainWindow : Window {
 
     private async void ZeroBeat_Click(object sender, RoutedEventArgs e) => await ZeroBeatAsync();
 
-    // Another version's copy of MainWindow.13's ZeroBeatAsync, kept out of the build (README).
+    // Another version's copy of MainWindow.ZeroBeat.cs's ZeroBeatAsync, kept out of the build (README).
 #if ZEROBEAT_V6
     private async Task ZeroBeatAsync() {
         // This requires a CW receiver and either receive running or a transmission active.

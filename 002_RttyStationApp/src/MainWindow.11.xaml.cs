@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace RttyStation.App;
-
-public partial class MainWindow : Window
-{
-}
