@@ -44,7 +44,7 @@ public sealed class WavFilePlayer : IDisposable
                         if (due > 0) await Task.Delay(TimeSpan.FromSeconds(due), cts.Token);
                         pos += block;
                     }
-                } while (loop && !cts.IsCancellationRequested);
+                } while (loop && wav.Samples.Length > 0 && !cts.IsCancellationRequested);
             }
             catch (OperationCanceledException) { }
             finally
