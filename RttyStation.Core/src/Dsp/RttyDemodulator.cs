@@ -384,7 +384,7 @@ public sealed class RttyDemodulator
         for (int i = 0; i < 5; i++) seq[1 + i] = (_code >> i & 1) != 0;
         seq[6] = true;
         double posSum = 0, negSum = 0;
-        int posCount = 0, negCount = 1; // parte da 1: nessuna divisione per zero senza fronti a 0
+        int posCount = 0, negCount = 0; // senza fronti a 0 la loro media vale 0
         foreach (var (bit, ofs) in offsets)
         {
             if (seq[bit]) { posSum += ofs; posCount++; }
@@ -393,7 +393,7 @@ public sealed class RttyDemodulator
         if (posCount == 0) return; // senza fronti a 1 non si può spostare il campione
         // Half the gap between the mean offsets of edges into 1 and edges into 0, converted from
         // percent to samples. With +10% and -10% this is 10%, about 106 samples at 1056 per bit.
-        double stateDiff = 0.5 * (posSum / posCount - negSum / negCount) / 100.0 * _samplesPerBit;
+        double stateDiff = 0.5 * (posSum / posCount - negSum / Math.Max(negCount, 1)) / 100.0 * _samplesPerBit;
         double limit = _samplesPerBit * 0.4; // limite: ±40% del bit
         // Each committed character moves the correction 10% of the way toward the new estimate.
         _phaseCorrection = Math.Clamp(_phaseCorrection + 0.1 * (stateDiff - _phaseCorrection), -limit, limit);
