@@ -466,7 +466,7 @@ public sealed class FtxQso
             TimeOnUtc ??= utcNow;
 
         if (Role == FtxQsoRole.None)
-            Role = index == 1 ? FtxQsoRole.RunningCq : FtxQsoRole.SearchAndPounce;
+            Role = index == 2 ? FtxQsoRole.RunningCq : FtxQsoRole.SearchAndPounce;
 
         // The first Tx4 or Tx5 to a known DX logs the contact. The Logged flag keeps later RR73/73
         // repeats from logging again.
