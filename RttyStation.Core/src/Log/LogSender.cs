@@ -94,7 +94,9 @@ public static class LogSender
     public static void AppendToFile(QsoRecord qso, string? path = null)
     {
         path ??= DefaultAdifPath;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var dir = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(dir))
+            Directory.CreateDirectory(dir);
         // The header is written only when the file is created. An existing file only gets records
         // appended.
         var newFile = !File.Exists(path);
