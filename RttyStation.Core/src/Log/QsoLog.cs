@@ -35,7 +35,7 @@ public sealed class QsoLog
     /// </summary>
     public void Save()
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
+        if (System.IO.Path.GetDirectoryName(Path) is { Length: > 0 } dir) Directory.CreateDirectory(dir);
         var tmp = Path + ".tmp";
         // Writing to .tmp first means a failure while writing leaves the current log untouched.
         File.WriteAllText(tmp, ToAdif(Records), Encoding.UTF8);
