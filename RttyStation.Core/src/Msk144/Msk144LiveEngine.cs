@@ -29,6 +29,7 @@ public sealed class Msk144LiveEngine : IFtxLiveEngine
     private string _ctxMy = "", _ctxHis = "", _ctxGrid = "";
     private double? _rx;
     private readonly object _lock = new();
+    private int _pending;
 
     public double AudioLatencySeconds { get; set; } = 0.02;
     private static readonly DateTime Epoch = DateTime.UnixEpoch;
@@ -126,6 +127,7 @@ public sealed class Msk144LiveEngine : IFtxLiveEngine
         var start = Epoch.AddSeconds(slot * Period);
         var rx = _rx;
         var my = _ctxMy; var his = _ctxHis; var grid = _ctxGrid;
+        _pending++;
         Decoding = true;
         _ = Task.Run(() =>
         {
@@ -142,9 +144,9 @@ public sealed class Msk144LiveEngine : IFtxLiveEngine
                 }
             }
             catch { }
-            finally { Decoding = false; }
+            finally { lock (_lock) { Decoding = --_pending > 0; } }
             // Raised on a thread-pool thread even if decoding threw, with whatever results were
-            // gathered; Decoding is already false by then.
+            // gathered; Decoding is already false by then unless another decode is pending.
             SlotDecoded?.Invoke(new FtxSlotResult(FtxProtocol.Msk144, start, list, sw.Elapsed.TotalMilliseconds, false));
         });
     }
