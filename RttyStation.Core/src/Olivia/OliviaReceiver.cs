@@ -32,6 +32,8 @@ public sealed class OliviaReceiver
     private readonly List<double[]> _energies = new();   // per hop: energy on each grid bin
     private long _energiesStart;
     private readonly List<Candidate> _candidates = new();
+    /// <summary>How many candidates at the front of the list have already been judged.</summary>
+    private int _judgedCount;
     private bool _afterCr;
     /// <summary>
     /// Far enough below any hop that the first candidate passes the spacing test without the
@@ -233,9 +235,9 @@ public sealed class OliviaReceiver
         int span = _mode.SymbolsPerBlock;
         // Candidates arrive one per hop, in hop order. One is judged only after span hops have
         // followed it, which is half a block at two hops per symbol.
-        while (_candidates.Count > 0 && _candidates[0].Hop + span <= hop)
+        while (_judgedCount < _candidates.Count && _candidates[_judgedCount].Hop + span <= hop)
         {
-            var next = _candidates[0];
+            var next = _candidates[_judgedCount];
             bool localBest = true;
             foreach (var c in _candidates)
             {
@@ -265,11 +267,11 @@ public sealed class OliviaReceiver
                 }
             }
 
-            _candidates.RemoveAt(0);
+            _judgedCount++;
         }
 
         // Older candidates can no longer neighbour any pending one.
-        _candidates.RemoveAll(x => x.Hop < hop - 2 * _mode.SymbolsPerBlock);
+        _judgedCount -= _candidates.RemoveAll(x => x.Hop < hop - 2 * _mode.SymbolsPerBlock);
     }
 
     /// <summary>The block quality that noise alone reaches in this mode.</summary>
