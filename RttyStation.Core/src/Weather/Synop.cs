@@ -309,6 +309,21 @@ public static class Synop
                 // Only depths of 1-996 cm are kept.
                 if (Num(g, 2, 3) is { } sd and >= 1 and <= 996) r.SnowDepthCm = sd;
                 break;
+            case 5:
+                // 55SSS and 553SS sunshine groups are followed by radiation groups 0FFFF-6FFFF in
+                // rising order. They are taken here and advance the caller's index past them.
+                if (g.StartsWith("55", StringComparison.Ordinal))
+                {
+                    var lastRad = -1;
+                    while (i + 1 < groups.Count && Group.IsMatch(groups[i + 1]))
+                    {
+                        var rad = groups[i + 1][0] - '0';
+                        if (rad <= lastRad || rad > 6) break;
+                        lastRad = rad;
+                        i++;
+                    }
+                }
+                break;
             case 6:
                 // A period-total group is allowed in sect.3 too — but never
                 // overwrite the section-1 value.
