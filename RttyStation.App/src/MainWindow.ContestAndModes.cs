@@ -245,7 +245,8 @@ public partial class MainWindow : Window
     /// </summary>
     private void ContestFiles_Click(object sender, RoutedEventArgs e)
     {
-        UpdateContestFiles();
+        var error = UpdateContestFiles();
+        if (error != null) MessageBox.Show(this, error, Strings.T("Contest"));
         var folder = ContestFiles.Folder(_config);
         try
         {
@@ -396,6 +397,7 @@ public partial class MainWindow : Window
             case DigitalMode.Q65: ModeQ65.IsChecked = true; break;
             // JT65 no tiene botón propio en la barra lateral: se elige en la lista de modos (v1.40.0).
             case DigitalMode.Jt65: ModeQ65.IsChecked = false; break;
+            case DigitalMode.Msk144: ModeRtty.IsChecked = false; break;
             case DigitalMode.Wspr: ModeWspr.IsChecked = true; break;
             case DigitalMode.Cw: ModeCw.IsChecked = true; break;
             case DigitalMode.Psk: ModePsk.IsChecked = true; break;
