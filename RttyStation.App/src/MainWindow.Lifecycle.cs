@@ -85,6 +85,7 @@ public partial class MainWindow : Window
         {
             // Undo the flags that may have been set before StartBuffered threw.
             _wsprTransmitting = false;
+            _wsprTxPeriods.Remove(period);
             if (_engine is not null) _engine.TxMonitorActive = false;
             HaltWsprTx();
             MessageBox.Show(this, T("CannotStartTx") + "\n" + ex.Message, "WSPR",
