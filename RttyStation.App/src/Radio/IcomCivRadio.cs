@@ -385,7 +385,10 @@ public sealed class IcomCivRadio : IRadio
         // Needs Start to have run. The port name may differ from FrequencyPort, but address and
         // baud rate come from the CI-V config.
         var config = _config ?? throw new InvalidOperationException(RttyStation.Core.Localization.Strings.T("CivNotConfigured"));
-        return new CivPtt(_ports.Pool.Get(portName, config.CivBaudRate), ParseCivAddress(config.CivAddress));
+        SerialPort port;
+        lock (_ports.Lock)
+            port = _ports.Pool.Get(portName, config.CivBaudRate);
+        return new CivPtt(port, ParseCivAddress(config.CivAddress));
     }
 
     public IRadioCwKeyer OpenCwKeyer(string portName, int wpm)
