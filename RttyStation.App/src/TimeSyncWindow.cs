@@ -380,8 +380,8 @@ public sealed partial class TimeSyncWindow : Window
         _retry.Text = s.RetryMinutes.ToString(CultureInfo.InvariantCulture);
         _perSync.Text = s.ServersPerSync.ToString(CultureInfo.InvariantCulture);
         _timeout.Text = s.TimeoutMs.ToString(CultureInfo.InvariantCulture);
-        // The maximum offset is shown rounded to whole seconds, so 2.6 appears as "3".
-        _maxOffset.Text = s.MaxOffsetSeconds.ToString("0", CultureInfo.InvariantCulture);
+        // The maximum offset is shown with its full value, so 2.6 appears as "2.6".
+        _maxOffset.Text = s.MaxOffsetSeconds.ToString(CultureInfo.InvariantCulture);
         // If Mode is neither value, both radios stay unchecked.
         _modeInternal.IsChecked = s.Mode == TimeCorrectionMode.Internal;
         _modeSystem.IsChecked = s.Mode == TimeCorrectionMode.SystemClock;
@@ -443,8 +443,10 @@ public sealed partial class TimeSyncWindow : Window
         {
             _config.Save();
         }
-        catch
+        catch (Exception ex)
         {
+            MessageBox.Show(this, ex.Message, Strings.T("TimeTitle"),
+                MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         return true;
