@@ -396,7 +396,7 @@ public partial class MainWindow : Window
             case DigitalMode.Ft4: ModeFt4.IsChecked = true; break;
             case DigitalMode.Q65: ModeQ65.IsChecked = true; break;
             // JT65 no tiene botón propio en la barra lateral: se elige en la lista de modos (v1.40.0).
-            case DigitalMode.Jt65: ModeQ65.IsChecked = false; break;
+            case DigitalMode.Jt65: ModeRtty.IsChecked = false; break;
             case DigitalMode.Msk144: ModeRtty.IsChecked = false; break;
             case DigitalMode.Wspr: ModeWspr.IsChecked = true; break;
             case DigitalMode.Cw: ModeCw.IsChecked = true; break;
