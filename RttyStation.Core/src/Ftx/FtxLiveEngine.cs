@@ -14,6 +14,7 @@ public sealed class FtxLiveEngine : IFtxLiveEngine
 
     private readonly Func<DateTime> _utcNow;
     private readonly object _lock = new();
+    private int _pending;
     private readonly FtxDecoder _decoder = new();
     private readonly object _decodeLock = new();
 
@@ -230,6 +231,7 @@ public sealed class FtxLiveEngine : IFtxLiveEngine
         var protocol = _protocol;
         // Slot seconds count from the Unix epoch. They are converted back to a UTC DateTime here.
         var slotStart = Epoch.AddTicks((long)Math.Round(slotStartSeconds * TimeSpan.TicksPerSecond));
+        _pending++;
         Decoding = true;
         Task.Run(() =>
         {
@@ -256,8 +258,8 @@ public sealed class FtxLiveEngine : IFtxLiveEngine
                     // since replaced it, the flag belongs to the new instance.
                     if (index >= 0 && index < _monitorBusy.Length && ReferenceEquals(_monitors[index], mon))
                         _monitorBusy[index] = false;
+                    Decoding = --_pending > 0;
                 }
-                Decoding = false;
             }
             // This is raised on a thread-pool thread, outside _lock.
             SlotDecoded?.Invoke(new FtxSlotResult(protocol, slotStart, messages,

@@ -25,6 +25,7 @@ public sealed class Jt65LiveEngine : IFtxLiveEngine
     readonly WsprLiveEngine.Resampler _resampler;
     readonly Jt65Decoder _decoder;
     readonly object _lock = new();
+    int _pending;
     readonly float[] _buffer;
     long _slot = long.MinValue;
     bool _collecting;
@@ -141,6 +142,7 @@ public sealed class Jt65LiveEngine : IFtxLiveEngine
         // Context is snapshotted under _lock, so a later SetContext does not affect this decode.
         double? rx = _rx;
         string? my = _ctxMy, his = _ctxHis, grid = _ctxGrid;
+        _pending++;
         Decoding = true;
         Task.Run(() =>
         {
@@ -166,7 +168,7 @@ public sealed class Jt65LiveEngine : IFtxLiveEngine
                 }
             }
             catch { /* keep whatever decoded before the failure */ }
-            finally { Decoding = false; }
+            finally { lock (_lock) { Decoding = --_pending > 0; } }
             // Raised on a pool thread even after a failure, carrying whatever decoded before it.
             SlotDecoded?.Invoke(new FtxSlotResult(FtxProtocol.Jt65, start, decodeds,
                                                   sw.Elapsed.TotalMilliseconds, false));

@@ -23,6 +23,7 @@ public sealed class Q65LiveEngine : IFtxLiveEngine
     readonly WsprLiveEngine.Resampler _resampler;
     readonly Q65Decoder _decoder;
     readonly object _lock = new();
+    int _pending;
     readonly float[] _buffer;
     long _slot = long.MinValue;
     bool _collecting;
@@ -121,6 +122,7 @@ public sealed class Q65LiveEngine : IFtxLiveEngine
         DateTime start = Epoch.AddSeconds(slot * _period);
         double? rx = _rx;
         string? my = _ctxMy, his = _ctxHis, grid = _ctxGrid;
+        _pending++;
         Decoding = true;
         Task.Run(() =>
         {
@@ -139,7 +141,7 @@ public sealed class Q65LiveEngine : IFtxLiveEngine
                 }
             }
             catch { /* keep whatever decoded before the failure */ }
-            finally { Decoding = false; }
+            finally { lock (_lock) { Decoding = --_pending > 0; } }
             SlotDecoded?.Invoke(new FtxSlotResult(FtxProtocol.Q65, start, decodeds,
                                                   sw.Elapsed.TotalMilliseconds, false));
         });

@@ -28,6 +28,7 @@ public sealed class WsprLiveEngine
     private static readonly DateTime Epoch = DateTime.UnixEpoch;
 
     private readonly object _lock = new();
+    private int _pending;
     private readonly Func<DateTime> _utcNow;
     private readonly Resampler _resampler;
 
@@ -153,16 +154,17 @@ public sealed class WsprLiveEngine
         // may still be running.
         var audio = (float[])_buffer.Clone();
         var start = Epoch.AddSeconds(period * PeriodSeconds);
+        _pending++;
         Decoding = true;
         _ = Task.Run(() =>
         {
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             List<WsprSpot> spots;
             // A decoder failure is reported as a period with no spots. Decoding is cleared before
-            // the event fires.
+            // the event fires unless another decode is pending.
             try { spots = new WsprDecoder().Decode(audio); }
             catch { spots = []; }
-            finally { Decoding = false; }
+            finally { lock (_lock) { Decoding = --_pending > 0; } }
             // Raised on a thread-pool thread, outside _lock.
             PeriodDecoded?.Invoke(new WsprPeriodResult(start, spots, stopwatch.Elapsed.TotalMilliseconds));
         });
