@@ -30,4 +30,17 @@ public sealed class FtxMessageTests
         Assert.Equal("<...> PJ4/K1ABC RR73", unresolved);
         Assert.Equal(FtxMessageRc.InvalidCharacters, FtxMessage.Encode("K1ABC Ä", null, out _));
     }
+
+    [Fact]
+    public void TypedDxCalledWithTx1IsLoggedAndTransmitStopsAtTheSeventyThree()
+    {
+        var qso = new FtxQso("IK2XYZ", "JN45");
+        qso.Generate("K1ABC", -10);
+        var start = new DateTime(2026, 12, 17, 12, 0, 0, DateTimeKind.Utc);
+        qso.OnTransmitted(1, start);
+        qso.OnTransmitted(3, start.AddSeconds(30));
+        var last = qso.OnTransmitted(5, start.AddSeconds(60));
+        Assert.Equal(FtxQsoRole.SearchAndPounce, qso.Role);
+        Assert.Equal((true, true, "K1ABC", start), (last.LogNow, last.StopAfterThis, last.Snapshot.DxCall, last.Snapshot.TimeOnUtc));
+    }
 }

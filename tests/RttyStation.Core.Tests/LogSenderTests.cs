@@ -24,6 +24,8 @@ public sealed class LogSenderTests
         tcp.Start();
         int tcpPort = ((IPEndPoint)tcp.LocalEndpoint).Port;
         var file = Path.Combine(Directory.CreateTempSubdirectory("log").FullName, "out.adi");
+        // A bare file name lands in the current folder.
+        var bareFile = $"log-{Guid.NewGuid():N}.adi";
         // Accepted asynchronously, so a busy thread pool cannot hold up N3FJP's connect timeout.
         async Task<string> AcceptN3fjp()
         {
@@ -39,6 +41,7 @@ public sealed class LogSenderTests
             new LogDestination { Enabled = true, Format = LogFormat.Wsjtx, Port = udpPort },
             new LogDestination { Enabled = true, Format = LogFormat.N3fjp, Port = tcpPort },
             new LogDestination { Enabled = true, Format = LogFormat.AdifFile, FilePath = file },
+            new LogDestination { Enabled = true, Format = LogFormat.AdifFile, FilePath = bareFile },
             new LogDestination { Enabled = false, Format = LogFormat.Adif, Port = 9 },
         }, "1.0");
         Assert.Empty(errors);
@@ -48,7 +51,9 @@ public sealed class LogSenderTests
         string adif = Next(), n1mm = Next(), heartbeat = Next(), logged = Next(), loggedAdif = Next();
         var n3fjp = await n3fjpRead;
 
-        foreach (var record in new[] { adif, loggedAdif, n3fjp, File.ReadAllText(file) })
+        var bareRecord = File.ReadAllText(bareFile);
+        File.Delete(bareFile);
+        foreach (var record in new[] { adif, loggedAdif, n3fjp, File.ReadAllText(file), bareRecord })
         {
             Assert.Contains("<CALL:6>DL1ABC", record, StringComparison.OrdinalIgnoreCase);
             Assert.Contains("<BAND:3>20m", record, StringComparison.OrdinalIgnoreCase);

@@ -47,11 +47,14 @@ public sealed class StationFilesTests
         var scanner = new SynopScanner();
         SynopReport? report = null;
         scanner.ReportDecoded += r => report = r;
-        scanner.Feed("ZCZC AAXX 15124 16242 32965 72308 10152 20087 30123 40156 57012=\n");
+        scanner.Feed("ZCZC AAXX 15124 16242 32965 72308 10152 20087 30123 40156 57012 333 20095 55083 20123 41234=\n");
         Assert.NotNull(report);
         Assert.Equal(("16242", "Roma-Fiumicino", "Italy", 41.80), (report.Station, report.Info!.Name, report.Info.Country, report.Lat!.Value));
         Assert.Equal((230, 8, 15.2), (report.WindDirection!.Value, report.WindSpeed!.Value, report.Temperature!.Value));
         Assert.Equal("Roma-Fiumicino (Italy)", SynopText.Describe(report).Place);
+        // The radiation groups after the sunshine group are neither a minimum temperature nor a
+        // snow depth.
+        Assert.Equal((9.5, null), (report.MinTemperature!.Value, report.SnowDepthCm));
     }
 
     [Fact]
