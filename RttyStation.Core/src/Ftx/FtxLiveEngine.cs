@@ -46,7 +46,7 @@ public sealed class FtxLiveEngine : IFtxLiveEngine
     private double? _virtualStart;
 
     public double AudioLatencySeconds { get; set; } = 0.02;
-    public bool Decoding { get; private set; }
+    public bool Decoding => _pending > 0;
 
     public event Action<FtxSlotResult>? SlotDecoded;
 
@@ -232,7 +232,6 @@ public sealed class FtxLiveEngine : IFtxLiveEngine
         // Slot seconds count from the Unix epoch. They are converted back to a UTC DateTime here.
         var slotStart = Epoch.AddTicks((long)Math.Round(slotStartSeconds * TimeSpan.TicksPerSecond));
         _pending++;
-        Decoding = true;
         Task.Run(() =>
         {
             var sw = Stopwatch.StartNew();
@@ -258,7 +257,7 @@ public sealed class FtxLiveEngine : IFtxLiveEngine
                     // since replaced it, the flag belongs to the new instance.
                     if (index >= 0 && index < _monitorBusy.Length && ReferenceEquals(_monitors[index], mon))
                         _monitorBusy[index] = false;
-                    Decoding = --_pending > 0;
+                    _pending--;
                 }
             }
             // This is raised on a thread-pool thread, outside _lock.

@@ -16,7 +16,7 @@ public sealed class Jt65LiveEngine : IFtxLiveEngine
     public FtxProtocol Protocol => FtxProtocol.Jt65;
     public int Submode { get; }
     public FtxCallsignHashTable Callsigns => _decoder.Callsigns;
-    public bool Decoding { get; private set; }
+    public bool Decoding => _pending > 0;
 
     public double AudioLatencySeconds { get; set; } = 0.02;
     public event Action<FtxSlotResult>? SlotDecoded;
@@ -143,7 +143,6 @@ public sealed class Jt65LiveEngine : IFtxLiveEngine
         double? rx = _rx;
         string? my = _ctxMy, his = _ctxHis, grid = _ctxGrid;
         _pending++;
-        Decoding = true;
         Task.Run(() =>
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -168,7 +167,7 @@ public sealed class Jt65LiveEngine : IFtxLiveEngine
                 }
             }
             catch { /* keep whatever decoded before the failure */ }
-            finally { lock (_lock) { Decoding = --_pending > 0; } }
+            finally { lock (_lock) _pending--; }
             // Raised on a pool thread even after a failure, carrying whatever decoded before it.
             SlotDecoded?.Invoke(new FtxSlotResult(FtxProtocol.Jt65, start, decodeds,
                                                   sw.Elapsed.TotalMilliseconds, false));

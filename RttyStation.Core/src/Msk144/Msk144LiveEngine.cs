@@ -48,7 +48,7 @@ public sealed class Msk144LiveEngine : IFtxLiveEngine
     public event Action<FtxSlotResult>? SlotDecoded;
     public FtxProtocol Protocol => FtxProtocol.Msk144;
     public FtxCallsignHashTable Callsigns => _decoder.Callsigns;
-    public bool Decoding { get; private set; }
+    public bool Decoding => _pending > 0;
 
     public void SetContext(double rxFrequency, string myCall, string hisCall, string hisGrid)
     {
@@ -128,7 +128,6 @@ public sealed class Msk144LiveEngine : IFtxLiveEngine
         var rx = _rx;
         var my = _ctxMy; var his = _ctxHis; var grid = _ctxGrid;
         _pending++;
-        Decoding = true;
         _ = Task.Run(() =>
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -144,7 +143,7 @@ public sealed class Msk144LiveEngine : IFtxLiveEngine
                 }
             }
             catch { }
-            finally { lock (_lock) { Decoding = --_pending > 0; } }
+            finally { lock (_lock) _pending--; }
             // Raised on a thread-pool thread even if decoding threw, with whatever results were
             // gathered; Decoding is already false by then unless another decode is pending.
             SlotDecoded?.Invoke(new FtxSlotResult(FtxProtocol.Msk144, start, list, sw.Elapsed.TotalMilliseconds, false));

@@ -13,7 +13,7 @@ public sealed class Q65LiveEngine : IFtxLiveEngine
 
     public FtxProtocol Protocol => FtxProtocol.Q65;
     public FtxCallsignHashTable Callsigns => _decoder.Callsigns;
-    public bool Decoding { get; private set; }
+    public bool Decoding => _pending > 0;
     /// <summary>Delay from the sound card to the sample timestamps (s), real clock only.</summary>
     const double AudioLatencySeconds = 0.02;
     public event Action<FtxSlotResult>? SlotDecoded;
@@ -123,7 +123,6 @@ public sealed class Q65LiveEngine : IFtxLiveEngine
         double? rx = _rx;
         string? my = _ctxMy, his = _ctxHis, grid = _ctxGrid;
         _pending++;
-        Decoding = true;
         Task.Run(() =>
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -141,7 +140,7 @@ public sealed class Q65LiveEngine : IFtxLiveEngine
                 }
             }
             catch { /* keep whatever decoded before the failure */ }
-            finally { lock (_lock) { Decoding = --_pending > 0; } }
+            finally { lock (_lock) _pending--; }
             SlotDecoded?.Invoke(new FtxSlotResult(FtxProtocol.Q65, start, decodeds,
                                                   sw.Elapsed.TotalMilliseconds, false));
         });

@@ -49,7 +49,7 @@ public sealed class WsprLiveEngine
     public double AudioLatencySeconds { get; set; } = 0.02;
 
     public event Action<WsprPeriodResult>? PeriodDecoded;
-    public bool Decoding { get; private set; }
+    public bool Decoding => _pending > 0;
 
     public WsprLiveEngine(int inputSampleRate, Func<DateTime> utcNow)
     {
@@ -155,7 +155,6 @@ public sealed class WsprLiveEngine
         var audio = (float[])_buffer.Clone();
         var start = Epoch.AddSeconds(period * PeriodSeconds);
         _pending++;
-        Decoding = true;
         _ = Task.Run(() =>
         {
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
@@ -164,7 +163,7 @@ public sealed class WsprLiveEngine
             // the event fires unless another decode is pending.
             try { spots = new WsprDecoder().Decode(audio); }
             catch { spots = []; }
-            finally { lock (_lock) { Decoding = --_pending > 0; } }
+            finally { lock (_lock) _pending--; }
             // Raised on a thread-pool thread, outside _lock.
             PeriodDecoded?.Invoke(new WsprPeriodResult(start, spots, stopwatch.Elapsed.TotalMilliseconds));
         });
